@@ -1,0 +1,11 @@
+namespace Evlarel.Iec.Profinet.Internal
+{
+    public enum FbState
+    {
+        Init,
+        Idle,
+        Waiting,
+        Done,
+        Error
+    }
+}
