@@ -202,6 +202,8 @@ namespace Eclr
         
         private static void LogInternal2(int logLevel, string message)
         {
+            // The runtime's log sink: on this machine, one line on standard error.
+            System.Console.Error.WriteLine("[" + (LogLevel)logLevel + "] " + message);
         }
         
         private static int GetCurrentLogLevelInternal()
@@ -592,12 +594,12 @@ namespace Eclr
     {
         public static UIntPtr GetTypeInfo(UIntPtr rfihndl)
         {
-            return (UIntPtr)0ul;
+            return TypeInfo.GetHandleFromType(Layout.Field(rfihndl).FieldType);
         }
 
         public static int GetOffset(UIntPtr rfihndl)
         {
-            return 0;
+            return Layout.Offset(Layout.Field(rfihndl));
         }
 
         unsafe public static byte* GetName(UIntPtr rfihndl)
@@ -672,7 +674,7 @@ namespace Eclr
     {
         public static Type GetTypeFromHandle(UIntPtr rtthandle)
         {
-            return null;
+            return rtthandle == UIntPtr.Zero ? null : Type.GetTypeFromHandle(RuntimeTypeHandle.FromIntPtr((IntPtr)(nint)(nuint)rtthandle));
         }
 
         [Managed]
@@ -693,7 +695,7 @@ namespace Eclr
 
         public static ushort GetType(UIntPtr rtihndl)
         {
-            return 0;
+            return Layout.Code(GetTypeFromHandle(rtihndl));
         }
 
         [Managed]
@@ -749,7 +751,7 @@ namespace Eclr
 
         public static int GetFieldAmount(UIntPtr rtthandle)
         {
-            return 0;
+            return Layout.Fields(GetTypeFromHandle(rtthandle)).Length;
         }
 
         [Managed]
@@ -777,12 +779,92 @@ namespace Eclr
 
         public static UIntPtr GetFieldInfo(UIntPtr rthndl, int index)
         {
-            return (UIntPtr)0ul;
+            System.Reflection.FieldInfo[] fields = Layout.Fields(GetTypeFromHandle(rthndl));
+            return index < 0 || index >= fields.Length ? UIntPtr.Zero : (UIntPtr)(nuint)fields[index].FieldHandle.Value;
         }
 
         public static int GetSize(UIntPtr rtihndl)
         {
-            return 0;
+            Type t = GetTypeFromHandle(rtihndl);
+            return t == null ? 0 : Layout.Size(t);
+        }
+    }
+
+    /// <summary>
+    /// The runtime's native type information, on this machine taken from .NET reflection: a field
+    /// handle is the RuntimeFieldHandle value, offsets and sizes are those of the managed layout.
+    /// </summary>
+    internal static class Layout
+    {
+        private static readonly System.Collections.Concurrent.ConcurrentDictionary<object, int> cache = new System.Collections.Concurrent.ConcurrentDictionary<object, int>();
+
+        internal static System.Reflection.FieldInfo[] Fields(Type t)
+        {
+            if (t == null) return new System.Reflection.FieldInfo[0];
+            System.Reflection.FieldInfo[] f = t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+            Array.Sort(f, (a, b) => a.MetadataToken.CompareTo(b.MetadataToken));
+            return f;
+        }
+
+        internal static System.Reflection.FieldInfo Field(UIntPtr rfihndl)
+        {
+            return System.Reflection.FieldInfo.GetFieldFromHandle(RuntimeFieldHandle.FromIntPtr((IntPtr)(nint)(nuint)rfihndl));
+        }
+
+        internal static ushort Code(Type t)
+        {
+            if (t == null) return (ushort)TypeCode.Empty;
+            if (t.IsEnum) t = Enum.GetUnderlyingType(t);
+            switch (Type.GetTypeCode(t))
+            {
+                case System.TypeCode.Boolean: return (ushort)TypeCode.Boolean;
+                case System.TypeCode.Char: return (ushort)TypeCode.Char;
+                case System.TypeCode.SByte: return (ushort)TypeCode.SByte;
+                case System.TypeCode.Byte: return (ushort)TypeCode.Byte;
+                case System.TypeCode.Int16: return (ushort)TypeCode.Int16;
+                case System.TypeCode.UInt16: return (ushort)TypeCode.UInt16;
+                case System.TypeCode.Int32: return (ushort)TypeCode.Int32;
+                case System.TypeCode.UInt32: return (ushort)TypeCode.UInt32;
+                case System.TypeCode.Int64: return (ushort)TypeCode.Int64;
+                case System.TypeCode.UInt64: return (ushort)TypeCode.UInt64;
+                case System.TypeCode.Single: return (ushort)TypeCode.Single;
+                case System.TypeCode.Double: return (ushort)TypeCode.Double;
+                case System.TypeCode.String: return (ushort)TypeCode.String;
+            }
+            if (t.IsPointer || t == typeof(IntPtr) || t == typeof(UIntPtr)) return (ushort)TypeCode.Ptr;
+            return (ushort)(t.IsValueType ? TypeCode.ValueType : TypeCode.ClassType);
+        }
+
+        internal static int Size(Type t)
+        {
+            return cache.GetOrAdd(t, k =>
+            {
+                var dm = new System.Reflection.Emit.DynamicMethod("size", typeof(int), Type.EmptyTypes, typeof(Layout).Module, true);
+                var il = dm.GetILGenerator();
+                il.Emit(System.Reflection.Emit.OpCodes.Sizeof, (Type)k);
+                il.Emit(System.Reflection.Emit.OpCodes.Ret);
+                return (int)dm.Invoke(null, null);
+            });
+        }
+
+        internal static int Offset(System.Reflection.FieldInfo f)
+        {
+            if (!f.DeclaringType.IsValueType) return 0;
+            return cache.GetOrAdd(f, k =>
+            {
+                // The distance of the field from the start of a boxed instance's value.
+                var dm = new System.Reflection.Emit.DynamicMethod("offset", typeof(long), new[] { typeof(object) }, typeof(Layout).Module, true);
+                var il = dm.GetILGenerator();
+                il.Emit(System.Reflection.Emit.OpCodes.Ldarg_0);
+                il.Emit(System.Reflection.Emit.OpCodes.Unbox, f.DeclaringType);
+                il.Emit(System.Reflection.Emit.OpCodes.Ldflda, f);
+                il.Emit(System.Reflection.Emit.OpCodes.Ldarg_0);
+                il.Emit(System.Reflection.Emit.OpCodes.Unbox, f.DeclaringType);
+                il.Emit(System.Reflection.Emit.OpCodes.Sub);
+                il.Emit(System.Reflection.Emit.OpCodes.Conv_I8);
+                il.Emit(System.Reflection.Emit.OpCodes.Ret);
+                return (int)(long)dm.Invoke(null, new object[] { System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(f.DeclaringType) });
+            });
         }
     }
 #endregion //TypeInfo
@@ -978,6 +1060,15 @@ namespace Eclr
 			return (uint)(System.DateTime.Now.Ticks / 10);
 		}
 
+		/// <summary>
+		/// Gets a monotonic 64 bit tick time in microsecond resolution.
+		/// </summary>
+		/// <returns>The microsecond time.</returns>
+		public static ulong GetMicroTickCount64()
+		{
+			return (ulong)(System.Diagnostics.Stopwatch.GetTimestamp() / (System.Diagnostics.Stopwatch.Frequency / 1000000.0));
+		}
+
 		#endregion
 
 		/// <summary>
@@ -1000,12 +1091,12 @@ namespace Eclr
 
 		unsafe internal static bool IsPrimaryDomain(void* domainHandle)
 		{
-			return false;
+			return true; // one domain on this machine: the primary
 		}
 
 		unsafe internal static bool IsPrimaryDomain2(void* domainHandle, object o)
 		{
-			return false;
+			return true;
 		}
 
 		/// <summary>Restricts a managed CLR thread to a bit pattern of cores.</summary>

@@ -508,9 +508,9 @@ namespace Eclr.Net.Security
                 this.Bind(new IPEndPoint(IPAddress.Any, 0));
             }
 
-            // Connect time is measured with Environment.TickCount. The unchecked int subtraction
+            // Connect time is measured with System.Environment.TickCount. The unchecked int subtraction
             // stays correct when the tick counter wraps.
-            int connectStarted = Environment.TickCount;
+            int connectStarted = System.Environment.TickCount;
 
             // Recorded before the native connect so that IsConnecting is true while a non-blocking
             // connect is pending. A repeated call keeps the first end point, not the new one.
@@ -565,7 +565,7 @@ namespace Eclr.Net.Security
                                 throw new SocketException(this.socketInfo.ErrorCode);
                             }
 
-                            int connectTime = Environment.TickCount - connectStarted;
+                            int connectTime = System.Environment.TickCount - connectStarted;
 
                             if (connectTime > this.connectTimeout)
                             {
@@ -688,7 +688,7 @@ namespace Eclr.Net.Security
             }
             else
             {
-                int pollStarted = Environment.TickCount;
+                int pollStarted = System.Environment.TickCount;
                 // Converts microseconds to milliseconds to compare with TickCount. For example,
                 // 2500000 becomes 2500 ms. Negative values, and values from 1 to 999 that divide
                 // to 0, leave no limit, so the loop runs until the condition or a critical error.
@@ -713,7 +713,7 @@ namespace Eclr.Net.Security
                         else if (localMicroSeconds > 0)
                         {
                             // time-out wait for response
-                            int pollTime = Environment.TickCount - pollStarted;
+                            int pollTime = System.Environment.TickCount - pollStarted;
 
                             if (pollTime >= localMicroSeconds)
                             {
@@ -814,7 +814,7 @@ namespace Eclr.Net.Security
 
             // receiveTimeout is in milliseconds and zero or negative means no limit. The timer
             // covers the whole call, not each retry.
-            int receiveStarted = Environment.TickCount;
+            int receiveStarted = System.Environment.TickCount;
             int localSize = 0;
 
             fixed (byte* localBuffer = &buffer[offset])
@@ -843,7 +843,7 @@ namespace Eclr.Net.Security
                         else if (this.receiveTimeout > 0)
                         {
                             // time-out while receiving
-                            int receiveTime = Environment.TickCount - receiveStarted;
+                            int receiveTime = System.Environment.TickCount - receiveStarted;
 
                             // The timeout is only checked after a failed attempt, so data that
                             // arrives in time is always returned.
@@ -943,7 +943,7 @@ namespace Eclr.Net.Security
             // sendedBytes counts progress across retries. Each native call gets the remaining
             // tail, starting at offset plus sendedBytes.
             int sendedBytes = 0;
-            int sendStarted = Environment.TickCount;
+            int sendStarted = System.Environment.TickCount;
 
             while (true)
             {
@@ -987,7 +987,7 @@ namespace Eclr.Net.Security
                 if (this.sendTimeout > 0)
                 {
                     // time-out while sending
-                    int sendTime = Environment.TickCount - sendStarted;
+                    int sendTime = System.Environment.TickCount - sendStarted;
 
                     if (sendTime >= this.sendTimeout)
                     {

@@ -1,0 +1,160 @@
+// The runtime's part for the example: calls EvlarelDomain's entry points, creates the named
+// blocks, sets their inputs, calls [Initialization] once and [Execution] every ~10 ms, and
+// prints the outputs whenever they change.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Iec61131.Engineering.Prototypes;
+
+namespace Example
+{
+    public class Host
+    {
+        private const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+        private static readonly string[] DoneNames = { "DONE", "NDR", "VALID", "ERROR" };
+        private readonly TextWriter output;
+        private readonly List<Block> blocks = new List<Block>();
+        private int cycles = 300;
+
+        /// <summary>The exceptions the runtime's exception handling recorded (a block's [Execution] threw).</summary>
+        public static readonly List<Exception> Exceptions = new List<Exception>();
+
+        public Host(TextWriter output) { this.output = output; }
+
+        private class Block
+        {
+            public int Index;
+            public Type Type;
+            public object Instance;
+            public MethodInfo Init, Exec;
+            public readonly List<KeyValuePair<string, string>> Inputs = new List<KeyValuePair<string, string>>();
+            public readonly Dictionary<string, string> Printed = new Dictionary<string, string>();
+            public object[] Args;
+        }
+
+        public int Run(string[] args)
+        {
+            for (int i = 0; i < args.Length; i++)
+            {
+                if (args[i] == "--cycles") cycles = int.Parse(args[++i]);
+                else if (args[i].Contains('=') && blocks.Count > 0)
+                {
+                    int eq = args[i].IndexOf('=');
+                    blocks[blocks.Count - 1].Inputs.Add(new KeyValuePair<string, string>(args[i].Substring(0, eq), args[i].Substring(eq + 1)));
+                }
+                else blocks.Add(new Block { Index = blocks.Count + 1, Type = FindType(args[i]) ?? throw new ArgumentException("unknown block " + args[i]) });
+            }
+            if (blocks.Count == 0) throw new ArgumentException("usage: [--cycles N] BLOCK NAME=value ... [BLOCK2 ...]");
+
+            Domain("OnSetupPlc", false);
+            Domain("OnStartPlc", 0);
+            try
+            {
+                foreach (Block b in blocks) Create(b);
+                for (int cycle = 1; cycle <= cycles; cycle++)
+                {
+                    foreach (Block b in blocks) Cycle(b, cycle);
+                    Block last = blocks[blocks.Count - 1];
+                    if (DoneNames.Any(n => last.Printed.TryGetValue(n, out string v) && v == "TRUE"))
+                        break;
+                    Thread.Sleep(10);
+                }
+            }
+            finally
+            {
+                Domain("OnStopPlc");
+            }
+            return 0;
+        }
+
+        /// <summary>Loads the parts beside the host and finds a block, function or type by name.</summary>
+        internal static Type FindType(string name)
+        {
+            foreach (string dll in Directory.GetFiles(AppContext.BaseDirectory, "0*_*.dll"))
+                Assembly.LoadFrom(dll);
+            return AppDomain.CurrentDomain.GetAssemblies()
+                .Where(a => Path.GetFileName(a.Location).StartsWith("0") || a.IsDynamic == false && a.GetName().Name.StartsWith("Iec61131"))
+                .SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); } })
+                .Where(t => t.Name == name || t.FullName == name)
+                .OrderByDescending(t => t.IsDefined(typeof(FunctionBlockAttribute)) || t.IsDefined(typeof(FunctionAttribute)))
+                .FirstOrDefault();
+        }
+
+        private static void Domain(string entry, params object[] args)
+        {
+            Type domain = FindType("Evlarel.EvlarelDomain");
+            domain.GetMethod(entry, All).Invoke(null, args);
+        }
+
+        private void Create(Block b)
+        {
+            MethodInfo[] methods = b.Type.GetMethods(All);
+            b.Exec = methods.First(m => m.IsDefined(typeof(ExecutionAttribute)));
+            b.Init = methods.FirstOrDefault(m => m.IsDefined(typeof(InitializationAttribute)) && m.GetParameters().Length == 0 && !m.IsStatic);
+            if (b.Exec.IsStatic)
+            {
+                b.Args = new object[b.Exec.GetParameters().Length];
+                return;
+            }
+            b.Instance = Activator.CreateInstance(b.Type, true);
+            b.Init?.Invoke(b.Instance, null);
+            foreach (var input in b.Inputs)
+            {
+                FieldInfo f = b.Type.GetField(input.Key, All) ?? throw new ArgumentException(b.Type.Name + " has no " + input.Key);
+                if (!input.Value.StartsWith("@") && f.IsDefined(typeof(InOutAttribute)))
+                    f.SetValue(b.Instance, Values.Parse(f.FieldType, input.Value, f.GetValue(b.Instance)));
+            }
+        }
+
+        private void Cycle(Block b, int cycle)
+        {
+            foreach (var input in b.Inputs)
+            {
+                object value;
+                if (input.Value.StartsWith("@"))
+                {
+                    string[] link = input.Value.Substring(1).Split('.');
+                    Block src = blocks[int.Parse(link[0]) - 1];
+                    value = src.Type.GetField(link[1], All).GetValue(src.Instance);
+                }
+                else value = null;
+                if (b.Instance == null)
+                {
+                    ParameterInfo p = b.Exec.GetParameters().First(x => x.Name == input.Key);
+                    b.Args[p.Position] = value ?? Values.Parse(p.ParameterType, input.Value, null);
+                    continue;
+                }
+                FieldInfo f = b.Type.GetField(input.Key, All);
+                if (value != null || f.IsDefined(typeof(InputAttribute)))
+                    f.SetValue(b.Instance, value ?? Values.Parse(f.FieldType, input.Value, f.GetValue(b.Instance)));
+            }
+            object ret;
+            try
+            {
+                ret = b.Exec.Invoke(b.Instance, b.Args);
+            }
+            catch (TargetInvocationException e)
+            {
+                lock (Exceptions) Exceptions.Add(e.InnerException);
+                output.WriteLine("cycle " + cycle + ": #" + b.Index + " " + b.Type.Name + " threw " + e.InnerException.GetType().Name + ": " + e.InnerException.Message);
+                return;
+            }
+            if (b.Instance == null)
+                Print(b, cycle, "RESULT", Values.Format(ret));
+            else
+                foreach (FieldInfo f in b.Type.GetFields(All).Where(f => f.IsDefined(typeof(OutputAttribute)) || f.IsDefined(typeof(InOutAttribute))))
+                    Print(b, cycle, f.Name, Values.Format(f.GetValue(b.Instance)));
+        }
+
+        private void Print(Block b, int cycle, string name, string value)
+        {
+            if (b.Printed.TryGetValue(name, out string old) && old == value)
+                return;
+            b.Printed[name] = value;
+            output.WriteLine("cycle " + cycle + ": #" + b.Index + " " + b.Type.Name + "." + name + " = " + value);
+        }
+    }
+}

@@ -1,0 +1,31 @@
+using System.IO;
+using System.Linq;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>Drives blocks through the example's host, as the start command does.</summary>
+    public static class Run
+    {
+        public static string[] Host(params string[] args)
+        {
+            var output = new StringWriter();
+            new Example.Host(output).Run(args);
+            return output.ToString().Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.Length > 0).ToArray();
+        }
+
+        /// <summary>The printed values of one output, in the order they changed.</summary>
+        public static string[] Values(string[] lines, string output)
+        {
+            return lines.Where(l => l.Contains("." + output + " = ")).Select(l => l.Substring(l.IndexOf(" = ") + 3)).ToArray();
+        }
+
+        /// <summary>The last printed value of one output.</summary>
+        public static string Last(string[] lines, string output)
+        {
+            return Values(lines, output).LastOrDefault();
+        }
+    }
+}
