@@ -513,6 +513,40 @@ namespace PACK_FBs
             }
         }
 
+        /// <summary>
+        /// The announced work, run on the service thread: SRC is packed after the header of DST,
+        /// and the result reaches the outputs on the next cycles.
+        /// </summary>
+        public override unsafe void __cb()
+        {
+            PackStru* pHead = (PackStru*)this.packInst.pvPackedData.pValue;
+            this.packInst.err = ErrorValues.PACK_OK;
+            this.packInst.usedSize = (UInt32)sizeof(PackStru);
+            this.CNT = 0;
+
+            if (!this.setOutputArraySize())
+            {
+                this.packInst.err = ErrorValues.PBUFF2SMALL;
+            }
+            else
+            {
+                ushort crc = this.PackData((byte*)(pHead + 1), (byte*)this.packInst.pvData.pValue);
+
+                if (this.packInst.err == ErrorValues.PACK_OK)
+                {
+                    pHead->usVer = Version.firstVer;
+                    pHead->usTypeCRC = crc;
+                    pHead->ulDataSize = this.packInst.usedSize - (UInt32)sizeof(PackStru);
+                    this.CNT = this.packInst.usedSize;
+                }
+            }
+
+            this.tempError = this.packInst.err;
+            this.packInst.inUse = false;
+            this.BUSY = false;
+            this.DONE = true;
+        }
+
         unsafe ushort PackData(
             byte* pPackedData,
             byte* pData)
@@ -862,8 +896,8 @@ namespace PACK_FBs
         }
 
         /// <summary>
-        /// Depth only ever rises here and is capped at MAXNEST (12). It is reset to 0 only in
-        /// __Init, so each walk must start from a reset depth.
+        /// Depth rises here and is capped at MAXNEST (12); getCRCAndCopy lowers it again when it
+        /// leaves a structure, so each walk starts from the depth __Init set.
         /// </summary>
         bool checkAndIncrementNestingDepth()
         {
@@ -876,6 +910,45 @@ namespace PACK_FBs
             }
 
             return boOk;
+        }
+
+        /// <summary>
+        /// Walks a type: an elementary one goes to elementaryCrcNCopy, a structure is walked field
+        /// by field at the field offsets, one nesting level deeper. Returns the running checksum.
+        /// </summary>
+        public unsafe ushort getCRCAndCopy(nuint typeHandle, ref ushort crc, Jobs jobs)
+        {
+            ElemType memberType = (ElemType)Eclr.TypeInfo.GetType(typeHandle);
+            int sizeOfType;
+            bool isElementary;
+
+            if (!this.checkType(memberType, out sizeOfType, out isElementary))
+            {
+                this.err = ErrorValues.TYPEERR;
+            }
+            else if (isElementary)
+            {
+                this.elementaryCrcNCopy(memberType, sizeOfType, ref crc, jobs);
+            }
+            else if (this.checkAndIncrementNestingDepth())
+            {
+                byte* pStruct = this.pData;
+
+                for (int i = 0; i < Eclr.TypeInfo.GetFieldAmount(typeHandle) && this.err == ErrorValues.PACK_OK; i++)
+                {
+                    nuint field = Eclr.TypeInfo.GetFieldInfo(typeHandle, i);
+                    this.pData = pStruct + Eclr.FieldInfo.GetOffset(field);
+                    this.getCRCAndCopy(Eclr.FieldInfo.GetTypeInfo(field), ref crc, jobs);
+                }
+
+                this.nDepth--;
+            }
+            else
+            {
+                this.err = ErrorValues.MAXNESTING;
+            }
+
+            return crc;
         }
 
         unsafe bool elementaryCrcNCopy(
@@ -1130,6 +1203,22 @@ namespace PACK_FBs
                 this.ERROR_ID = tempError;
                 this.ERROR = (this.ERROR_ID == ErrorValues.PACK_OK) ? (false) : (true);
             }
+        }
+
+        /// <summary>
+        /// The announced work, run on the service thread: the buffer after the header of SRC is
+        /// unpacked into DST, and the result reaches the outputs on the next cycles.
+        /// </summary>
+        public override unsafe void __cb()
+        {
+            PackStru* pHead = (PackStru*)this.unPackInst.pvPackedData.pValue;
+            this.unPackInst.err = ErrorValues.PACK_OK;
+            this.UnPackData((byte*)(pHead + 1), (byte*)this.unPackInst.pvData.pValue, pHead->usTypeCRC);
+
+            this.tempError = this.unPackInst.err;
+            this.unPackInst.inUse = false;
+            this.BUSY = false;
+            this.DONE = true;
         }
 
         unsafe ushort UnPackData(
