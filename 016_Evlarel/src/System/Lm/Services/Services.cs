@@ -1,0 +1,7 @@
+namespace Evlarel.System.Lm.Services
+{
+	public interface ILicenseStatusService
+	{
+		bool GetLicenseStatus(uint firmCode, uint productCode, uint featureCode);
+	}
+}
