@@ -19,9 +19,6 @@ namespace Example
         private readonly List<Block> blocks = new List<Block>();
         private int cycles = 300;
 
-        /// <summary>The exceptions the runtime's exception handling recorded (a block's [Execution] threw).</summary>
-        public static readonly List<Exception> Exceptions = new List<Exception>();
-
         public Host(TextWriter output) { this.output = output; }
 
         private class Block
@@ -49,6 +46,7 @@ namespace Example
             }
             if (blocks.Count == 0) throw new ArgumentException("usage: [--cycles N] BLOCK NAME=value ... [BLOCK2 ...]");
 
+            DeviceStub.Device.Start();
             Domain("OnSetupPlc", false);
             Domain("OnStartPlc", 0);
             try
@@ -138,7 +136,8 @@ namespace Example
             }
             catch (TargetInvocationException e)
             {
-                lock (Exceptions) Exceptions.Add(e.InnerException);
+                // The runtime's exception handling: the ESM records it (type 1 exception) for the task and the program (the block).
+                DeviceStub.Device.Service<DeviceStub.DataAccess>().Record(1, e.InnerException.GetType().FullName, (uint)e.InnerException.HResult, "Main", b.Type.Name, e.InnerException.Message);
                 output.WriteLine("cycle " + cycle + ": #" + b.Index + " " + b.Type.Name + " threw " + e.InnerException.GetType().Name + ": " + e.InnerException.Message);
                 return;
             }

@@ -62,6 +62,57 @@ namespace Evlarel.Iec.Alarms
 		public void __Init()
 		{
 			this.MESSAGE.ctor();
+			this.AckConfRequest.Init();
+		}
+		
+		[ExecutionAttribute]
+		public unsafe void __Process()
+		{
+			// ACTIVE is compared with the alarm's own ACTIVE_STATE: a raised alarm carries MESSAGE and
+			// waits for an acknowledge and a confirm, unless AUTO_ACK / AUTO_CONF answer them at once.
+			if (this.ACTIVE != this.ALARM->ACTIVE_STATE)
+			{
+				this.ALARM->ACTIVE_STATE = this.ACTIVE;
+				if (this.ACTIVE == true)
+				{
+					IecStringEx.Copy(ref this.MESSAGE.s, ref this.ALARM->MESSAGE.s);
+					this.ALARM->ACKED_STATE = this.AUTO_ACK;
+					this.ALARM->CONFIRMED_STATE = this.AUTO_CONF;
+				}
+				this.sendEvent = true;
+			}
+			
+			// A rising RESET answers what is outstanding, as an acknowledge and a confirm together.
+			if (this.RESET == true && this.oldRESET == false)
+			{
+				this.ALARM->ACKED_STATE = this.ALARM->CONFIRMED_STATE = this.sendEvent = true;
+			}
+			
+			// A request from ALM_ACK / ALM_CONF is handed over once; its comment, language and user
+			// go into the alarm's record.
+			if (GetAckConfRequest(ref this.ALARM->ALARM_ID.s, ref this.AckConfRequest) == 0
+				&& (this.AckConfRequest.ACK_REQUESTED == true || this.AckConfRequest.CONF_REQUESTED == true))
+			{
+				this.ALARM->ACKED_STATE |= this.AckConfRequest.ACK_REQUESTED;
+				this.ALARM->CONFIRMED_STATE |= this.AckConfRequest.CONF_REQUESTED;
+				IecStringEx.Copy(ref this.AckConfRequest.COMMENT.s, ref this.ALARM->COMMENT.s);
+				IecStringEx.Copy(ref this.AckConfRequest.LANG.s, ref this.ALARM->LANG.s);
+				IecStringEx.Copy(ref this.AckConfRequest.USER.s, ref this.ALARM->USER.s);
+				this.sendEvent = true;
+			}
+			
+			// A change is sent again on every cycle until the alarm manager returns 0 (DONE), e.g.
+			// while the alarm is not registered yet.
+			if (this.sendEvent == true)
+			{
+				this.DONE = SendStateChange(ref *this.ALARM, ref PARAMETERS) == 0;
+				
+				if (DONE == true)
+					this.sendEvent = false;
+			}
+			
+			this.RETAIN_STATE = this.ALARM->RETAIN_STATE;
+			this.oldRESET = RESET;
 		}
 		
 		public ALM_ALARM_PARAM()
@@ -94,6 +145,7 @@ namespace Evlarel.Iec.Alarms
 		[InitializationAttribute]
 		public void __Init()
 		{
+			this.ALARM_ID.ctor();
 		}
 		
 		[ExecutionAttribute]
@@ -132,7 +184,6 @@ namespace Evlarel.Iec.Alarms
 		
 		public ALM_CONF()
 		{
-			this.ALARM_ID.ctor();
 		}
 		
 		private bool oldEXECUTE;
@@ -180,6 +231,57 @@ namespace Evlarel.Iec.Alarms
 		public void __Init()
 		{
 			this.MESSAGE.ctor();
+			this.AckConfRequest.Init();
+		}
+		
+		[ExecutionAttribute]
+		public unsafe void __Process()
+		{
+			// ACTIVE is compared with the alarm's own ACTIVE_STATE: a raised alarm carries MESSAGE and
+			// waits for an acknowledge and a confirm, unless AUTO_ACK / AUTO_CONF answer them at once.
+			if (this.ACTIVE != this.ALARM->ACTIVE_STATE)
+			{
+				this.ALARM->ACTIVE_STATE = this.ACTIVE;
+				if (this.ACTIVE == true)
+				{
+					IecStringEx.Copy(ref this.MESSAGE.s, ref this.ALARM->MESSAGE.s);
+					this.ALARM->ACKED_STATE = this.AUTO_ACK;
+					this.ALARM->CONFIRMED_STATE = this.AUTO_CONF;
+				}
+				this.sendEvent = true;
+			}
+			
+			// A rising RESET answers what is outstanding, as an acknowledge and a confirm together.
+			if (this.RESET == true && this.oldRESET == false)
+			{
+				this.ALARM->ACKED_STATE = this.ALARM->CONFIRMED_STATE = this.sendEvent = true;
+			}
+			
+			// A request from ALM_ACK / ALM_CONF is handed over once; its comment, language and user
+			// go into the alarm's record.
+			if (GetAckConfRequest(ref this.ALARM->ALARM_ID.s, ref this.AckConfRequest) == 0
+				&& (this.AckConfRequest.ACK_REQUESTED == true || this.AckConfRequest.CONF_REQUESTED == true))
+			{
+				this.ALARM->ACKED_STATE |= this.AckConfRequest.ACK_REQUESTED;
+				this.ALARM->CONFIRMED_STATE |= this.AckConfRequest.CONF_REQUESTED;
+				IecStringEx.Copy(ref this.AckConfRequest.COMMENT.s, ref this.ALARM->COMMENT.s);
+				IecStringEx.Copy(ref this.AckConfRequest.LANG.s, ref this.ALARM->LANG.s);
+				IecStringEx.Copy(ref this.AckConfRequest.USER.s, ref this.ALARM->USER.s);
+				this.sendEvent = true;
+			}
+			
+			// A change is sent again on every cycle until the alarm manager returns 0 (DONE), e.g.
+			// while the alarm is not registered yet.
+			if (this.sendEvent == true)
+			{
+				this.DONE = SendStateChange(ref *this.ALARM, ref PARAMETERS) == 0;
+				
+				if (DONE == true)
+					this.sendEvent = false;
+			}
+			
+			this.RETAIN_STATE = this.ALARM->RETAIN_STATE;
+			this.oldRESET = RESET;
 		}
 		
 		/// <summary>
@@ -237,6 +339,37 @@ namespace Evlarel.Iec.Alarms
 			this.ALARM_TYPE.ctor();
 		}
 		
+		[ExecutionAttribute]
+		public unsafe void __Process()
+		{
+			// A rising EXECUTE starts the alarm's record afresh with ALARM_ID, ALARM_TYPE and
+			// SEVERITY and registers it, sent again each cycle until the alarm manager returns 0
+			// (DONE); a falling EXECUTE clears DONE and drops a pending registration, as in ALM_ACK.
+			if (this.EXECUTE == true && this.oldEXECUTE == false)
+			{
+				this.ALARM->Init();
+				IecStringEx.Copy(ref this.ALARM_ID.s, ref this.ALARM->ALARM_ID.s);
+				IecStringEx.Copy(ref this.ALARM_TYPE.s, ref this.ALARM->ALARM_TYPE.s);
+				this.ALARM->SEVERITY = this.SEVERITY;
+				this.sendEvent = true;
+			}
+			else if (this.EXECUTE == false && this.oldEXECUTE == true)
+			{
+				this.DONE = false;
+				this.sendEvent = false;
+			}
+			
+			if (this.sendEvent == true)
+			{
+				this.DONE = SendAddAlarm(ref *this.ALARM, ref PARAMETERS) == 0;
+				
+				if (DONE == true)
+					this.sendEvent = false;
+			}
+			
+			this.oldEXECUTE = EXECUTE;
+		}
+		
 		public ALM_REGISTER_PARAM()
 		{
 		}
@@ -280,6 +413,37 @@ namespace Evlarel.Iec.Alarms
 		{
 			this.ALARM_ID.ctor();
 			this.ALARM_TYPE.ctor();
+		}
+		
+		[ExecutionAttribute]
+		public unsafe void __Process()
+		{
+			// A rising EXECUTE starts the alarm's record afresh with ALARM_ID, ALARM_TYPE and
+			// SEVERITY and registers it, sent again each cycle until the alarm manager returns 0
+			// (DONE); a falling EXECUTE clears DONE and drops a pending registration, as in ALM_ACK.
+			if (this.EXECUTE == true && this.oldEXECUTE == false)
+			{
+				this.ALARM->Init();
+				IecStringEx.Copy(ref this.ALARM_ID.s, ref this.ALARM->ALARM_ID.s);
+				IecStringEx.Copy(ref this.ALARM_TYPE.s, ref this.ALARM->ALARM_TYPE.s);
+				this.ALARM->SEVERITY = this.SEVERITY;
+				this.sendEvent = true;
+			}
+			else if (this.EXECUTE == false && this.oldEXECUTE == true)
+			{
+				this.DONE = false;
+				this.sendEvent = false;
+			}
+			
+			if (this.sendEvent == true)
+			{
+				this.DONE = SendAddAlarm(ref *this.ALARM, ref Parameter) == 0;
+				
+				if (DONE == true)
+					this.sendEvent = false;
+			}
+			
+			this.oldEXECUTE = EXECUTE;
 		}
 		
 		/// <summary>

@@ -271,7 +271,7 @@ namespace Evlarel.Iec.Axioline
 
       if (Utils.CheckTypeOfArray(SD_1, ref sd1TypeCode, ref sd1BufferLength))
       {
-        if (sd1TypeCode == TypeCode.Byte || sd1TypeCode == TypeCode.Word)
+        if (sd1TypeCode == TypeCode.Byte || sd1TypeCode == TypeCode.UInt16)
         {
           if (sd1TypeCode == TypeCode.Byte)
           {
@@ -281,7 +281,7 @@ namespace Evlarel.Iec.Axioline
 
           if (Utils.CheckTypeOfArray(RD_1, ref rd1TypeCode, ref rd1BufferLength))
           {
-            if (rd1TypeCode == TypeCode.Byte || rd1TypeCode == TypeCode.Word)
+            if (rd1TypeCode == TypeCode.Byte || rd1TypeCode == TypeCode.UInt16)
             {
               if (rd1TypeCode == TypeCode.Byte)
               {
@@ -319,7 +319,7 @@ namespace Evlarel.Iec.Axioline
       bool result = false;
       // The length comes from the second word of SD_1 plus a 2-word header. A value of 4 in that
       // word gives 6 words to send.
-      int dataLen = Utils.GetDataLen(SD_1);
+      int dataLen = Utils.GetDataLen(SD_1, sd1TypeCode);
 
       if (dataLen <= sd1BufferLength)
       {

@@ -279,14 +279,14 @@ namespace Evlarel.Iec.Axioline
       // into it.
       if (
       Utils.CheckTypeOfArray(STATUS, ref statusTypeCode, ref statusLength) == true &&
-      statusTypeCode == TypeCode.Word &&
+      statusTypeCode == TypeCode.UInt16 &&
       statusLength == 2)
       {
         statusPassed = true;
 
         if (Utils.CheckTypeOfArray(RD_1, ref rd1BufferType, ref rd1BufferLength))
         {
-          if (rd1BufferType == TypeCode.Byte || rd1BufferType == TypeCode.Word)
+          if (rd1BufferType == TypeCode.Byte || rd1BufferType == TypeCode.UInt16)
           {
             rd1Passed = true;
             result = true;
@@ -362,7 +362,7 @@ namespace Evlarel.Iec.Axioline
     private void SetStatus(UInt16 errorCode, UInt16 addInfo)
     {
       UInt16[] fbResult = new UInt16[] { errorCode, addInfo };
-      Utils.CopyWordArrayToAny(STATUS, fbResult, TypeCode.Word);
+      Utils.CopyWordArrayToAny(STATUS, fbResult, TypeCode.UInt16);
     }
 
 

@@ -262,14 +262,14 @@ namespace Evlarel.Iec.Axioline
       // STATUS has to be a two-word array before any other error can be reported.
       if (
       Utils.CheckTypeOfArray(STATUS, ref statusTypeCode, ref statusLength) == true &&
-      statusTypeCode == TypeCode.Word &&
+      statusTypeCode == TypeCode.UInt16 &&
       statusLength == 2)
       {
         statusPassed = true;
 
         if (Utils.CheckTypeOfArray(SD_1, ref sd1BufferType, ref sd1BufferLength))
         {
-          if (sd1BufferType == TypeCode.Byte || sd1BufferType == TypeCode.Word)
+          if (sd1BufferType == TypeCode.Byte || sd1BufferType == TypeCode.UInt16)
           {
             sd1Passed = true;
             result = true;
@@ -344,7 +344,7 @@ namespace Evlarel.Iec.Axioline
     private void SetStatus(UInt16 errorCode, UInt16 addInfo)
     {
       UInt16[] fbResult = new UInt16[] { errorCode, addInfo };
-      Utils.CopyWordArrayToAny(STATUS, fbResult, TypeCode.Word);
+      Utils.CopyWordArrayToAny(STATUS, fbResult, TypeCode.UInt16);
     }
 
 

@@ -46,12 +46,12 @@ namespace Evlarel.Iec.Axioline
       UInt16 rootType = Eclr.TypeInfo.GetType(var.pRuntimeTypeHandle);
 
       // Only IEC arrays pass. The reported length is the declared maximum, not the current length.
-      bool result = Eclr.Pcos.TypeInfo.IsIecArray(var.pRuntimeTypeHandle) && (rootType == (UInt16)IecBaseType.Array);
-      UIntPtr compType;
+      bool result = Eclr.Pcos.TypeInfo.IsIecArray(var.pRuntimeTypeHandle) && (rootType == (UInt16)TypeCode.ValueType);
+      UIntPtr compType = UIntPtr.Zero;
       if (result)
       {
         Int32 maxLength = -1, currentLength = -1;
-        Eclr.Pcos.TypeInfo.GetIecArrayProperty(var.pRuntimeTypeHandle, out compType, out maxLength, out currentLength);
+        Eclr.Pcos.TypeInfo.GetIecArrayProperty(var.pRuntimeTypeHandle, ref compType, ref maxLength, ref currentLength);
 
         UInt16 type = Eclr.TypeInfo.GetType(compType);
         typeCode = (TypeCode)type;
@@ -73,7 +73,7 @@ namespace Evlarel.Iec.Axioline
           }
         }
       }
-      else if (bufferType == TypeCode.Word)
+      else if (bufferType == TypeCode.UInt16)
       {
         unsafe
         {
@@ -111,7 +111,7 @@ namespace Evlarel.Iec.Axioline
 
         }
       }
-      else if (bufferType == TypeCode.Word)
+      else if (bufferType == TypeCode.UInt16)
       {
         unsafe
         {
@@ -147,7 +147,7 @@ namespace Evlarel.Iec.Axioline
           }
         }
       }
-      else if (bufferType == TypeCode.Word)
+      else if (bufferType == TypeCode.UInt16)
       {
         unsafe
         {
@@ -179,7 +179,7 @@ namespace Evlarel.Iec.Axioline
 
         }
       }
-      else if (bufferType == TypeCode.Word)
+      else if (bufferType == TypeCode.UInt16)
       {
         unsafe
         {
@@ -193,14 +193,13 @@ namespace Evlarel.Iec.Axioline
       dst = result;
     }
 
-    public static int GetDataLen(Any buffer)
+    public static int GetDataLen(Any buffer, TypeCode bufferType)
     {
-      unsafe
-      {
-        UInt16* pBuffer = (UInt16*)buffer.pValue;
-        // The length word is the second element; the 2 adds the header words to it.
-        return pBuffer[1] + 2;
-      }
+      UInt16[] header;
+      // The length word is the second word, read as the copy routines pack it (a BYTE buffer
+      // high byte first); the 2 adds the header words to it.
+      CopyAnyToWordArray(buffer, out header, 2, bufferType);
+      return header[1] + 2;
     }
   }
 }

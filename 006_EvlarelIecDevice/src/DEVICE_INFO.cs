@@ -365,6 +365,12 @@ namespace Evlarel.Iec.Device
          }
       }
 
+      unsafe void CopyStringToAny(object value, ref Any type)
+      {
+         // CheckString80 has made sure that RESULT is an IecString80 the value fits in.
+         IecStringEx.Copy((string)value, ref *(IecStringEx*)type.pValue);
+      }
+
       unsafe void CopyObjectToAny(object value, ref Any type)
       {
          Type oType = value.GetType();
@@ -454,6 +460,13 @@ namespace Evlarel.Iec.Device
          {
             ResetAnyData(value, ref type);
          }
+      }
+
+      unsafe void ResetAnyDataString(object value, ref Any type)
+      {
+         // As for the other types, RESULT is only touched when it has the result's type.
+         if (Eclr.TypeInfo.GetTypeFromHandle(type.pRuntimeTypeHandle) == typeof(IecString80))
+            ((IecStringEx*)type.pValue)->Empty();
       }
 
       unsafe void ResetAnyData(object value, ref Any type)

@@ -124,7 +124,7 @@ namespace Evlarel.Iec.Ehmi
 					Evlarel.Services.Ehmi.Services.ErrorCode ret = service.GetStringResource(langCode, stringName, out localizedString);
 					// The result is copied into a buffer of 1024 characters, so the buffer's
 					// capacity bounds what the output can hold.
-					IecStringEx.Copy(localizedString, out LOCALIZED_STRING.s);
+					IecStringEx.Copy(localizedString, ref LOCALIZED_STRING.s);
 					
 					// STATUS carries the raw service code, while serviceResultValue feeds
 					// GetServiceResult, which turns codes 0 to 9 into success.
@@ -132,9 +132,8 @@ namespace Evlarel.Iec.Ehmi
 					
 					serviceResultValue = (int) ret;
 					
-                    SetOutputs();
                 }
-                catch (System.Exception e)
+                catch (global::System.Exception e)
                 {
                     Eclr.Log.Error(@"IStringLocalizationService.GetStringResource(langId, stringId) throws exception: {0}", e);                    
 					// On an exception STATUS and LOCALIZED_STRING keep their values from the

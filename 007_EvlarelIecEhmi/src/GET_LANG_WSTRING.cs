@@ -152,9 +152,8 @@ namespace Evlarel.Iec.Ehmi
 					// GetServiceResult therefore reports as failures.
 					serviceResultValue = STATUS;
 					
-                    SetOutputs();
                 }
-                catch (System.Exception e)
+                catch (global::System.Exception e)
                 {
                     Eclr.Log.Error(@"IStringLocalizationService.GetStringResource(langId, stringId) throws exception: {0}", e);                    
 					// On an exception STATUS keeps its previous value, and -1 makes

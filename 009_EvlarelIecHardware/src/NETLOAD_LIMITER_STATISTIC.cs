@@ -1,6 +1,6 @@
 namespace Evlarel.Iec.Hardware
 {
-    using System;
+    using global::System;
     using Iec61131.Engineering.Prototypes.Common;
     using Iec61131.Engineering.Prototypes.Methods;
     using Iec61131.Engineering.Prototypes.Pragmas;

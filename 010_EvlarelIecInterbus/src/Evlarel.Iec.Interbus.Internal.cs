@@ -8,28 +8,27 @@ namespace Evlarel.Iec.Interbus
   internal class Utils
   {
     /// <summary>
-    /// length is set to the upper bound, which equals the element count only for arrays starting at
-    /// 0 or 1; a 0-based array holds one more element.
+    /// length is set to the element count of the array.
     /// </summary>
     public static bool CheckTypeOfArray(Any var, ref TypeCode typeCode, ref int length)
     {
       UInt16 anyTypeCode = Eclr.TypeInfo.GetType(var.pRuntimeTypeHandle);
 
-      bool correctType = Eclr.Pcos.TypeInfo.IsIecArray(var.pRuntimeTypeHandle) && (anyTypeCode == (ushort)TypeCode.Array);
+      bool correctType = Eclr.Pcos.TypeInfo.IsIecArray(var.pRuntimeTypeHandle) && (anyTypeCode == (ushort)TypeCode.ValueType);
 
       UIntPtr indexRuntimeTypeHandle = UIntPtr.Zero;
 
       if (correctType)
       {
-        int lowerBound = -1;
+        int elementCount = -1;
         int upperBound = -1;
 
-        Eclr.Pcos.TypeInfo.GetIecArrayProperty(var.pRuntimeTypeHandle, ref indexRuntimeTypeHandle, ref lowerBound, ref upperBound);
+        Eclr.Pcos.TypeInfo.GetIecArrayProperty(var.pRuntimeTypeHandle, ref indexRuntimeTypeHandle, ref elementCount, ref upperBound);
 
         UInt16 elementTypeCode = Eclr.TypeInfo.GetType(indexRuntimeTypeHandle);
         typeCode = (TypeCode)elementTypeCode;
 
-        length = upperBound;
+        length = elementCount;
       }
 
       return correctType;
@@ -49,7 +48,7 @@ namespace Evlarel.Iec.Interbus
           }
         }
       }
-      else if (bufferType == TypeCode.Unsigned)
+      else if (bufferType == TypeCode.UInt16)
       {
         unsafe
         {
@@ -88,7 +87,7 @@ namespace Evlarel.Iec.Interbus
           }
         }
       }
-      else if (bufferType == TypeCode.Unsigned)
+      else if (bufferType == TypeCode.UInt16)
       {
         unsafe
         {
@@ -162,7 +161,7 @@ namespace Evlarel.Iec.Interbus
           {
             // Digits follow the "CR" prefix and the first non-digit ends parsing; the value wraps
             // modulo 256, e.g. "CR300" gives 44.
-            for (int i = 0; i < cmd->currentLength; ++i)
+            for (int i = 0; i < cmd->currentLength - 2; ++i)
             {
               byte digit = 0;
 
@@ -199,7 +198,7 @@ namespace Evlarel.Iec.Interbus
           }
         }
       }
-      else if (bufferType == TypeCode.Unsigned)
+      else if (bufferType == TypeCode.UInt16)
       {
         unsafe
         {
@@ -252,7 +251,7 @@ namespace Evlarel.Iec.Interbus
           }
         }
       }
-      else if (bufferType == TypeCode.Unsigned)
+      else if (bufferType == TypeCode.UInt16)
       {
         unsafe
         {
@@ -269,16 +268,15 @@ namespace Evlarel.Iec.Interbus
 
     }
 
-    public static int GetDataLen(Any buffer)
+    public static int GetDataLen(Any buffer, TypeCode bufferType)
     {
       int dataLen = 0;
 
-      unsafe
-      {
-        ushort* buff = (ushort*)buffer.pValue;
-        // Total length is the word-1 count plus 2, e.g. word 1 = 10 gives 12.
-        dataLen = buff[1] + 2;
-      }
+      ushort[] header = null;
+      // Total length is the word-1 count plus 2, e.g. word 1 = 10 gives 12; word 1 is read as the
+      // copy routines pack it (a BYTE buffer high byte first).
+      CopyAnyToWordArray(buffer, ref header, 2, bufferType);
+      dataLen = header[1] + 2;
 
       return dataLen;
     }

@@ -284,18 +284,18 @@ namespace Evlarel.Iec.Interbus
       if (Utils.CheckTypeOfArray(this.ADD_ERROR, ref this.addErrorTypeCode, ref this.addErrorLength))
       {
         // ADD_ERROR needs at least 2 words to hold the status code and the additional error info.
-        if ((this.addErrorTypeCode == TypeCode.Unsigned) && (this.addErrorLength >= 2))
+        if ((this.addErrorTypeCode == TypeCode.UInt16) && (this.addErrorLength >= 2))
         {
           addErrorTypeIsOk = true;
           if (Utils.CheckTypeOfArray(this.VAR_1, ref this.var1TypeCode, ref this.var1Length))
           {
-            if ((this.var1TypeCode == TypeCode.Unsigned) && (this.var1Length >= 2))
+            if ((this.var1TypeCode == TypeCode.UInt16) && (this.var1Length >= 2))
             {
               var1TypeIsOk = true;
               if (Utils.CheckTypeOfArray(this.SD_1, ref this.sd1TypeCode, ref this.sd1BufferLength))
               {
                 // SD_1 may be a byte array or a word array; the copy routines handle both layouts.
-                if ((this.sd1TypeCode == TypeCode.Byte) || (this.sd1TypeCode == TypeCode.Unsigned))
+                if ((this.sd1TypeCode == TypeCode.Byte) || (this.sd1TypeCode == TypeCode.UInt16))
                 {
                   sb1TypeIsOk = true;
                   retVal = true;
@@ -338,7 +338,7 @@ namespace Evlarel.Iec.Interbus
     {
      bool sizesAreOk = false;
 
-     // DATA_CNT counts bytes and must be 1 to the SD_1 upper bound; zero or negative is rejected.
+     // DATA_CNT counts bytes and must be 1 to the SD_1 element count; zero or negative is rejected.
      if ((this.DATA_CNT > 0) && (this.DATA_CNT <= this.sd1BufferLength))
      {
        // CopyAnyToWordArray replaces this array with a new one of var1Length words.

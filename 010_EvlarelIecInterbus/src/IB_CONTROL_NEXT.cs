@@ -1,6 +1,7 @@
 using Evlarel.Io.Interbus.Services;
 using Evlarel.System.Rsc.Services;
 using Eclr;
+using TypeCode = Eclr.TypeCode;
 using Iec61131.Engineering.Prototypes.Types;
 using Iec61131.Engineering.Prototypes.Pragmas;
 using Iec61131.Engineering.Prototypes.Variables;
@@ -265,13 +266,14 @@ namespace Evlarel.Iec.Interbus
         /// </summary>
         private bool CheckTypeOfAny(Any any, out TypeCode typeCode, out Int32 bufferLength)
         {
+            typeCode = 0; bufferLength = 0;
             bool isCorrectType = false;
 
             // Check Any container type
-            if (Utils.CheckTypeOfArray(any, out typeCode, out bufferLength))
+            if (Utils.CheckTypeOfArray(any, ref typeCode, ref bufferLength))
             {
                 // ARRAY OF BYTE or an array of 16 bit unsigned elements is supported
-                if (typeCode == TypeCode.Byte || typeCode == TypeCode.Uint16)
+                if (typeCode == TypeCode.Byte || typeCode == TypeCode.UInt16)
                 {
                     if (typeCode == TypeCode.Byte)
                     {
@@ -294,15 +296,16 @@ namespace Evlarel.Iec.Interbus
         /// </summary>
         private bool CheckDwordOfAny(Any any, out TypeCode typeCode, out Int32 bufferLength)
         {
+            typeCode = 0; bufferLength = 0;
             bool isDwordOfAny = false;
 
             // Check if data in Any is of type DWORD
-            UInt16 type = TypeInfo.GetType(any.pRuntimeTypeHandle);
+            UInt16 type = Eclr.TypeInfo.GetType(any.pRuntimeTypeHandle);
             // The value 9 is compared against the runtime type id returned by TypeInfo.GetType.
             bool isDWord = type == 9;
 
             // Check Any container type
-            bool isArrayOfDWord = Utils.CheckTypeOfArray(any, out typeCode, out bufferLength);
+            bool isArrayOfDWord = Utils.CheckTypeOfArray(any, ref typeCode, ref bufferLength);
 
             // Only basic type DWORD is allowed, not ARRAY OF DWORD
             if (isDWord && !isArrayOfDWord)
@@ -327,12 +330,12 @@ namespace Evlarel.Iec.Interbus
         {
             bool retVal = false;
 
-            Int32 dataLen = Utils.GetDataLen(this.SD_1);
+            Int32 dataLen = Utils.GetDataLen(this.SD_1, this.sd1TypeCode);
             // The data length must fit the buffer length found by CheckTypes. Otherwise the copy
             // into transferTxBuffer is skipped and the caller reports InvalidDataAmount.
             if (dataLen <= this.sd1BufferLength)
             {
-                Utils.CopyAnyToWordArray(this.SD_1, out this.transferTxBuffer, dataLen, this.sd1TypeCode);
+                Utils.CopyAnyToWordArray(this.SD_1, ref this.transferTxBuffer, dataLen, this.sd1TypeCode);
                 retVal = true;
             }
 
@@ -342,7 +345,7 @@ namespace Evlarel.Iec.Interbus
         private void SetOutputs(UInt16[] status)
         {
             // Check status
-            if (status[0] != (UInt16)IbStatusCode.Ok)
+            if (status[0] != (UInt16)IbStatusCode.None)
             {
                 // The type code was set to UInt32 by CheckDwordOfAny, so the two status words go
                 // into the single DWORD. Any other type code means ADD_ERROR is a word array.
@@ -366,7 +369,7 @@ namespace Evlarel.Iec.Interbus
                     // Create new status array that contains the buffer too small error on the first array position.
                     UInt16[] infoStatus = new UInt16[2]
                         {
-                            (UInt16)IbStatusCode.BufferTooSmall,
+                            (UInt16)IbStatusCode.Rd1BufferTooSmall,
                             11
                         };
 

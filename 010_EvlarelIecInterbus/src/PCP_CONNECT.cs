@@ -1,6 +1,7 @@
 using Evlarel.Io.Interbus.Services;
 using Evlarel.System.Rsc.Services;
 using Eclr;
+using TypeCode = Eclr.TypeCode;
 using Iec61131.Engineering.Prototypes.Types;
 using Iec61131.Engineering.Prototypes.Pragmas;
 using Iec61131.Engineering.Prototypes.Variables;
@@ -258,13 +259,13 @@ namespace Evlarel.Iec.Interbus
             Boolean partnerCheckSuccess = false;
 
             // Check input data
-            if ((Utils.CheckTypeOfArray(this.ADD_ERROR, out this.addErrorTypeCode, out this.addErrorLength)) &&
-                (this.addErrorTypeCode == TypeCode.Uint16) && 
+            if ((Utils.CheckTypeOfArray(this.ADD_ERROR, ref this.addErrorTypeCode, ref this.addErrorLength)) &&
+                (this.addErrorTypeCode == TypeCode.UInt16) && 
                 (this.addErrorLength >= 7))
             {
                 addErrorCheckSuccess = true;
 
-                if (Utils.CheckTypeOfString(this.PARTNER, out this.partnerLength))
+                if (Utils.CheckTypeOfString(this.PARTNER, ref this.partnerLength))
                 {
                     partnerCheckSuccess = true;
                     typeCheckSuccess = true;
@@ -320,7 +321,7 @@ namespace Evlarel.Iec.Interbus
         {
             // The communication reference is parsed from the PARTNER string. If parsing fails, the
             // caller reports InvalidPartnerValue.
-            return Utils.GetCrFromString(this.PARTNER, out this.transferCommunicationReference);
+            return Utils.GetCrFromString(this.PARTNER, ref this.transferCommunicationReference);
         }
 
         private void SetOutputs(UInt16[] status)
@@ -375,7 +376,7 @@ namespace Evlarel.Iec.Interbus
                 status[0] = initResult.Result;
                 status[1] = initResult.AdditionalCode;
             }
-            else if (initResult.Result != (UInt16)IbStatusCode.Ok)
+            else if (initResult.Result != (UInt16)IbStatusCode.None)
             {
                 // Supported operation codes must be interpreted as byte array
                 // Reserve memory for max. number of operation codes (3)
@@ -496,7 +497,7 @@ namespace Evlarel.Iec.Interbus
                                 {
                                     // An abort returns no result, so success is written into the
                                     // stored result, and StateWaiting reports it as Ok.
-                                    this.transferInitiateResult.Result = (UInt16)IbStatusCode.Ok;
+                                    this.transferInitiateResult.Result = (UInt16)IbStatusCode.None;
                                     this.transferInitiateResult.AdditionalCode = 0;
                                     this.serviceExecuted = true;
                                 }

@@ -1,6 +1,7 @@
 using Evlarel.Io.Interbus.Services;
 using Evlarel.System.Rsc.Services;
 using Eclr;
+using TypeCode = Eclr.TypeCode;
 using Iec61131.Engineering.Prototypes.Types;
 using Iec61131.Engineering.Prototypes.Pragmas;
 using Iec61131.Engineering.Prototypes.Variables;
@@ -213,23 +214,23 @@ namespace Evlarel.Iec.Interbus
             Boolean var1CheckSuccess = false;
             Boolean rd1CheckSuccess = false;
 
-            if ((Utils.CheckTypeOfArray(this.ADD_ERROR, out this.addErrorTypeCode, out this.addErrorLength)) && 
-                (this.addErrorTypeCode == TypeCode.Uint16) && (this.addErrorLength >= IBConstants.ADD_ERROR_LENGTH_WORD))
+            if ((Utils.CheckTypeOfArray(this.ADD_ERROR, ref this.addErrorTypeCode, ref this.addErrorLength)) && 
+                (this.addErrorTypeCode == TypeCode.UInt16) && (this.addErrorLength >= IBConstants.ADD_ERROR_LENGTH_WORD))
             {
                 addErrorCheckSuccess = true;
 
                 // VAR_1 must be a word array of at least 2 elements. The first word is the index
                 // and the second the subindex.
-                if ((Utils.CheckTypeOfArray(this.VAR_1, out this.var1TypeCode, out this.var1Length)) &&
-                (this.var1TypeCode == TypeCode.Uint16) && (this.var1Length >= 2))
+                if ((Utils.CheckTypeOfArray(this.VAR_1, ref this.var1TypeCode, ref this.var1Length)) &&
+                (this.var1TypeCode == TypeCode.UInt16) && (this.var1Length >= 2))
                 {
                     var1CheckSuccess = true;
 
                     // Check output Any container type
-                    if (Utils.CheckTypeOfArray(this.RD_1, out this.rd1TypeCode, out this.rd1BufferLength))
+                    if (Utils.CheckTypeOfArray(this.RD_1, ref this.rd1TypeCode, ref this.rd1BufferLength))
                     {
                         // ARRAY OF BYTE or an array of 16 bit unsigned elements is supported
-                        if (this.rd1TypeCode == TypeCode.Byte || this.rd1TypeCode == TypeCode.Uint16)
+                        if (this.rd1TypeCode == TypeCode.Byte || this.rd1TypeCode == TypeCode.UInt16)
                         {
                             rd1CheckSuccess = true;
                             typeCheckSuccess = true;
@@ -269,7 +270,7 @@ namespace Evlarel.Iec.Interbus
         {
             // Read object address from input VAR_1
             UInt16[] address = new UInt16[2];
-            Utils.CopyAnyToWordArray(this.VAR_1, out address, this.var1Length, this.var1TypeCode);
+            Utils.CopyAnyToWordArray(this.VAR_1, ref address, this.var1Length, this.var1TypeCode);
             this.transferObjectAddress.Index = address[0];
             // The subindex is truncated to its low byte, so for example 0x0105 becomes 5.
             this.transferObjectAddress.Subindex = (byte)address[1];
@@ -281,7 +282,7 @@ namespace Evlarel.Iec.Interbus
         private void SetOutputs(InterbusResult result)
         {
             // Check for error
-            if (result.Result != (UInt16)IbStatusCode.Ok)
+            if (result.Result != (UInt16)IbStatusCode.None)
             {
                 this.NDR = false;
                 this.ERROR = true;
@@ -302,7 +303,7 @@ namespace Evlarel.Iec.Interbus
                     // Create new status array that contains the buffer too small error on the first array position.
                     UInt16[] infoStatus = new UInt16[IBConstants.ADD_ERROR_LENGTH_WORD]
                         {
-                            (UInt16)IbStatusCode.BufferTooSmall,
+                            (UInt16)IbStatusCode.Rd1BufferTooSmall,
                             11
                         };
 

@@ -49,7 +49,7 @@ namespace Evlarel.Iec.License
 
     [Output]
     [DataType("INT")]
-    public int STATUS;
+    public short STATUS;
 
     // Internal variables
     private FbState fbState;
@@ -202,8 +202,7 @@ namespace Evlarel.Iec.License
     }
 
     /// <summary>
-    /// Entered only from ExecuteAsync. The outputs set before entering stay as they are, and REQ is
-    /// not read here.
+    /// Not entered: ExecuteAsync hands its failures to StateWaiting like a result.
     /// </summary>
     private void StateError()
     { }
@@ -251,7 +250,7 @@ namespace Evlarel.Iec.License
         this.ERROR = true;
       }
 
-      this.STATUS = (int)status;
+      this.STATUS = (short)status;
     }
 
     private void ResetOutputs()
@@ -260,7 +259,7 @@ namespace Evlarel.Iec.License
       this.DONE = false;
       this.BUSY = false;
       this.ERROR = false;
-      this.STATUS = (int)StatusCode.LicenseNotChecked;
+      this.STATUS = (short)StatusCode.LicenseNotChecked;
     }
 
     private void StartTimer()
@@ -326,10 +325,10 @@ namespace Evlarel.Iec.License
           Log.Error("LICENCE_STATUS Exception: {0}", ex);
 
           // Buffer FB outputs
-          this.InternalFbError(StatusCode.ServiceException);
+          this.transferStatus = StatusCode.ServiceException;
 
-          // Set next state
-          this.SetNextState(FbState.Error);
+          // StateWaiting takes the status over
+          this.serviceExecuted = true;
         }
       }
       else
@@ -338,10 +337,10 @@ namespace Evlarel.Iec.License
         Log.Error("LICENCE_STATUS: Failed to subscribe service!");
 
         // Buffer FB outputs
-        this.InternalFbError(StatusCode.ServiceSubscriptionFailed);
+        this.transferStatus = StatusCode.ServiceSubscriptionFailed;
 
-        // Set next state
-        this.SetNextState(FbState.Error);
+        // StateWaiting takes the status over
+        this.serviceExecuted = true;
       }
     }
   }

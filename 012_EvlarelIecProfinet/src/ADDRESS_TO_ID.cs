@@ -214,7 +214,7 @@ namespace Evlarel.Iec.Profinet
             bool valuesValid = true;
             byte type = 0;
             byte length = 0;
-            Utils.CopyAnyToProfinetAddress(ADDR, out transferAddress, out type, out length);
+            Utils.CopyAnyToProfinetAddress(ADDR, ref transferAddress, ref type, ref length);
 
             // Only an address reported as type 2 with length 1 is accepted; anything else ends in
             // InvalidValue without calling the service.

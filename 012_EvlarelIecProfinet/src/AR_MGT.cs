@@ -213,7 +213,7 @@ namespace Evlarel.Iec.Profinet
             if (CMD < 4)
             {
                 transferCmd = CMD;
-                Utils.CopyStationName(STAT_NAME, out transferStationName);
+                Utils.CopyStationName(STAT_NAME, ref transferStationName);
             }
             else
             {

@@ -382,6 +382,7 @@ namespace Evlarel.Iec.Profinet
 
         private void InitializeThread()
         {
+            stopUpdateThread = false;
             updateThread = new Thread(UpdateGlobalVariables);
             updateThread.Name = "AR_STATISTIC_ITERATE_GLOBAL";
             // Lowest priority, so polling once a second does not compete with the PLC task.

@@ -253,7 +253,7 @@ namespace Evlarel.Iec.Profinet
                     NEW = true;
                     StatusCode moduleDiffStatus = SetModuleDiffBlock(moduleDifferenceBuffer);
 
-                    if(moduleDiffStatus != StatusCode.Ok)
+                    if(moduleDiffStatus != StatusCode.NoError)
                     {
                         // A copy failure overwrites the success outputs through a nested
                         // SetOutputs call, which also clears NEW and MORE_AVAILABLE.

@@ -369,11 +369,11 @@ namespace Evlarel.Iec.Profinet
                 try
                 {
                     RecordResult result = new RecordResult();
-                    // Placeholder only. RecordRead replaces it through the ref parameter with the
+                    // Placeholder only. RecordRead replaces it through the out parameter with the
                     // received data.
                     byte[] sendBuffer = new byte[1];
 
-                    result = service.RecordRead(transferRecordParam, ref sendBuffer);
+                    result = service.RecordRead(transferRecordParam, out sendBuffer);
 
                     if (fbState == FbState.Waiting)
                     {

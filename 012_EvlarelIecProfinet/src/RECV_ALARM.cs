@@ -401,7 +401,7 @@ namespace Evlarel.Iec.Profinet
                                     fId = transferFId;
                                 }
 
-                                result = service.ReceiveAlarm(fId, ref alarmInfo);
+                                result = service.ReceiveAlarm(fId, out alarmInfo);
 
 
                                 // A result is stored only if the block is still Waiting. A late

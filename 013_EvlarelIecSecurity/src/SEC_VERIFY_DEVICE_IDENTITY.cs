@@ -290,7 +290,7 @@ namespace Evlarel.Iec.Security
             // the result is read only once complete.
             if (!executeValidationInWorkerThread)
 		    {
-		        errorId = validationResult.Error;
+		        errorId = (SEC_IDENTITY_VALIDATION_ERROR)validationResult.Error;
                 modeDone = true;
 
                 // Subject strings are copied only on success; on error they stay as cleared by the

@@ -52,7 +52,12 @@ namespace Evlarel.System.Rsc.Services
             Idle,
             Waiting,
             Done,
-            Error
+            Error,
+            // Names the blocks use: a failed service call is picked up by Waiting like any result,
+            // a result set without a call is latched by Done, and a block without its service waits in Error.
+            ASYNC_EXECUTION_FAILED = Waiting,
+            SERVICE_RESULT = Done,
+            COLD_RESTARTING = Error
         };
 
         /// <summary>

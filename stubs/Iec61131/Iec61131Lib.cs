@@ -133,6 +133,12 @@ namespace System.Iec61131Lib
             ctor();
         }
 
+        public void Init(string text)
+        {
+            ctor();
+            IecStringEx.Copy(text, ref s);
+        }
+
         public void Empty()
         {
             s.Empty();

@@ -129,35 +129,89 @@ namespace Evlarel.Iec.Alarms.Internal
 	}
 	
 	/// <summary>
-	/// Bodies are placeholders; calls are bound to the runtime's native implementation.
+	/// The runtime's native alarm manager; on this machine an in-memory table of the registered
+	/// alarms by ALARM_ID, each with its last state and its pending acknowledge / confirm request.
+	/// A nonzero result means an unknown alarm (or an empty ALARM_ID to register).
 	/// </summary>
 	[Eclr.NativeAttribute]
 	public class NativeAlarmManager
 	{
+		private class Alarm
+		{
+			public ALM_STATE State;
+			public bool Ack, Conf;
+			public string Comment, Language, User;
+		}
+		
+		private static readonly System.Collections.Generic.Dictionary<string, Alarm> alarms = new System.Collections.Generic.Dictionary<string, Alarm>();
+		
 		public static int SendAddAlarm(ref ALM_STATE state, ref Any parameter)
 		{
+			if (state.ALARM_ID.s.currentLength == 0)
+				return 1;
+			alarms[state.ALARM_ID.ToString()] = new Alarm { State = state };
 			return 0;
 		}
 
+		/// <summary>
+		/// Stamps the time of every state that changed since the last record (LDATE_AND_TIME, ns
+		/// since 1970), derives RETAIN_STATE (active or anything outstanding) and keeps the state.
+		/// </summary>
 		public static int SendStateChange(ref ALM_STATE state, ref Any parameter)
 		{
+			Alarm alarm;
+			if (!alarms.TryGetValue(state.ALARM_ID.ToString(), out alarm))
+				return 1;
+			long now = (System.DateTime.UtcNow - System.DateTime.UnixEpoch).Ticks * 100;
+			state.RETAIN_STATE = state.ACTIVE_STATE || !state.ACKED_STATE || !state.CONFIRMED_STATE;
+			if (state.ACTIVE_STATE != alarm.State.ACTIVE_STATE) state.ACTIVE_CHANGED = now;
+			if (state.ACKED_STATE != alarm.State.ACKED_STATE) state.ACKED_CHANGED = now;
+			if (state.CONFIRMED_STATE != alarm.State.CONFIRMED_STATE) state.CONFIRMED_CHANGED = now;
+			if (state.SUPPRESSED_STATE != alarm.State.SUPPRESSED_STATE) state.SUPPRESSED_CHANGED = now;
+			if (state.RETAIN_STATE != alarm.State.RETAIN_STATE) state.RETAIN_CHANGED = now;
+			state.ALARM_CHANGED = now;
+			alarm.State = state;
 			return 0;
 		}
 		
 		public static int SendAcknowledge(ref IecStringEx alarmId, ref IecStringEx comment,
 		                                                ref IecStringEx language, ref IecStringEx user)
 		{
-			return 0;
+			return Request(alarmId.ToString(), false, ref comment, ref language, ref user);
 		}
 		
 		public static int SendConfirm(ref IecStringEx alarmId, ref IecStringEx comment,
 		                                            ref IecStringEx language, ref IecStringEx user)
 		{
+			return Request(alarmId.ToString(), true, ref comment, ref language, ref user);
+		}
+		
+		private static int Request(string alarmId, bool confirm, ref IecStringEx comment, ref IecStringEx language, ref IecStringEx user)
+		{
+			Alarm alarm;
+			if (!alarms.TryGetValue(alarmId, out alarm))
+				return 1;
+			if (confirm) alarm.Conf = true; else alarm.Ack = true;
+			alarm.Comment = comment.ToString();
+			alarm.Language = language.ToString();
+			alarm.User = user.ToString();
 			return 0;
 		}
 		
+		/// <summary>
+		/// Hands the pending request over once and clears it; with none pending both flags are false.
+		/// </summary>
 		public static int GetAckConfRequest(ref IecStringEx alarmId, ref ALM_ACK_CONF_REQUEST request)
 		{
+			Alarm alarm;
+			if (!alarms.TryGetValue(alarmId.ToString(), out alarm))
+				return 1;
+			request.ACK_REQUESTED = alarm.Ack;
+			request.CONF_REQUESTED = alarm.Conf;
+			IecStringEx.Copy(alarm.Comment, ref request.COMMENT.s);
+			IecStringEx.Copy(alarm.Language, ref request.LANG.s);
+			IecStringEx.Copy(alarm.User, ref request.USER.s);
+			alarm.Ack = alarm.Conf = false;
 			return 0;
 		}
 	}

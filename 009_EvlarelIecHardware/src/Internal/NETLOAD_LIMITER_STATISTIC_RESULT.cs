@@ -1,6 +1,6 @@
 namespace Evlarel.Iec.Hardware.Internal
 {
-    using System;
+    using global::System;
     using Iec61131.Engineering.Prototypes.Common;
     using Iec61131.Engineering.Prototypes.Variables;
     using Iec61131.Engineering.Prototypes.Types;

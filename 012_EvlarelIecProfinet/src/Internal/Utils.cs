@@ -73,7 +73,7 @@ namespace Evlarel.Iec.Profinet.Internal
             var isIecArray = Eclr.Pcos.TypeInfo.IsIecArray(rtfth);
 
             nuint arrType = 0;
-            if (rtfthType == (ushort) TypeCode.Structure)
+            if (rtfthType == (ushort) TypeCode.ValueType)
             {
                 if (isIecArray)
                 {
@@ -96,7 +96,7 @@ namespace Evlarel.Iec.Profinet.Internal
             var check = false;
             var rtfthType = TypeInfo.GetType(stationName.pRuntimeTypeHandle);
             nuint arrType = 0;
-            if (TypeInfo.GetType(stationName.pRuntimeTypeHandle) == (ushort) TypeCode.Structure)
+            if (TypeInfo.GetType(stationName.pRuntimeTypeHandle) == (ushort) TypeCode.ValueType)
             {
                 if (Eclr.Pcos.TypeInfo.IsIecString(stationName.pRuntimeTypeHandle))
                 {
@@ -113,7 +113,7 @@ namespace Evlarel.Iec.Profinet.Internal
                     Eclr.Pcos.TypeInfo.GetIecArrayProperty(stationName.pRuntimeTypeHandle, ref arrType, ref arrLen, ref ubound);
                     if (arrLen == 255)
                     {
-                        check = false;
+                        check = true;
                     }
                 }
             }
@@ -124,14 +124,16 @@ namespace Evlarel.Iec.Profinet.Internal
         public static unsafe void CopyStationName(Any stationName, ref string str)
         {
             var ptr = (IecStringEx*) stationName.pValue;
-            var name = new string((sbyte*) ptr->GetIecString());
+            var name = Eclr.Pcos.TypeInfo.IsIecArray(stationName.pRuntimeTypeHandle)
+                ? new string((sbyte*) stationName.pValue, 0, 255).Split('\0')[0]
+                : new string((sbyte*) ptr->GetIecString());
             str = String.Copy(name);
         }
 
         public static unsafe bool CheckAddrType(Any address)
         {
             var check = false;
-            if (TypeInfo.GetType(address.pRuntimeTypeHandle) == (ushort) TypeCode.Structure &&
+            if (TypeInfo.GetType(address.pRuntimeTypeHandle) == (ushort) TypeCode.ValueType &&
                 CheckAddrStruct(address.pRuntimeTypeHandle))
             {
                 var index = TypeInfo.GetFieldInfo(address.pRuntimeTypeHandle, 2);
@@ -169,7 +171,7 @@ namespace Evlarel.Iec.Profinet.Internal
 
                             break;
                         case 2:
-                            if (TypeInfo.GetType(rtfth) != (ushort) TypeCode.Structure)
+                            if (TypeInfo.GetType(rtfth) != (ushort) TypeCode.ValueType)
                             {
                                 valid = false;
                             }
@@ -362,10 +364,34 @@ namespace Evlarel.Iec.Profinet.Internal
             }
         }
 
+        private static unsafe void CopyProfinetAddressToDStruct(byte* pData, int structOffset, nuint rthndl, ProfinetAddress address)
+        {
+            for (var i = 0; i < 4; i++)
+            {
+                var index = TypeInfo.GetFieldInfo(rthndl, i);
+                var offset = FieldInfo.GetOffset(index) + structOffset;
+                switch (i)
+                {
+                    case 0:
+                        IecStringEx.Copy(address.StationName, ref *(IecStringEx*) (pData + offset));
+                        break;
+                    case 1:
+                        *(ushort*) (pData + offset) = address.Instance;
+                        break;
+                    case 2:
+                        *(ushort*) (pData + offset) = address.Device;
+                        break;
+                    case 3:
+                        *(ushort*) (pData + offset) = address.Vendor;
+                        break;
+                }
+            }
+        }
+
         public static bool CheckAInfoType(Any ainfo, ref int alarmInfoLength)
         {
             var check = false;
-            if (TypeInfo.GetType(ainfo.pRuntimeTypeHandle) == (ushort) TypeCode.Structure && CheckAInfoStruct(ainfo.pRuntimeTypeHandle, ref alarmInfoLength))
+            if (TypeInfo.GetType(ainfo.pRuntimeTypeHandle) == (ushort) TypeCode.ValueType && CheckAInfoStruct(ainfo.pRuntimeTypeHandle, ref alarmInfoLength))
             {
                 check = true;
             }
@@ -434,7 +460,7 @@ namespace Evlarel.Iec.Profinet.Internal
             var isIecArray = Eclr.Pcos.TypeInfo.IsIecArray(rthndl);
             
             nuint arrType = 0;
-            if (rtfthType == (ushort) TypeCode.Structure)
+            if (rtfthType == (ushort) TypeCode.ValueType)
             {
                 if (isIecArray)
                 {
@@ -568,7 +594,7 @@ namespace Evlarel.Iec.Profinet.Internal
                     ref numberOfElements, ref ubound);
                 check = CheckModuleDiffBlockStruct(baseType, ref numberOfSubmodules);
             }
-            else if (IsFieldTypeEqual(rthndl, TypeCode.Structure))
+            else if (IsFieldTypeEqual(rthndl, TypeCode.ValueType))
             {
                 numberOfElements = 1;
                 check = CheckModuleDiffBlockStruct(rthndl, ref numberOfSubmodules);
@@ -681,7 +707,8 @@ namespace Evlarel.Iec.Profinet.Internal
         {
             var status = StatusCode.NoError;
             var pAny = (byte*) destination.pValue;
-            var rthndl = destination.pRuntimeTypeHandle;
+            var rthndl = ElementType(destination.pRuntimeTypeHandle);
+            var stride = TypeInfo.GetSize(rthndl);
             for (var arrIdx = 0; arrIdx < parameter.NumberOfElements; arrIdx++)
             {
                 if (moduleDifference.APIDifferences[parameter.ApiIndex].ModuleDifferences[parameter.ModuleIndex].SubmoduleDifferences.Length > parameter.NumberOfSubmodules)
@@ -694,8 +721,8 @@ namespace Evlarel.Iec.Profinet.Internal
                 var modDiff = apiDiff.ModuleDifferences[parameter.ModuleIndex];
                 for (var i = 7 * arrIdx; i < 7 * arrIdx + 7; i++)
                 {
-                    var idx = TypeInfo.GetFieldInfo(rthndl, i);
-                    var offset = FieldInfo.GetOffset(idx);
+                    var idx = TypeInfo.GetFieldInfo(rthndl, i % 7);
+                    var offset = FieldInfo.GetOffset(idx) + arrIdx * stride;
 
                     var j = i % 7;
                     switch (j)
@@ -750,8 +777,8 @@ namespace Evlarel.Iec.Profinet.Internal
             {
                 for (var j = 4 * i; j < 4 * i + 4; j++)
                 {
-                    var idx = TypeInfo.GetFieldInfo(arrType, j);
-                    var offset = FieldInfo.GetOffset(idx) + structOffset;
+                    var idx = TypeInfo.GetFieldInfo(arrType, j % 4);
+                    var offset = FieldInfo.GetOffset(idx) + structOffset + i * TypeInfo.GetSize(arrType);
 
                     var k = j % 4;
                     switch (k)
@@ -779,13 +806,14 @@ namespace Evlarel.Iec.Profinet.Internal
         public static unsafe void ClearDiffModules(Any destination, ModuleDiffBlockParameter parameter)
         {
             var pAny = (byte*) destination.pValue;
-            var rthndl = destination.pRuntimeTypeHandle;
+            var rthndl = ElementType(destination.pRuntimeTypeHandle);
+            var stride = TypeInfo.GetSize(rthndl);
             for (var arrIdx = 0; arrIdx < parameter.NumberOfElements; arrIdx++)
             {
                 for (var i = 7 * arrIdx; i < 7 * arrIdx + 7; i++)
                 {
-                    var idx = TypeInfo.GetFieldInfo(rthndl, i);
-                    var offset = FieldInfo.GetOffset(idx);
+                    var idx = TypeInfo.GetFieldInfo(rthndl, i % 7);
+                    var offset = FieldInfo.GetOffset(idx) + arrIdx * stride;
 
                     var j = i % 7;
                     switch (j)
@@ -833,8 +861,8 @@ namespace Evlarel.Iec.Profinet.Internal
             {
                 for (var j = 4 * i; j < 4 * i + 4; j++)
                 {
-                    var idx = TypeInfo.GetFieldInfo(arrType, j);
-                    var offset = FieldInfo.GetOffset(idx) + structOffset;
+                    var idx = TypeInfo.GetFieldInfo(arrType, j % 4);
+                    var offset = FieldInfo.GetOffset(idx) + structOffset + i * TypeInfo.GetSize(arrType);
 
                     var k = j % 4;
                     switch (k)
@@ -859,6 +887,15 @@ namespace Evlarel.Iec.Profinet.Internal
             }
         }
         
+        private static nuint ElementType(nuint rthndl)
+        {
+            nuint arrType = rthndl;
+            var arrLen = 0;
+            var ubound = 0;
+            Eclr.Pcos.TypeInfo.GetIecArrayProperty(rthndl, ref arrType, ref arrLen, ref ubound);
+            return arrType;
+        }
+
         private static bool IsFieldTypeEqual(nuint rtfth, TypeCode typeCode)
         {
             return (Eclr.TypeInfo.GetType(rtfth) == (ushort) typeCode);

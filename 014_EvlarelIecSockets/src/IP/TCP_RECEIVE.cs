@@ -154,7 +154,7 @@ namespace Evlarel.Iec.Sockets.IP
           {
             // Dropping EN_R mid-receive abandons the partial data; the next enable starts again at
             // offset zero.
-            Diag.SetResult(out result, Diag.Code.W_WouldBlock0); // 57376
+            Diag.SetResult(out result, Diag.Code.OK_Tpc_RcvDisabled); // 57376
             Next(State.Ready);
             return;
           }
@@ -213,7 +213,7 @@ namespace Evlarel.Iec.Sockets.IP
       NDR = false;
       utl.Copy(String.Empty, ref SOURCE_IP);
       SOURCE_PORT = 0;
-      Diag.SetResult(out result, Diag.Code.S_OK1); // 57377
+      Diag.SetResult(out result, Diag.Code.OK_Tpc_RcvInit); // 57377
       ERROR = false;
       receive_offset = 0;
 
@@ -227,7 +227,7 @@ namespace Evlarel.Iec.Sockets.IP
       var tcp = CacheFB.Instance.Tcp(IN.Handle);
       if (tcp == null || tcp.socket == null || !tcp.socket.Connected)
       {
-        Diag.SetResult(out result, Diag.Code.E_SocketNotOpen); // 53264
+        Diag.SetResult(out result, Diag.Code.E_NotConnected0); // 53264
         return;
       }
 
@@ -235,7 +235,7 @@ namespace Evlarel.Iec.Sockets.IP
       // could not fit.
       if (IN.ExpectedLength < 0 || IN.ExpectedLength > DATA.nLength)
       {
-        Diag.SetResult(out result, Diag.Code.E_InvalidParameterRecLength); // 53280
+        Diag.SetResult(out result, Diag.Code.E_MessageSize0); // 53280
         return;
       }
 
@@ -266,11 +266,11 @@ namespace Evlarel.Iec.Sockets.IP
             if (IN.ExpectedLength == 0 || DATA_CNT == IN.ExpectedLength)
             {
               NDR = true;
-              Diag.SetResult(out result, Diag.Code.S_OK2); // 57378
+              Diag.SetResult(out result, Diag.Code.OK_Tcp_Received); // 57378
             }
             else
             {
-              Diag.SetResult(out result, Diag.Code.W_MoreEntries); // 32772
+              Diag.SetResult(out result, Diag.Code.S_ContinueReceiving); // 32772
             }
 
             utl.GetIP(socket.RemoteEndPoint, ref SOURCE_IP);
@@ -278,12 +278,12 @@ namespace Evlarel.Iec.Sockets.IP
           }
           else if (buffer.Length == 0)
           {
-            Diag.SetResult(out result, Diag.Code.S_NoBytesReceived); // 53281
+            Diag.SetResult(out result, Diag.Code.E_MessageSize1); // 53281
           }
           else
           {
             broken = true;
-            Diag.SetResult(out result, Diag.Code.S_ConnectionDown); // 53265
+            Diag.SetResult(out result, Diag.Code.E_NotConnected1); // 53265
           }
         }
 
@@ -292,7 +292,7 @@ namespace Evlarel.Iec.Sockets.IP
       {
         // Kept so a WouldBlock exception leaves the status from the previous cycle visible.
         var previous_result = result.status;
-        Diag.SetResult(out result, e, Diag.Code.E_UnknownError0); // 49409
+        Diag.SetResult(out result, e, Diag.Code.E_Receive); // 49409
         broken = (result.status != Diag.Status.E_WouldBlock);
         if (!broken)
         {

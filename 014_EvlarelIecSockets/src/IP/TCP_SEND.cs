@@ -146,13 +146,13 @@ namespace Evlarel.Iec.Sockets.IP
                         // cycle.
                         if (send_offset < send_length)
                         {
-                            Diag.SetResult(out result, Diag.Code.W_NotAllBytesSent); // 32771
+                            Diag.SetResult(out result, Diag.Code.S_ContinueSending); // 32771
                             return;
                         }
 
                         DONE = true;
                         BUSY = false;
-                        Diag.SetResult(out result, Diag.Code.S_OK); // 57360
+                        Diag.SetResult(out result, Diag.Code.OK_Tcp_Sent); // 57360
                         Next(State.End);
                     }
                     else
@@ -172,7 +172,7 @@ namespace Evlarel.Iec.Sockets.IP
                     // DONE stays true for exactly one cycle; REQ must then drop before a new send
                     // can start.
                     DONE = false;
-                    Diag.SetResult(out result, Diag.Code.S_ProcessCompleted); // 57361
+                    Diag.SetResult(out result, Diag.Code.OK_Tcp_SendEnd); // 57361
 
                     if (!REQ)
                     {
@@ -211,7 +211,7 @@ namespace Evlarel.Iec.Sockets.IP
             // unsigned value and is rejected.
             if (DATA.nLength < (uint)IN.SendLength)
             {
-                Diag.SetResult(out result, Diag.Code.E_InvalidParameterSendLength); // 53282
+                Diag.SetResult(out result, Diag.Code.E_MessageSize2); // 53282
             }
             else if (tcp != null && tcp.socket != null)
             {
@@ -248,7 +248,7 @@ namespace Evlarel.Iec.Sockets.IP
             {
                 if (tcp == null || tcp.socket == null)
                 {
-                    Diag.SetResult(out result, Diag.Code.S_SocketClosed); // 53266
+                    Diag.SetResult(out result, Diag.Code.E_NotConnected2); // 53266
                 }
                 else if ((send_offset < send_length) || (send_length == 0))
                 {
@@ -258,7 +258,7 @@ namespace Evlarel.Iec.Sockets.IP
             }
             catch (Exception e)
             {
-                Diag.SetResult(out result, e, Diag.Code.E_UnknownError2); // 49410
+                Diag.SetResult(out result, e, Diag.Code.E_Send); // 49410
 
                 // WouldBlock means there are no more buffer places for more space
                 // This is Ok for a polling sending FB

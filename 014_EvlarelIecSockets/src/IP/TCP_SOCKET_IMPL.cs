@@ -260,7 +260,7 @@ namespace Evlarel.Iec.Sockets.IP
         // Logging only on a real change keeps repeated same-state calls quiet on every cycle.
         if (value != __state)
         {
-          Debug.WriteLine(string.Format("sock: st0 {0}->{1}", __state, value));
+          System.Diagnostics.Debug.WriteLine(string.Format("sock: st0 {0}->{1}", __state, value));
           __state = value;
         }
       }
@@ -356,7 +356,7 @@ namespace Evlarel.Iec.Sockets.IP
           // after traffic or keep-alive has failed.
           if (socket == null || !socket.Connected)
           {
-            Diag.SetResult(out result, Diag.Code.E_PartnerDisconnected);
+            Diag.SetResult(out result, Diag.Code.E_NotConnected3);
             Goto(fb, State.Closing);
           }
           break;
@@ -444,7 +444,7 @@ namespace Evlarel.Iec.Sockets.IP
       }
       catch (Exception e)
       {
-        Diag.SetResult(out result, e, Diag.Code.E_TryConnect);
+        Diag.SetResult(out result, e, Diag.Code.E_Connect);
         switch (result.status)
         {
           // Refused or unreachable partners are routine while waiting, so they are downgraded to a
@@ -548,7 +548,7 @@ namespace Evlarel.Iec.Sockets.IP
             else
             {
               new_socket.Close();
-              Diag.SetResult(out result, Diag.Code.S_Listen1);
+              Diag.SetResult(out result, Diag.Code.S_Listen0);
             }
           }
           else
@@ -559,7 +559,7 @@ namespace Evlarel.Iec.Sockets.IP
       }
       catch (Exception e)
       {
-        Diag.SetResult(out result, e, Diag.Code.S_ListenError);
+        Diag.SetResult(out result, e, Diag.Code.E_Listen0);
         // A would-block during accept is treated as nothing waiting, not as an error.
         if (result.status == Diag.Status.E_WouldBlock)
         {

@@ -72,7 +72,7 @@ namespace Evlarel.Iec.Sockets.IP
       {
         if (value != _state)
         {
-          Debug.WriteLine(string.Format("{0}: st0 {1}->{2}", GetType().Name, _state, value));
+          System.Diagnostics.Debug.WriteLine(string.Format("{0}: st0 {1}->{2}", GetType().Name, _state, value));
           _state = value;
         }
       }
@@ -182,7 +182,7 @@ namespace Evlarel.Iec.Sockets.IP
       this.NDR = false;
       utl.Copy(string.Empty, ref this.SOURCE_IP);
       this.SOURCE_PORT = 0;
-      Diag.SetResult(out result, Diag.Code.RES_UDP_RECEIVE_INIT);
+      Diag.SetResult(out result, Diag.Code.OK_Udp_RcvInit);
       this.ERROR = false;
       this.initialized = true;
     }
@@ -207,7 +207,7 @@ namespace Evlarel.Iec.Sockets.IP
       UDP_SOCKET_IMPL this_udp = CacheFB.Instance.Udp(IN.Handle);
       if (this_udp == null || this_udp.socket == null)
       {
-        Diag.SetResult(out result, Diag.Code.RES_NO_UDP_SOCKET);
+        Diag.SetResult(out result, Diag.Code.E_NotConnected4);
         return;
       }
 
@@ -227,7 +227,7 @@ namespace Evlarel.Iec.Sockets.IP
           // from the socket it is lost.
           if (dataLen > DATA.nLength)
           {
-            Diag.SetResult(out result, Diag.Code.RES_UDP_RECEIVE_LEN_ERR);
+            Diag.SetResult(out result, Diag.Code.E_MessageSize3);
           }
           else if (dataLen >= 0)
           {
@@ -243,7 +243,7 @@ namespace Evlarel.Iec.Sockets.IP
       }
       catch (Exception e)
       {
-        Diag.SetResult(out result, e, Diag.Code.E_ReceiveFrom);
+        Diag.SetResult(out result, e, Diag.Code.E_Receive0);
         // A would-block means no data, so it is reported as OK rather than an error.
         if (result.status == Diag.Status.E_WouldBlock)
         {

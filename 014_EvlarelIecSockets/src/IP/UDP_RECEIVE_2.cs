@@ -72,7 +72,7 @@ namespace Evlarel.Iec.Sockets.IP
       {
         if (value != _state)
         {
-          Debug.WriteLine(string.Format("{0}: st0 {1}->{2}", GetType().Name, _state, value));
+          System.Diagnostics.Debug.WriteLine(string.Format("{0}: st0 {1}->{2}", GetType().Name, _state, value));
           _state = value;
         }
       }
@@ -183,7 +183,7 @@ namespace Evlarel.Iec.Sockets.IP
       utl.Copy(string.Empty, ref this.SOURCE_IP);
       this.SOURCE_PORT = 0;
       this.DATA_CNT = 0;
-      Diag.SetResult(out result, Diag.Code.RES_UDP_RECEIVE_INIT);
+      Diag.SetResult(out result, Diag.Code.OK_Udp_RcvInit);
       this.ERROR = false;
       this.initialized = true;
     }
@@ -211,7 +211,7 @@ namespace Evlarel.Iec.Sockets.IP
       UDP_SOCKET_IMPL_2 this_udp = CacheFB.Instance.Udp_2(IN.Handle);
       if (this_udp == null || this_udp.socket == null)
       {
-        Diag.SetResult(out result, Diag.Code.RES_NO_UDP_SOCKET);
+        Diag.SetResult(out result, Diag.Code.E_NotConnected4);
         return;
       }
 
@@ -231,7 +231,7 @@ namespace Evlarel.Iec.Sockets.IP
           // copying.
           if (dataLen > DATA.nLength)
           {
-            Diag.SetResult(out result, Diag.Code.RES_UDP_RECEIVE_LEN_ERR);
+            Diag.SetResult(out result, Diag.Code.E_MessageSize3);
           }
           else if (dataLen >= 0)
           {
@@ -247,7 +247,7 @@ namespace Evlarel.Iec.Sockets.IP
       }
       catch (Exception e)
       {
-        Diag.SetResult(out result, e, Diag.Code.E_ReceiveFrom);
+        Diag.SetResult(out result, e, Diag.Code.E_Receive0);
         // With a non-blocking socket, no data waiting raises would-block; it counts as OK, not an
         // error.
         if (result.status == Diag.Status.E_WouldBlock)

@@ -190,13 +190,13 @@ namespace Evlarel.Iec.Sockets.IP
 						DONE = true;
 						BUSY = false;
 
-						Diag.SetResult(out result, Diag.Code.R_OK_Done);
+						Diag.SetResult(out result, Diag.Code.OK_Udp_Sent);
 
 						Next(State.End);
 					}
 					else
 					{
-						Diag.SetResult(out result, Diag.Code.R_OK_NotDone);
+						Diag.SetResult(out result, Diag.Code.S_ContinueSending);
 					}
 				}
 				else
@@ -219,7 +219,7 @@ namespace Evlarel.Iec.Sockets.IP
 				#region case State.end
 				// DONE is cleared one cycle after it was set, so it is a single-cycle pulse.
 				DONE = false;
-				Diag.SetResult(out result, Diag.Code.R_OK_EndOfGoto);
+				Diag.SetResult(out result, Diag.Code.OK_Udp_SendEnd);
 
 				// A held REQ does not start a second transfer. The block waits here for REQ to go
 				// false.
@@ -251,7 +251,7 @@ namespace Evlarel.Iec.Sockets.IP
 			// would always fail. For example, DATA_CNT 100 with a 64-byte DATA gives E_TooFewData.
 			if (DATA.nLength < (UInt32)IN.SendLength && IN.SendLength != WHOLE_DATA)
 			{
-				Diag.SetResult(out result, Diag.Code.E_TooFewData);
+				Diag.SetResult(out result, Diag.Code.E_MessageSize4);
 			}
 			else if (impl != null && impl.socket != null)
 			{
@@ -272,7 +272,7 @@ namespace Evlarel.Iec.Sockets.IP
 				}
 				catch (Exception ex)
 				{
-					Diag.SetResult(out result, ex, Diag.Code.E_CopyDataToBuffer);
+					Diag.SetResult(out result, ex, Diag.Code.E_OutOfMemory2);
 				}
 			}
 
@@ -286,7 +286,7 @@ namespace Evlarel.Iec.Sockets.IP
 				var impl = CacheFB.Instance.Udp(IN.Handle);
 				if (impl == null || impl.socket == null)
 				{
-					Diag.SetResult(out result, Diag.Code.E_NotConnected);
+					Diag.SetResult(out result, Diag.Code.E_NotConnected5);
 				}
 				else if (send_offset <= send_length)
 				{
@@ -301,7 +301,7 @@ namespace Evlarel.Iec.Sockets.IP
 			}
 			catch (Exception ex)
 			{
-				Diag.SetResult(out result, ex, Diag.Code.E_SendTOError);
+				Diag.SetResult(out result, ex, Diag.Code.E_Send0);
 			}
 
 			return Diag.IsOK(result.status);
@@ -470,13 +470,13 @@ namespace Evlarel.Iec.Sockets.IP
 						DONE = true;
 						BUSY = false;
 
-						Diag.SetResult(out result, Diag.Code.R_OK_Done);
+						Diag.SetResult(out result, Diag.Code.OK_Udp_Sent);
 
 						Next(State.End);
 					}
 					else
 					{
-						Diag.SetResult(out result, Diag.Code.R_OK_NotDone);
+						Diag.SetResult(out result, Diag.Code.S_ContinueSending);
 					}
 				}
 				else
@@ -496,7 +496,7 @@ namespace Evlarel.Iec.Sockets.IP
 				case State.End:
 				#region case State.end
 				DONE = false;
-				Diag.SetResult(out result, Diag.Code.R_OK_EndOfGoto);
+				Diag.SetResult(out result, Diag.Code.OK_Udp_SendEnd);
 
 				if (!REQ)
 				{
@@ -524,7 +524,7 @@ namespace Evlarel.Iec.Sockets.IP
 			var impl = CacheFB.Instance.Udp_2(IN.Handle);
 			if (DATA.nLength < (UInt32)IN.SendLength && IN.SendLength != WHOLE_DATA)
 			{
-				Diag.SetResult(out result, Diag.Code.E_TooFewData);
+				Diag.SetResult(out result, Diag.Code.E_MessageSize4);
 			}
 			else if (impl != null && impl.socket != null)
 			{
@@ -542,7 +542,7 @@ namespace Evlarel.Iec.Sockets.IP
 				}
 				catch (Exception ex)
 				{
-					Diag.SetResult(out result, ex, Diag.Code.E_CopyDataToBuffer);
+					Diag.SetResult(out result, ex, Diag.Code.E_OutOfMemory2);
 				}
 			}
 
@@ -556,7 +556,7 @@ namespace Evlarel.Iec.Sockets.IP
 				var impl = CacheFB.Instance.Udp_2(IN.Handle);
 				if (impl == null || impl.socket == null)
 				{
-					Diag.SetResult(out result, Diag.Code.E_NotConnected);
+					Diag.SetResult(out result, Diag.Code.E_NotConnected5);
 				}
 				else if (send_offset <= send_length)
 				{
@@ -569,7 +569,7 @@ namespace Evlarel.Iec.Sockets.IP
 			}
 			catch (Exception ex)
 			{
-				Diag.SetResult(out result, ex, Diag.Code.E_SendTOError);
+				Diag.SetResult(out result, ex, Diag.Code.E_Send0);
 			}
 
 			return Diag.IsOK(result.status);

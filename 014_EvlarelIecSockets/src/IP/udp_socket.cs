@@ -323,7 +323,7 @@ namespace Evlarel.Iec.Sockets.IP
 			}
 			catch (Exception ex)
 			{
-				Diag.SetResult(out result, ex, Diag.Code.E_BindError);
+				Diag.SetResult(out result, ex, Diag.Code.E_Bind);
 			}
 
 			return resultIsOk;
@@ -722,7 +722,7 @@ namespace Evlarel.Iec.Sockets.IP
 			}
 			catch (Exception ex)
 			{
-				Diag.SetResult(out result, ex, Diag.Code.E_BindError);
+				Diag.SetResult(out result, ex, Diag.Code.E_Bind);
 			}
 
 			return resultIsOk;

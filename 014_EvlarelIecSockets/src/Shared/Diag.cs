@@ -35,13 +35,13 @@ namespace Evlarel.Iec.Sockets.Shared
 			return (code >= 0x8000 && code <= 0x8fff);	//0x8000 .. 0x8fff
 		}
 
-		//convert exception ErrorCode if exists,
+		//convert exception SocketErrorCode if exists,
 		//otherwise return 0
 		public static int GetSocketError(Exception ee)
 		{
 			int code = 0;
 			// Any other exception type, and null, give 0.
-			if ((ee != null) && (ee is SocketException)) code = (ee as SocketException).ErrorCode;
+			if ((ee != null) && (ee is SocketException)) code = (int)(ee as SocketException).SocketErrorCode;
 			return code;
 		}
 
@@ -66,13 +66,21 @@ namespace Evlarel.Iec.Sockets.Shared
 				// Recursion ends when the inner exception is null or is not an FbException.
 				SetResult(out result, fe.InnerException, fe.code);
 			} else if ((ee != null) && (ee is SocketException)) {
-				int err = (ee as SocketException).ErrorCode;
+				int err = (int)(ee as SocketException).SocketErrorCode;
 				// A mapped socket error takes priority over the code; an unmapped one falls back
 				// to the code.
 				result.status = SocketErrorToStatus(err, code);
 			} else {
 				result.status = CodeToStatus(code);
 			}
+		}
+
+		/// <summary>
+		/// For connection set-up: an exception with no mapped socket error reports E_Connect.
+		/// </summary>
+		internal static void SetResult(out Result result, Exception ee)
+		{
+			SetResult(out result, ee, Code.E_Connect);
 		}
 
 		internal static void SetResult(out Result result, Code code)
@@ -220,6 +228,8 @@ namespace Evlarel.Iec.Sockets.Shared
 			{
 				this.code = code;
 			}
+
+			internal FbException(Code code) : this(code, null) { }
 
 			internal Code code { get; private set; }
 		}

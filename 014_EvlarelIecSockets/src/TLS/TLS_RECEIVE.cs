@@ -114,7 +114,7 @@ namespace Evlarel.Iec.Sockets.TLS
                     // Dropping EN_R mid-transfer abandons it with a warning and returns to Ready.
                     if (!EN_R)
                     {
-                        Shared.Diag.SetResult(out result, Evlarel.Iec.Sockets.Shared.Diag.Code.W_NoInputUpdate);
+                        Shared.Diag.SetResult(out result, Evlarel.Iec.Sockets.Shared.Diag.Code.OK_Tpc_RcvDisabled);
                         Next(State.Ready);
                         return;
                     }
@@ -174,7 +174,7 @@ namespace Evlarel.Iec.Sockets.TLS
             NDR = false;
             Shared.utl.Copy(string.Empty, ref this.SOURCE_IP);
             SOURCE_PORT = 0;
-            Shared.Diag.SetResult(out result, Evlarel.Iec.Sockets.Shared.Diag.Code.S_NoConnectionOpen1);
+            Shared.Diag.SetResult(out result, Evlarel.Iec.Sockets.Shared.Diag.Code.OK_Tpc_RcvInit);
             ERROR = false;
             receive_offset = 0;
             initialized = true;
@@ -188,14 +188,14 @@ namespace Evlarel.Iec.Sockets.TLS
             // may be read.
             if (tls_socket == null || tls_socket.socket == null || !(tls_socket.current_state == TLS.State.Connected || tls_socket.current_state == TLS.State.Accepted) || !tls_socket.socket.Connected)
             {
-                Shared.Diag.SetResult(out result, Evlarel.Iec.Sockets.Shared.Diag.Code.E_InvalidSocketHandle);
+                Shared.Diag.SetResult(out result, Evlarel.Iec.Sockets.Shared.Diag.Code.E_NotConnected0);
                 return;
             }
 
             // The expected length must fit in DATA; zero means take whatever arrives.
             if (IN.ExpectedLength < 0 || IN.ExpectedLength > DATA.nLength)
             {
-                Shared.Diag.SetResult(out result, Evlarel.Iec.Sockets.Shared.Diag.Code.E_InvalidSize);
+                Shared.Diag.SetResult(out result, Evlarel.Iec.Sockets.Shared.Diag.Code.E_MessageSize0);
                 return;
             }
             
@@ -231,11 +231,11 @@ namespace Evlarel.Iec.Sockets.TLS
                         if (IN.ExpectedLength == 0 || DATA_CNT == IN.ExpectedLength)
                         {
                             NDR = true;
-                            Shared.Diag.SetResult(out result, Evlarel.Iec.Sockets.Shared.Diag.Code.S_NoActiveTransfer);
+                            Shared.Diag.SetResult(out result, Evlarel.Iec.Sockets.Shared.Diag.Code.OK_Tcp_Received);
                         }
                         else
                         {
-                            Shared.Diag.SetResult(out result, Evlarel.Iec.Sockets.Shared.Diag.Code.I_TransferInProcess);
+                            Shared.Diag.SetResult(out result, Evlarel.Iec.Sockets.Shared.Diag.Code.S_ContinueReceiving);
                         }
 
                         Shared.utl.GetIP(socket.RemoteEndPoint, ref this.SOURCE_IP);
@@ -243,13 +243,13 @@ namespace Evlarel.Iec.Sockets.TLS
                     }
                     else if (buffer.Length == 0)
                     {
-                        Shared.Diag.SetResult(out result, Evlarel.Iec.Sockets.Shared.Diag.Code.E_InternalSocketProtocol);
+                        Shared.Diag.SetResult(out result, Evlarel.Iec.Sockets.Shared.Diag.Code.E_MessageSize1);
                     }
                     else
                     {
                         // partner closed connection
                         close_partner = true;
-                        Shared.Diag.SetResult(out result, Evlarel.Iec.Sockets.Shared.Diag.Code.E_InternalSocket);
+                        Shared.Diag.SetResult(out result, Evlarel.Iec.Sockets.Shared.Diag.Code.E_NotConnected1);
                     }
 
                 }
@@ -257,7 +257,7 @@ namespace Evlarel.Iec.Sockets.TLS
             catch (Exception ex)
             {
                 var last = result.status;
-                Shared.Diag.SetResult(out result, ex, Evlarel.Iec.Sockets.Shared.Diag.Code.E_InternalDataExchange1);
+                Shared.Diag.SetResult(out result, ex, Evlarel.Iec.Sockets.Shared.Diag.Code.E_Receive);
                 // A would-block exception is not a failure: the prior status is restored and the
                 // connection stays open for the next cycle.
                 if (result.status == Evlarel.Iec.Sockets.Shared.Diag.Status.E_WouldBlock)

@@ -110,7 +110,7 @@ namespace Evlarel.Iec.Sockets.TLS
                         // next cycle.
                         if (send_offset < send_length)
                         {
-                            Diag.SetResult(out result, Evlarel.Iec.Sockets.Shared.Diag.Code.I_TransferInProcess0);
+                            Diag.SetResult(out result, Evlarel.Iec.Sockets.Shared.Diag.Code.S_ContinueSending);
                             // continue
                         }
                         else
@@ -120,7 +120,7 @@ namespace Evlarel.Iec.Sockets.TLS
                             IN.SendSecure = SEND_SECURE;
                             DONE = true;
                             BUSY = false;
-                            Diag.SetResult(out result, Shared.Diag.Code.S_NoData);
+                            Diag.SetResult(out result, Shared.Diag.Code.OK_Tcp_Sent);
                             Next(State.End);
                         }
                     }
@@ -142,7 +142,7 @@ namespace Evlarel.Iec.Sockets.TLS
                 // new request is accepted.
                 case State.End:
                     DONE = false;
-                    Diag.SetResult(out result, Shared.Diag.Code.I_NoDataTransfer);
+                    Diag.SetResult(out result, Shared.Diag.Code.OK_Tcp_SendEnd);
                     if (!REQ)
                     {
                         Goto(State.Ready);
@@ -174,7 +174,7 @@ namespace Evlarel.Iec.Sockets.TLS
             // buffer.
             if (DATA.nLength < (uint)IN.SendLength)
             {
-                Diag.SetResult(out result, Evlarel.Iec.Sockets.Shared.Diag.Code.E_InvalidSize1);
+                Diag.SetResult(out result, Evlarel.Iec.Sockets.Shared.Diag.Code.E_MessageSize2);
             }
             else if (tls_socket != null && tls_socket.socket != null)
             {
@@ -212,7 +212,7 @@ namespace Evlarel.Iec.Sockets.TLS
             {
                 if (tls_socket == null || tls_socket.socket == null || !(tls_socket.current_state == TLS.State.Connected || tls_socket.current_state == TLS.State.Accepted))
                 {
-                    Diag.SetResult(out result, Evlarel.Iec.Sockets.Shared.Diag.Code.E_InvalidSocketHandle1);
+                    Diag.SetResult(out result, Evlarel.Iec.Sockets.Shared.Diag.Code.E_NotConnected2);
                 }
                 else
                 {
@@ -235,7 +235,7 @@ namespace Evlarel.Iec.Sockets.TLS
             }
             catch (Exception ex)
             {
-                Diag.SetResult(out result, ex, Shared.Diag.Code.E_InternalDataExchange2);
+                Diag.SetResult(out result, ex, Shared.Diag.Code.E_Send);
                 // Any exception other than would-block closes the partner connection.
                 close_partner = result.status == Shared.Diag.Status.E_WouldBlock ? false : true;
             }

@@ -114,7 +114,7 @@ namespace Evlarel.Iec.Sockets.TLS
         /// <summary>
         /// Setting Active also mirrors the value to the ACTIVE output so the two never diverge.
         /// </summary>
-        internal bool Active
+        internal new bool Active
         {
             get { return base.Active; }
             set

@@ -214,7 +214,7 @@ namespace Evlarel.Iec.Sockets.TLS
                     {
                         if (CriticalTlsError == Evlarel.Iec.Sockets.Shared.Diag.Code.OK)
                         {
-                            Evlarel.Iec.Sockets.Shared.Diag.SetResult(out result, Evlarel.Iec.Sockets.Shared.Diag.Code.E_PartnerClosed);
+                            Evlarel.Iec.Sockets.Shared.Diag.SetResult(out result, Evlarel.Iec.Sockets.Shared.Diag.Code.E_NotConnected3);
                             Goto(fb, State.Closing); break;
                         }
                         else
@@ -377,12 +377,12 @@ namespace Evlarel.Iec.Sockets.TLS
             catch (Exception ex)
             {
                 Evlarel.Iec.Sockets.Shared.Diag.SetResult(out result, ex);
-                // Connection refusals and timeouts are reported as status, and the attempt is
-                // retried next cycle. An "already connected" error counts as success.
+                // A pending connect (would-block) and a refused one are reported as status, and
+                // the attempt is retried next cycle. An "already connected" error counts as success.
                 switch (result.status)
                 {
-                    case Shared.Diag.Status.E_MessageTooLong:
-                    case Shared.Diag.Status.E_CannotConnect:
+                    case Shared.Diag.Status.E_WouldBlock:
+                    case Shared.Diag.Status.E_ConnectionRefused:
                         Evlarel.Iec.Sockets.Shared.Diag.SetCode(ref result, Shared.Diag.Code.S_TryConnect);
                         break;
 
@@ -479,18 +479,18 @@ namespace Evlarel.Iec.Sockets.TLS
                         else
                         {
                             sa.Close();
-                            Evlarel.Iec.Sockets.Shared.Diag.SetResult(out result, Evlarel.Iec.Sockets.Shared.Diag.Code.S_Listen1);
+                            Evlarel.Iec.Sockets.Shared.Diag.SetResult(out result, Evlarel.Iec.Sockets.Shared.Diag.Code.S_Listen0);
                         }
                     }
                     else
                     {
-                        Evlarel.Iec.Sockets.Shared.Diag.SetResult(out result, Evlarel.Iec.Sockets.Shared.Diag.Code.S_Listen2);
+                        Evlarel.Iec.Sockets.Shared.Diag.SetResult(out result, Evlarel.Iec.Sockets.Shared.Diag.Code.S_Listen0);
                     }
                 }
             }
             catch (Exception ex)
             {
-                Evlarel.Iec.Sockets.Shared.Diag.SetResult(out result, ex, Evlarel.Iec.Sockets.Shared.Diag.Code.S_Listen3);
+                Evlarel.Iec.Sockets.Shared.Diag.SetResult(out result, ex, Evlarel.Iec.Sockets.Shared.Diag.Code.E_Listen0);
                 // WouldBlock is the normal "nothing yet" case and is mapped to a status, not an
                 // error.
                 if (result.status == Shared.Diag.Status.E_WouldBlock) { Evlarel.Iec.Sockets.Shared.Diag.SetCode(ref result, Shared.Diag.Code.S_Listen0); }
@@ -522,8 +522,8 @@ namespace Evlarel.Iec.Sockets.TLS
                 Evlarel.Iec.Sockets.Shared.Diag.SetResult(out exceptionResult, ex);
                 switch (exceptionResult.status)
                 {
-                    case Shared.Diag.Status.E_MessageTooLong:
-                    case Shared.Diag.Status.E_CannotConnect:
+                    case Shared.Diag.Status.E_WouldBlock:
+                    case Shared.Diag.Status.E_ConnectionRefused:
                         Evlarel.Iec.Sockets.Shared.Diag.SetCode(ref diagResult, Shared.Diag.Code.S_TryConnect);
                         break;
 
@@ -564,8 +564,8 @@ namespace Evlarel.Iec.Sockets.TLS
                 Evlarel.Iec.Sockets.Shared.Diag.SetResult(out exceptionResult, ex);
                 switch (exceptionResult.status)
                 {
-                    case Shared.Diag.Status.E_MessageTooLong:
-                    case Shared.Diag.Status.E_CannotConnect:
+                    case Shared.Diag.Status.E_WouldBlock:
+                    case Shared.Diag.Status.E_ConnectionRefused:
                         Evlarel.Iec.Sockets.Shared.Diag.SetCode(ref diagResult, Shared.Diag.Code.S_TryConnect);
                         break;
 

@@ -9,7 +9,7 @@ namespace Evlarel.Iec.Sockets.TLS
 	/// TLS parameters passed to StartTls as strings; every field is initialised by ctor and rctor
 	/// alike.
 	/// </summary>
-	[Iec61131.Engineering.Prototypes.Types.Structure()]
+	[Iec61131.Engineering.Prototypes.Structure()]
 	public struct ConnectInfo
 	{
 		public IecString80 TrustStoreName;

@@ -12,6 +12,7 @@ namespace Evlarel.Iec.Sockets.TLS_2 {
 		public IecString80 IdentityStoreName;
 		public IecString80 CipherList;
 		public IecString80 HostName;
+		public void ctor() { TrustStoreName.ctor(); IdentityStoreName.ctor(); CipherList.ctor(); HostName.ctor(); }
 	}
 
 	/// <summary>

@@ -133,6 +133,9 @@ namespace Evlarel.Iec.Sockets.TLS_2
 				else
 				{
 					Eclr.Log.Debug("TLS_RECEIVE_2 Handle={0} - Error = Not Connected", HANDLE);
+					// The edge counts once the link is up, so the request is sized then.
+					this.m_EN_R = false;
+					return;
 				}
 			}
 			else

@@ -69,6 +69,45 @@ namespace Evlarel.Iec.Sockets.TLS_2
 		public void __Init()
 		{
 		}
+
+		[Execution]
+		public unsafe void __Process()
+		{
+			// A rising edge of REQ sizes and starts the send: DATA_CNT bytes of DATA, all of DATA
+			// when it is zero; more than DATA holds is refused.
+			if (TlsSocketBase.IsRisingEdge(this.REQ, ref this.m_REQ))
+			{
+				StatusCodes statusCode = StatusCodes.InvalidDataSize;
+				this.m_expectedDataCount = (this.DATA_CNT == 0) ? (int)this.DATA.nLength : this.DATA_CNT;
+				this.m_sentDataCount = 0;
+				if ((this.DATA_CNT >= 0) && (this.DATA_CNT <= (int)this.DATA.nLength)
+					&& TlsSocketBase.StartSend(this.HANDLE, this.DATA.pValue, this.m_expectedDataCount, this.SEND_SECURE, out statusCode))
+				{
+					this.SetFlags(false, true, false, StatusCodes.ContinueSending);
+				}
+				else
+				{
+					this.SetFlags(false, false, false, statusCode);
+				}
+			}
+			else if (TlsSocketBase.IsFallingEdge(this.REQ, ref this.m_REQ))
+			{
+				// A worker still running sees no active request and discards its result.
+				this.SetFlags(false, false, false, StatusCodes.NoError);
+			}
+
+			bool done;
+			bool busy;
+			bool asyncBusy;
+			this.UpdateFlags(out done, out busy, out asyncBusy);
+
+			// One send step at a time on a pool thread until the data is out.
+			if (busy && !asyncBusy && !done)
+			{
+				this.SetFlags(false, true, true, this.m_statusCode);
+				System.Threading.ThreadPool.QueueUserWorkItem(ProcessSend);
+			}
+		}
 		
 		/// <summary>
 		/// Pool-thread step of a send; it updates the shared flags only under the lock, and only

@@ -456,7 +456,7 @@ namespace Evlarel.Iec.Sockets.TLS_2
             delay = m_random.Next(90, 250);
             lock (m_timerLock)
             {
-                m_asyncDelayStart = Environment.TickCount;
+                m_asyncDelayStart = global::System.Environment.TickCount;
                 m_asyncDelay = delay;
             }
         }
@@ -486,7 +486,7 @@ namespace Evlarel.Iec.Sockets.TLS_2
                 {
                     m_state = State.Connecting;
                     m_externalStatusCode = StatusCodes.NoError;
-                    m_startProcessTime = Environment.TickCount;
+                    m_startProcessTime = global::System.Environment.TickCount;
                 }
             }
 
@@ -547,7 +547,7 @@ namespace Evlarel.Iec.Sockets.TLS_2
             }
             catch (SocketException e)
             {
-                if (e.ErrorCode == 10048) // WSAEADDRINUSE
+                if ((int)e.SocketErrorCode == 10048) // WSAEADDRINUSE
                 {
                     m_externalStatusCode = StatusCodes.AddressAlreadyInUse;
                     if (start)
@@ -564,7 +564,7 @@ namespace Evlarel.Iec.Sockets.TLS_2
                 else
                 {
                     Log.Debug("ProcessBinding Handle={0} - .NET SocketException.ErrorCode={1}", m_handle, e.ErrorCode);
-                    int sockError = e.ErrorCode;
+                    int sockError = (int)e.SocketErrorCode;
                     m_externalStatusCode = ConvertNetSocketError(sockError);
                     // An unmapped bind error is shown as BindFailed and not as the generic
                     // SocketError.
@@ -676,7 +676,7 @@ namespace Evlarel.Iec.Sockets.TLS_2
 
         public static void StartAsyncListenerDelay()
         {
-            s_listenerDelayStart = Environment.TickCount;
+            s_listenerDelayStart = global::System.Environment.TickCount;
         }
         
         /// <summary>
@@ -1607,10 +1607,9 @@ namespace Evlarel.Iec.Sockets.TLS_2
             {
                 if (socket.m_isServer && (!isReset))
                 {
-                    // The server's own handle is used as the listener handle because, when a new
-                    // listener was made, the first server block got that handle. The listener
-                    // whose handle matches is closed when no other server refers to it.
-                    listenerHandle = socket.m_handle;
+                    // The listener this server came from is closed when no other server refers
+                    // to it.
+                    listenerHandle = socket.m_listenerHandle;
                 }
 
                 Log.Debug("RemoveSocket Handle={0} - Socket Close, LocalEndPoint={1}, RemoteEndPoint={2}", socket.m_handle, socket.m_tlsSocket.LocalEndPoint, socket.m_tlsSocket.RemoteEndPoint);
@@ -1639,7 +1638,7 @@ namespace Evlarel.Iec.Sockets.TLS_2
                     for (int i = 0; i < s_listenerSockets.Length; ++i)
                     {
                         TlsSocketBase listener = s_listenerSockets[i];
-                        if (listener != null)
+                        if (listener != null && listener.m_handle == listenerHandle)
                         {
                             bool inUse = false;
 
@@ -1648,11 +1647,8 @@ namespace Evlarel.Iec.Sockets.TLS_2
                                 TlsSocketBase endPoint = s_sockets[j];
                                 if (endPoint != null)
                                 {
-                                    // A listener counts as in use only when a server refers to it
-                                    // by listenerHandle. Since listenerHandle must equal both
-                                    // values, at most the listener with that handle can be found
-                                    // in use; any other listener in the table is closed and
-                                    // removed.
+                                    // The listener is in use while a server refers to it by
+                                    // listenerHandle.
                                     if (endPoint.m_listenerHandle == listenerHandle &&
                                     endPoint.m_listenerHandle == listener.m_handle)
                                     {
@@ -1766,20 +1762,20 @@ namespace Evlarel.Iec.Sockets.TLS_2
                     //       the previous connection
 
                     // https://tools.ietf.org/html/rfc793#page-33
-                    m_tlsSocket.GetSocketOptionExtended(SocketOptionLevel.Tcp, SocketOptionNameExtended.TCP_KEEPIDLE);
-                    m_tlsSocket.GetSocketOptionExtended(SocketOptionLevel.Tcp, SocketOptionNameExtended.TCP_KEEPINTVL);
-                    m_tlsSocket.GetSocketOptionExtended(SocketOptionLevel.Tcp, SocketOptionNameExtended.TCP_KEEPCNT);
+                    m_tlsSocket.GetSocketOptionExtended(SocketOptionLevel.Tcp, SocketOptionNameExtended.KeepAliveIdleTime);
+                    m_tlsSocket.GetSocketOptionExtended(SocketOptionLevel.Tcp, SocketOptionNameExtended.KeepAliveProbeInterval);
+                    m_tlsSocket.GetSocketOptionExtended(SocketOptionLevel.Tcp, SocketOptionNameExtended.KeepAliveProbeCount);
                     // Data not acknowledged within 35 s makes the connection fail with a reset.
                     // Error 10022 is expected on platforms without these TCP options and is not
                     // logged.
-                    m_tlsSocket.SetSocketOptionExtended(SocketOptionLevel.Tcp, SocketOptionNameExtended.TCP_USER_TIMEOUT, m_retransmissionTimeout);
+                    m_tlsSocket.SetSocketOptionExtended(SocketOptionLevel.Tcp, SocketOptionNameExtended.UserTimeout, m_retransmissionTimeout);
                 }
             }
             catch (Exception ex)
             {
                 if (ex is SocketException)
                 {
-                    if (((SocketException)ex).ErrorCode != 10022)
+                    if ((int)((SocketException)ex).SocketErrorCode != 10022)
                     {
                         Log.Debug("StartListen Handle={0} - Failed to set UserTimeout, SocketErrorCode={1}", m_handle, ((SocketException)ex).ErrorCode);
                     }
@@ -1901,17 +1897,17 @@ namespace Evlarel.Iec.Sockets.TLS_2
                     //       the previous connection
 
                     // https://tools.ietf.org/html/rfc793#page-33
-                    m_tlsSocket.GetSocketOptionExtended(SocketOptionLevel.Tcp, SocketOptionNameExtended.TCP_KEEPIDLE);
-                    m_tlsSocket.GetSocketOptionExtended(SocketOptionLevel.Tcp, SocketOptionNameExtended.TCP_KEEPINTVL);
-                    m_tlsSocket.GetSocketOptionExtended(SocketOptionLevel.Tcp, SocketOptionNameExtended.TCP_KEEPCNT);
-                    m_tlsSocket.SetSocketOptionExtended(SocketOptionLevel.Tcp, SocketOptionNameExtended.TCP_USER_TIMEOUT, m_retransmissionTimeout);
+                    m_tlsSocket.GetSocketOptionExtended(SocketOptionLevel.Tcp, SocketOptionNameExtended.KeepAliveIdleTime);
+                    m_tlsSocket.GetSocketOptionExtended(SocketOptionLevel.Tcp, SocketOptionNameExtended.KeepAliveProbeInterval);
+                    m_tlsSocket.GetSocketOptionExtended(SocketOptionLevel.Tcp, SocketOptionNameExtended.KeepAliveProbeCount);
+                    m_tlsSocket.SetSocketOptionExtended(SocketOptionLevel.Tcp, SocketOptionNameExtended.UserTimeout, m_retransmissionTimeout);
                 }
             }
             catch (Exception ex)
             {
                 if (ex is SocketException)
                 {
-                    if (((SocketException)ex).ErrorCode != 10022)
+                    if ((int)((SocketException)ex).SocketErrorCode != 10022)
                     {
                         Log.Debug("StartConnect Handle={0} - Failed to set UserTimeout, SocketErrorCode={1}", m_handle, ((SocketException)ex).ErrorCode);
                     }
@@ -1934,7 +1930,7 @@ namespace Evlarel.Iec.Sockets.TLS_2
                 // === END StartupSocketOptions ==============================================
             }
 
-            m_startProcessTime = Environment.TickCount;
+            m_startProcessTime = global::System.Environment.TickCount;
             m_state = State.Binding;
             if(ProcessBinding(true))
             {
@@ -1977,7 +1973,7 @@ namespace Evlarel.Iec.Sockets.TLS_2
             {
                 if (e is SocketException)
                 {
-                    int sockError = ((SocketException)e).ErrorCode;
+                    int sockError = (int)((SocketException)e).SocketErrorCode;
                     if (sockError == 10056) //  10056, WSAEISCONN; is connected
                     {
                         isConnected = true;
@@ -2107,7 +2103,7 @@ namespace Evlarel.Iec.Sockets.TLS_2
                     isOk = Error.TlsInitError;
                     if (e is SocketException)
                     {
-                        int sockError = ((SocketException)e).ErrorCode;
+                        int sockError = (int)((SocketException)e).SocketErrorCode;
                         if (sockError == 10035 || sockError == 10037)	// 10035 == WSAEWOULDBLOCK, 10037 == WSAEALREADY
                         {
                             isOk = Error.None;
@@ -2225,7 +2221,7 @@ namespace Evlarel.Iec.Sockets.TLS_2
 
             if (timeout > 0)
             {
-                if (Environment.TickCount - t0 > timeout)
+                if (global::System.Environment.TickCount - t0 > timeout)
                 {
                     elapsed = true;
                 }
@@ -2273,10 +2269,10 @@ namespace Evlarel.Iec.Sockets.TLS_2
 
             internal unsafe SendBufferStream()
             {
-                m_buffer = new byte[s_sendBufferSize];
+                m_buffer = GC.AllocateArray<byte>(s_sendBufferSize, true);
 
-                // The address taken inside this fixed block is kept after the block ends, so these
-                // pointers stay valid only while the runtime does not move m_buffer.
+                // m_buffer is pinned, so the address taken inside this fixed block stays valid
+                // after the block ends.
                 fixed (byte* pBuffer = &m_buffer[0])
                 {
                     m_pBufferBeg = pBuffer;
@@ -2382,7 +2378,7 @@ namespace Evlarel.Iec.Sockets.TLS_2
 
                     if (e is SocketException)
                     {
-                        int sockError = ((SocketException)e).ErrorCode;
+                        int sockError = (int)((SocketException)e).SocketErrorCode;
                         // Would-block on a non-blocking socket means nothing was sent this step,
                         // so 0 is returned and the caller retries.
                         if (sockError == 10035)	// 10035 == WSAEWOULDBLOCK
@@ -2436,9 +2432,9 @@ namespace Evlarel.Iec.Sockets.TLS_2
 
             internal unsafe RecvBufferStream()
             {
-                // m_pBufferBeg is taken from a fixed block and kept after it, so it relies on
-                // m_buffer staying at the same address for the life of this stream.
-                m_buffer = new byte[s_recvBufferSize];
+                // m_pBufferBeg is taken from a fixed block and kept after it; m_buffer is pinned,
+                // so it stays at the same address for the life of this stream.
+                m_buffer = GC.AllocateArray<byte>(s_recvBufferSize, true);
 
                 fixed (byte* pBuffer = &m_buffer[0])
                 {
@@ -2531,7 +2527,7 @@ namespace Evlarel.Iec.Sockets.TLS_2
                     received = -1;
                     if (e is SocketException)
                     {
-                        int sockError = ((SocketException)e).ErrorCode;
+                        int sockError = (int)((SocketException)e).SocketErrorCode;
                         // Would-block means no data this step, so 0 is returned and the caller
                         // keeps polling.
                         if (sockError == 10035)	// 10035 == WSAEWOULDBLOCK

@@ -321,8 +321,8 @@ namespace Eclr.Net.Security
                 this.CheckIsErrorCodeSuccess(this.socketInfo.ErrorCode, "TlsSocketInternal.Bind()");
             }
 
-            // Records the requested address with the port written back into endPointInternal. The
-            // port is stored as it was requested, including 0.
+            // Records the requested address with the port written back into endPointInternal, the
+            // bound one (the system's choice for 0).
             this.localEndPoint = new IPEndPoint(ipEndPoint.Address, endPointInternal.Port);
         }
 
