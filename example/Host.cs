@@ -99,6 +99,8 @@ namespace Example
             }
             b.Instance = Activator.CreateInstance(b.Type, true);
             b.Init?.Invoke(b.Instance, null);
+            foreach (FieldInfo f in b.Type.GetFields(All).Where(f => f.FieldType.IsPointer && f.IsDefined(typeof(InOutAttribute))))
+                unsafe { f.SetValue(b.Instance, Pointer.Box(Values.NewAny(f.FieldType.GetElementType().Name).pValue, f.FieldType)); }
             foreach (var input in b.Inputs)
             {
                 FieldInfo f = b.Type.GetField(input.Key, All) ?? throw new ArgumentException(b.Type.Name + " has no " + input.Key);
@@ -145,7 +147,7 @@ namespace Example
                 Print(b, cycle, "RESULT", Values.Format(ret));
             else
                 foreach (FieldInfo f in b.Type.GetFields(All).Where(f => f.IsDefined(typeof(OutputAttribute)) || f.IsDefined(typeof(InOutAttribute))))
-                    Print(b, cycle, f.Name, Values.Format(f.GetValue(b.Instance)));
+                    unsafe { Print(b, cycle, f.Name, f.FieldType.IsPointer ? Values.Format(f.FieldType.GetElementType(), (byte*)Pointer.Unbox(f.GetValue(b.Instance))) : Values.Format(f.GetValue(b.Instance))); }
         }
 
         private void Print(Block b, int cycle, string name, string value)

@@ -40,7 +40,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Register_AndRegisterParam_RegisterTheAlarm_AnEmptyIdNever()
+        public void Register_AndRegisterParam_RegisterTheAlarm()
         {
             ALM_STATE a = default, b = default;
             var reg = new ALM_REGISTER();
@@ -66,8 +66,6 @@ namespace Tests
             regParam.__Process();
             Assert.True(regParam.DONE);
             Assert.Equal("TRUE", Ack("ALM_ACK", "R2"));
-
-            Assert.False(Register(&b, "").DONE);
         }
 
         [Fact]

@@ -131,7 +131,7 @@ namespace Evlarel.Iec.Alarms.Internal
 	/// <summary>
 	/// The runtime's native alarm manager; on this machine an in-memory table of the registered
 	/// alarms by ALARM_ID, each with its last state and its pending acknowledge / confirm request.
-	/// A nonzero result means an unknown alarm (or an empty ALARM_ID to register).
+	/// A nonzero result means an unknown alarm.
 	/// </summary>
 	[Eclr.NativeAttribute]
 	public class NativeAlarmManager
@@ -147,8 +147,6 @@ namespace Evlarel.Iec.Alarms.Internal
 		
 		public static int SendAddAlarm(ref ALM_STATE state, ref Any parameter)
 		{
-			if (state.ALARM_ID.s.currentLength == 0)
-				return 1;
 			alarms[state.ALARM_ID.ToString()] = new Alarm { State = state };
 			return 0;
 		}

@@ -1,5 +1,5 @@
 // Stand-in for the controller firmware's AR management (Profinet controller): the state of each
-// configured station's application relation (1 running, 0 stopped; all running at power-up),
+// configured station's application relation (2 running, 1 stopped; all running at power-up),
 // which StartAr and StopAr change.
 using System.Collections.Generic;
 using System.Linq;
@@ -9,13 +9,13 @@ namespace DeviceStub
 {
     public class ProfinetArManagementService : IArManagementService
     {
-        private readonly Dictionary<string, uint> states = ProfinetStations.Names.ToDictionary(n => n, n => 1u);
+        private readonly Dictionary<string, uint> states = ProfinetStations.Names.ToDictionary(n => n, n => 2u);
 
         public uint GetArState(string stationName, out uint arState) { return Set(stationName, null, out arState); }
 
-        public uint StartAr(string stationName, out uint arState) { return Set(stationName, 1, out arState); }
+        public uint StartAr(string stationName, out uint arState) { return Set(stationName, 2, out arState); }
 
-        public uint StopAr(string stationName, out uint arState) { return Set(stationName, 0, out arState); }
+        public uint StopAr(string stationName, out uint arState) { return Set(stationName, 1, out arState); }
 
         private uint Set(string stationName, uint? state, out uint arState)
         {

@@ -11,8 +11,6 @@ namespace DeviceStub
 {
     public class StringLocalizationService : IStringLocalizationService
     {
-        /// <summary>The codes of a language without texts and of a text id the language lacks (007 counts 0 to 9 as success).</summary>
-        public const ErrorCode UnknownLanguage = (ErrorCode)10, UnknownId = (ErrorCode)11;
         private readonly Dictionary<string, Dictionary<string, string>> texts = File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "Data", "StringLocalization.txt"))
             .Select(l => l.Split('\t')).Where(f => f.Length == 3).GroupBy(f => f[0]).ToDictionary(g => g.Key, g => g.ToDictionary(f => f[1], f => f[2]));
 
@@ -21,8 +19,8 @@ namespace DeviceStub
             text = null;
             lock (texts)
             {
-                if (!texts.TryGetValue(languageId ?? "", out var language)) return UnknownLanguage;
-                return language.TryGetValue(id ?? "", out text) ? ErrorCode.None : UnknownId;
+                if (!texts.TryGetValue(languageId ?? "", out var language)) return ErrorCode.UnknownLanguage;
+                return language.TryGetValue(id ?? "", out text) ? ErrorCode.None : ErrorCode.UnknownId;
             }
         }
 

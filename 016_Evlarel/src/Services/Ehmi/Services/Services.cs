@@ -7,5 +7,5 @@ namespace Evlarel.Services.Ehmi.Services
 	}
 
 	/// <summary>007 counts codes 0 to 9 as success.</summary>
-	public enum ErrorCode { None }
+	public enum ErrorCode { None, UnknownLanguage = 10, UnknownId = 11 } // 007 counts 0 to 9 as success
 }

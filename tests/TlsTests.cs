@@ -1,0 +1,92 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using TLS_FBs.TlsSysVar;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>014's TLS blocks on loopback over 018's TLS layer, with certificate stores made here.</summary>
+    public class TlsTests
+    {
+        private static readonly string Root = Stores();
+
+        /// <summary>Trust stores ca1 and ca2 (a CA each), identity store srv (a certificate of ca1 with its key).</summary>
+        private static string Stores()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "tls-stores-" + Guid.NewGuid().ToString("N"));
+            X509Certificate2 ca1 = Ca(root, "ca1");
+            Ca(root, "ca2");
+            RSA key = RSA.Create(2048);
+            var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            var san = new SubjectAlternativeNameBuilder();
+            san.AddDnsName("localhost");
+            request.CertificateExtensions.Add(san.Build());
+            X509Certificate2 srv = request.Create(ca1, DateTimeOffset.Now.AddHours(-1), DateTimeOffset.Now.AddHours(1), new byte[] { 1 });
+            Directory.CreateDirectory(Path.Combine(root, "srv"));
+            File.WriteAllText(Path.Combine(root, "srv", "id.pem"), srv.ExportCertificatePem() + "\n" + key.ExportPkcs8PrivateKeyPem());
+            return root;
+        }
+
+        private static X509Certificate2 Ca(string root, string name)
+        {
+            var request = new CertificateRequest("CN=" + name, RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+            X509Certificate2 ca = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+            Directory.CreateDirectory(Path.Combine(root, name));
+            File.WriteAllText(Path.Combine(root, name, "ca.pem"), ca.ExportCertificatePem());
+            return ca;
+        }
+
+        /// <summary>A TLS server (block 1) and a client trusting the given store (block 2), then the further blocks.</summary>
+        private static string[] Host(string two, int port, string trust, params string[] more)
+        {
+            Environment.SetEnvironmentVariable("DEVICE_STORE_ROOT", Root);
+            return Run.Host(new[] { "--cycles", "300",
+                "TLS_SOCKET" + two, "ACTIVATE=TRUE", "IS_SRV=TRUE", "BIND_IP=127.0.0.1", "BIND_PORT=" + port, "CONNECT_INFO.IdentityStoreName=srv", "START_TLS=TRUE",
+                "TLS_SOCKET" + two, "ACTIVATE=TRUE", "DEST_IP=127.0.0.1", "DEST_PORT=" + port, "CONNECT_INFO.TrustStoreName=" + trust, "CONNECT_INFO.HostName=localhost", "START_TLS=TRUE" }.Concat(more).ToArray());
+        }
+
+        private static string Last(string[] lines, int block, string output)
+        {
+            return Run.Last(lines.Where(l => l.Contains(": #" + block + " ")).ToArray(), output);
+        }
+
+        [Fact]
+        public void TlsSocket_ServerAndClientGetActive_AndCount_AClientTrustingAnotherCaGetsTheHandshakeError()
+        {
+            int before = TlsSysMem.sysVar.ActiveTlsSocketCount;
+            string[] lines = Host("", 21201, "ca1");
+            Assert.Equal(("TRUE", "OK", "TRUE", "OK"), (Last(lines, 1, "ACTIVE"), Last(lines, 1, "STATUS"), Last(lines, 2, "ACTIVE"), Last(lines, 2, "STATUS")));
+            Assert.Equal(before + 2, TlsSysMem.sysVar.ActiveTlsSocketCount);
+
+            lines = Host("", 21202, "ca2");
+            Assert.Equal(("FALSE", "TRUE", "E_ConnectionAborted"), (Last(lines, 2, "ACTIVE"), Last(lines, 2, "ERROR"), Last(lines, 2, "STATUS")));
+        }
+
+        [Fact]
+        public void TlsSendReceive_TenBytesArriveSecure_AndSendSecureFalseOnATlsLinkIsInconsistent()
+        {
+            string[] lines = Host("", 21211, "ca1", "TLS_SEND", "REQ=@2.ACTIVE", "HANDLE=@2.HANDLE", "DATA_CNT=10", "SEND_SECURE=TRUE", "DATA=BYTE[10]:1,2,3,4,5,6,7,8,9,10",
+                "TLS_RECEIVE", "EN_R=@1.ACTIVE", "HANDLE=@1.HANDLE", "EXP_DATA_CNT=10", "RECEIVE_SECURE=TRUE", "DATA=BYTE[10]");
+            Assert.Equal(("TRUE", "TRUE", "10", "[01 02 03 04 05 06 07 08 09 0A]"), (Last(lines, 3, "DONE"), Last(lines, 4, "NDR"), Last(lines, 4, "DATA_CNT"), Last(lines, 4, "DATA")));
+
+            lines = Host("", 21212, "ca1", "TLS_SEND", "REQ=@2.ACTIVE", "HANDLE=@2.HANDLE", "DATA_CNT=10", "SEND_SECURE=FALSE", "DATA=BYTE[10]");
+            Assert.Equal(("TRUE", "E_TlsInconsistent"), (Last(lines, 3, "ERROR"), Last(lines, 3, "STATUS")));
+        }
+
+        [Fact]
+        public void Tls2_LinkAndTenBytes_ReceiveEnabledBeforeTheLinkIsUp_AndSendSecureFalseIsInconsistent()
+        {
+            string[] lines = Host("_2", 21221, "ca1", "TLS_SEND_2", "REQ=@2.ACTIVE", "HANDLE=@2.HANDLE", "DATA_CNT=10", "SEND_SECURE=TRUE", "DATA=BYTE[10]:1,2,3,4,5,6,7,8,9,10",
+                "TLS_RECEIVE_2", "EN_R=TRUE", "HANDLE=@1.HANDLE", "EXP_DATA_CNT=10", "RECEIVE_SECURE=TRUE", "DATA=BYTE[10]");
+            Assert.Equal(("TRUE", "TRUE", "0", "0"), (Last(lines, 1, "ACTIVE"), Last(lines, 2, "ACTIVE"), Last(lines, 1, "STATUS"), Last(lines, 2, "STATUS")));
+            Assert.Equal(("TRUE", "TRUE", "10", "[01 02 03 04 05 06 07 08 09 0A]"), (Last(lines, 3, "DONE"), Last(lines, 4, "NDR"), Last(lines, 4, "DATA_CNT"), Last(lines, 4, "DATA")));
+
+            lines = Host("_2", 21222, "ca1", "TLS_SEND_2", "REQ=@2.ACTIVE", "HANDLE=@2.HANDLE", "DATA_CNT=10", "SEND_SECURE=FALSE", "DATA=BYTE[10]");
+            Assert.Equal(("TRUE", "49488"), (Last(lines, 3, "ERROR"), Last(lines, 3, "STATUS")));
+        }
+    }
+}
