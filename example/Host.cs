@@ -48,10 +48,10 @@ namespace Example
 
             DeviceStub.Device.Start();
             Domain("OnSetupPlc", false);
-            Domain("OnStartPlc", 0);
             try
             {
                 foreach (Block b in blocks) Create(b);
+                Domain("OnStartPlc", 0);
                 for (int cycle = 1; cycle <= cycles; cycle++)
                 {
                     foreach (Block b in blocks) Cycle(b, cycle);
@@ -74,7 +74,7 @@ namespace Example
             foreach (string dll in Directory.GetFiles(AppContext.BaseDirectory, "0*_*.dll"))
                 Assembly.LoadFrom(dll);
             return AppDomain.CurrentDomain.GetAssemblies()
-                .Where(a => Path.GetFileName(a.Location).StartsWith("0") || a.IsDynamic == false && a.GetName().Name.StartsWith("Iec61131"))
+                .Where(a => Path.GetFileName(a.Location).StartsWith("0") || a == typeof(Host).Assembly || a.IsDynamic == false && a.GetName().Name.StartsWith("Iec61131"))
                 .SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); } })
                 .Where(t => t.Name == name || t.FullName == name)
                 .OrderByDescending(t => t.IsDefined(typeof(FunctionBlockAttribute)) || t.IsDefined(typeof(FunctionAttribute)))
@@ -103,7 +103,7 @@ namespace Example
                 unsafe { f.SetValue(b.Instance, Pointer.Box(Values.NewAny(f.FieldType.GetElementType().Name).pValue, f.FieldType)); }
             foreach (var input in b.Inputs)
             {
-                FieldInfo f = b.Type.GetField(input.Key, All) ?? throw new ArgumentException(b.Type.Name + " has no " + input.Key);
+                FieldInfo f = b.Type.GetField(input.Key.Split('.')[0], All) ?? throw new ArgumentException(b.Type.Name + " has no " + input.Key);
                 if (!input.Value.StartsWith("@") && f.IsDefined(typeof(InOutAttribute)))
                     f.SetValue(b.Instance, Values.Parse(f.FieldType, input.Value, f.GetValue(b.Instance)));
             }
@@ -127,8 +127,16 @@ namespace Example
                     b.Args[p.Position] = value ?? Values.Parse(p.ParameterType, input.Value, null);
                     continue;
                 }
-                FieldInfo f = b.Type.GetField(input.Key, All);
-                if (value != null || f.IsDefined(typeof(InputAttribute)))
+                FieldInfo f = b.Type.GetField(input.Key.Split('.')[0], All);
+                if (input.Key.Contains('.'))
+                {
+                    // A structure input's field: NAME.FIELD=value.
+                    object s = f.GetValue(b.Instance);
+                    FieldInfo g = f.FieldType.GetField(input.Key.Split('.')[1], All);
+                    g.SetValue(s, value ?? Values.Parse(g.FieldType, input.Value, g.GetValue(s)));
+                    f.SetValue(b.Instance, s);
+                }
+                else if (value != null || f.IsDefined(typeof(InputAttribute)))
                     f.SetValue(b.Instance, value ?? Values.Parse(f.FieldType, input.Value, f.GetValue(b.Instance)));
             }
             object ret;

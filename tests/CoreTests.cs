@@ -35,10 +35,10 @@ namespace Tests
             {
                 Assert.True(Entry("OnStartPlc", 2));
                 Assert.True(Entry("OnSetupPlc", true));
-                Assert.True(Entry("OnResetPlc", false));
+                Assert.True(Entry("OnResetPlc", true)); // changing: the service connections stay
                 Assert.Equal(2, ((PlcStartArgs)startArgs).StartKind);
                 Assert.True(((PlcChangeArgs)setupArgs).IsChanging);
-                Assert.False(((PlcChangeArgs)resetArgs).IsChanging);
+                Assert.True(((PlcChangeArgs)resetArgs).IsChanging);
 
                 EvlarelDomain.Instance.StopPlc += fails;
                 Assert.False(Entry("OnStopPlc"));

@@ -1,11 +1,11 @@
-// Stand-in for the PLC program's side: the structures a program declares for the ANY in/outs
+// The PLC program's side: the structures a program declares for the ANY in/outs
 // of ADDRESS_TO_ID / ID_TO_ADDRESS (ADDR), RECV_ALARM (AINFO) and GET_MODULE_DIFF_BLOCK
 // (MODULE_DIFF_BLOCK), laid out as Internal/Utils.cs checks them. The start names them, e.g.
 // ADDR=PN_ADDR or MODULE_DIFF_BLOCK=PN_MODULE_DIFF[2].
 using System.Runtime.InteropServices;
 using System.Iec61131Lib;
 
-namespace Evlarel.Iec.Profinet
+namespace Example
 {
     /// <summary>STRING[255]: the header and 255 characters plus the terminator.</summary>
     [StructLayout(LayoutKind.Explicit, Size = 261)]
