@@ -27,6 +27,7 @@ namespace Example
             public Type Type;
             public object Instance;
             public MethodInfo Init, Exec;
+            public string Call;
             public readonly List<KeyValuePair<string, string>> Inputs = new List<KeyValuePair<string, string>>();
             public readonly Dictionary<string, string> Printed = new Dictionary<string, string>();
             public object[] Args;
@@ -42,7 +43,7 @@ namespace Example
                     int eq = args[i].IndexOf('=');
                     blocks[blocks.Count - 1].Inputs.Add(new KeyValuePair<string, string>(args[i].Substring(0, eq), args[i].Substring(eq + 1)));
                 }
-                else blocks.Add(new Block { Index = blocks.Count + 1, Type = FindType(args[i]) ?? throw new ArgumentException("unknown block " + args[i]) });
+                else blocks.Add(new Block { Index = blocks.Count + 1, Type = FindType(args[i].Split('.')[0]) ?? throw new ArgumentException("unknown block " + args[i]), Call = args[i].Split('.').Skip(1).FirstOrDefault() });
             }
             if (blocks.Count == 0) throw new ArgumentException("usage: [--cycles N] BLOCK NAME=value ... [BLOCK2 ...]");
 
@@ -90,6 +91,14 @@ namespace Example
         private void Create(Block b)
         {
             MethodInfo[] methods = b.Type.GetMethods(All);
+            if (b.Call != null)
+            {
+                // A PLC program's own call of a service: PROXY.Method NAME=value ..., the proxy got from ServiceManager.
+                b.Exec = methods.First(m => m.Name == b.Call && m.IsPublic);
+                b.Instance = Evlarel.System.Rsc.Services.ServiceManager.Instance.GetService(b.Type.GetInterfaces().First(i => i.GetMethod(b.Call) != null), b.Type);
+                b.Args = new object[b.Exec.GetParameters().Length];
+                return;
+            }
             b.Exec = methods.First(m => m.IsDefined(typeof(ExecutionAttribute)));
             b.Init = methods.FirstOrDefault(m => m.IsDefined(typeof(InitializationAttribute)) && m.GetParameters().Length == 0 && !m.IsStatic);
             if (b.Exec.IsStatic)
@@ -121,7 +130,7 @@ namespace Example
                     value = src.Type.GetField(link[1], All).GetValue(src.Instance);
                 }
                 else value = null;
-                if (b.Instance == null)
+                if (b.Args != null)
                 {
                     ParameterInfo p = b.Exec.GetParameters().First(x => x.Name == input.Key);
                     b.Args[p.Position] = value ?? Values.Parse(p.ParameterType, input.Value, null);
@@ -151,8 +160,12 @@ namespace Example
                 output.WriteLine("cycle " + cycle + ": #" + b.Index + " " + b.Type.Name + " threw " + e.InnerException.GetType().Name + ": " + e.InnerException.Message);
                 return;
             }
-            if (b.Instance == null)
+            if (b.Args != null)
+            {
                 Print(b, cycle, "RESULT", Values.Format(ret));
+                foreach (ParameterInfo p in b.Exec.GetParameters().Where(p => p.ParameterType.IsByRef))
+                    Print(b, cycle, p.Name, Values.Format(b.Args[p.Position]));
+            }
             else
                 foreach (FieldInfo f in b.Type.GetFields(All).Where(f => f.IsDefined(typeof(OutputAttribute)) || f.IsDefined(typeof(InOutAttribute))))
                     unsafe { Print(b, cycle, f.Name, f.FieldType.IsPointer ? Values.Format(f.FieldType.GetElementType(), (byte*)Pointer.Unbox(f.GetValue(b.Instance))) : Values.Format(f.GetValue(b.Instance))); }

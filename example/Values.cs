@@ -159,8 +159,12 @@ namespace Example
             if (value is bool b) return b ? "TRUE" : "FALSE";
             if (value is Any any) return any.pValue == null ? "null" : Format(Eclr.TypeInfo.GetTypeFromHandle(any.pRuntimeTypeHandle), (byte*)any.pValue);
             if (value is IFormattable f && (value.GetType().IsPrimitive || value.GetType().IsEnum)) return f.ToString(null, CultureInfo.InvariantCulture);
+            if (value is string text) return "'" + text + "'";
+            if (value is Array array) return "[" + string.Join(", ", array.Cast<object>().Select(Format)) + "]";
             Type t = value.GetType();
-            if (!t.IsValueType || t.IsPrimitive) return value.ToString();
+            if (t.IsPrimitive || t.Namespace == "System") return value.ToString();
+            if (!t.IsValueType || t.GetField("s") == null && t.GetField("Anchor") == null)
+                return "{" + string.Join(", ", t.GetFields(BindingFlags.Public | BindingFlags.Instance).Select(f => f.Name + "=" + Format(f.GetValue(value)))) + "}";
             fixed (byte* p = &Data(value)) return Format(t, p);
         }
 
