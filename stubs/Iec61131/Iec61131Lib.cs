@@ -115,6 +115,13 @@ namespace System.Iec61131Lib
         [FieldOffset(0)]
         public IecStringEx s;
 
+        /// <summary>An empty STRING[80].</summary>
+        public IecString80()
+        {
+            s = default;
+            ctor();
+        }
+
         public IecString80(string text)
         {
             s = default;

@@ -24,7 +24,7 @@ namespace Evlarel.Iec.ExceptionInfos.Internal
     public unsafe void Init()
     {
       this.SUB_TYPE.Init();
-      this.TASK_NAME.ctor();
+      this.TASK_NAME = new IecString80();
       this.PROGRAM_NAME.Init();
       this.INFORMATION.Init();
     }

@@ -1,34 +1,12 @@
-// Stand-in for the controller firmware's fieldbus master (InterbusMaster service): a control
-// command [code, parameter count, parameters...] is answered with its confirmation [code | 0x8000,
-// count, data...]. A command with parameters sets them and confirms them; the same command without
-// parameters reads back what was last set. A frame that is no command (the confirmation bit set,
-// or fewer words than its count) gives the status NoCommand.
+// Stand-in for the controller firmware's fieldbus master (InterbusMaster service), a BusMaster.
 using System;
-using System.Collections.Generic;
-using System.Linq;
 using Evlarel.Io.Interbus.Services;
 
 namespace DeviceStub
 {
-    public class InterbusMasterService : IInterbusMasterService
+    public class InterbusMasterService : BusMaster, IInterbusMasterService
     {
-        public const ushort NoCommand = 0x0A01;
-        private readonly Dictionary<ushort, ushort[]> settings = new Dictionary<ushort, ushort[]>();
-
-        public ushort InterbusControl(ushort[] inData, out ushort[] outData)
-        {
-            outData = new ushort[0];
-            if (inData.Length < 2 || (inData[0] & 0x8000) != 0 || inData[1] > inData.Length - 2)
-                return NoCommand;
-            lock (settings)
-            {
-                ushort[] data = inData.Skip(2).Take(inData[1]).ToArray();
-                if (data.Length > 0) settings[inData[0]] = data;
-                else if (!settings.TryGetValue(inData[0], out data)) data = new ushort[0];
-                outData = new ushort[] { (ushort)(inData[0] | 0x8000), (ushort)data.Length }.Concat(data).ToArray();
-            }
-            return 0;
-        }
+        public ushort InterbusControl(ushort[] inData, out ushort[] outData) { return Control(inData, out outData); }
 
         public InterbusResult CreateConfiguration(ushort frameReference) { throw new NotSupportedException(); }
         public InterbusResult ReadConfiguration(out DeviceConfiguration[] configuration) { throw new NotSupportedException(); }
