@@ -40,13 +40,20 @@ namespace Tests
             return ca;
         }
 
-        /// <summary>A TLS server (block 1) and a client trusting the given store (block 2), then the further blocks.</summary>
+        /// <summary>A TLS server (block 1) and a client trusting the given store (block 2), then the further blocks
+        /// (an idle GET_MICROSECONDS last keeps a transfer running all cycles).</summary>
         private static string[] Host(string two, int port, string trust, params string[] more)
         {
             Environment.SetEnvironmentVariable("DEVICE_STORE_ROOT", Root);
             return Run.Host(new[] { "--cycles", "300",
                 "TLS_SOCKET" + two, "ACTIVATE=TRUE", "IS_SRV=TRUE", "BIND_IP=127.0.0.1", "BIND_PORT=" + port, "CONNECT_INFO.IdentityStoreName=srv", "START_TLS=TRUE",
                 "TLS_SOCKET" + two, "ACTIVATE=TRUE", "DEST_IP=127.0.0.1", "DEST_PORT=" + port, "CONNECT_INFO.TrustStoreName=" + trust, "CONNECT_INFO.HostName=localhost", "START_TLS=TRUE" }.Concat(more).ToArray());
+        }
+
+        /// <summary>Whether the output had the value in some cycle (DONE, NDR and DATA_CNT hold for one cycle).</summary>
+        private static bool Ever(string[] lines, int block, string output, string value)
+        {
+            return Run.Values(lines.Where(l => l.Contains(": #" + block + " ")).ToArray(), output).Contains(value);
         }
 
         private static string Last(string[] lines, int block, string output)
@@ -70,8 +77,9 @@ namespace Tests
         public void TlsSendReceive_TenBytesArriveSecure_AndSendSecureFalseOnATlsLinkIsInconsistent()
         {
             string[] lines = Host("", 21211, "ca1", "TLS_SEND", "REQ=@2.ACTIVE", "HANDLE=@2.HANDLE", "DATA_CNT=10", "SEND_SECURE=TRUE", "DATA=BYTE[10]:1,2,3,4,5,6,7,8,9,10",
-                "TLS_RECEIVE", "EN_R=@1.ACTIVE", "HANDLE=@1.HANDLE", "EXP_DATA_CNT=10", "RECEIVE_SECURE=TRUE", "DATA=BYTE[10]");
-            Assert.Equal(("TRUE", "TRUE", "10", "[01 02 03 04 05 06 07 08 09 0A]"), (Last(lines, 3, "DONE"), Last(lines, 4, "NDR"), Last(lines, 4, "DATA_CNT"), Last(lines, 4, "DATA")));
+                "TLS_RECEIVE", "EN_R=@1.ACTIVE", "HANDLE=@1.HANDLE", "EXP_DATA_CNT=10", "RECEIVE_SECURE=TRUE", "DATA=BYTE[10]", "GET_MICROSECONDS");
+            Assert.True(Ever(lines, 3, "DONE", "TRUE") && Ever(lines, 4, "NDR", "TRUE") && Ever(lines, 4, "DATA_CNT", "10"));
+            Assert.Equal("[01 02 03 04 05 06 07 08 09 0A]", Last(lines, 4, "DATA"));
 
             lines = Host("", 21212, "ca1", "TLS_SEND", "REQ=@2.ACTIVE", "HANDLE=@2.HANDLE", "DATA_CNT=10", "SEND_SECURE=FALSE", "DATA=BYTE[10]");
             Assert.Equal(("TRUE", "E_TlsInconsistent"), (Last(lines, 3, "ERROR"), Last(lines, 3, "STATUS")));
@@ -81,9 +89,10 @@ namespace Tests
         public void Tls2_LinkAndTenBytes_ReceiveEnabledBeforeTheLinkIsUp_AndSendSecureFalseIsInconsistent()
         {
             string[] lines = Host("_2", 21221, "ca1", "TLS_SEND_2", "REQ=@2.ACTIVE", "HANDLE=@2.HANDLE", "DATA_CNT=10", "SEND_SECURE=TRUE", "DATA=BYTE[10]:1,2,3,4,5,6,7,8,9,10",
-                "TLS_RECEIVE_2", "EN_R=TRUE", "HANDLE=@1.HANDLE", "EXP_DATA_CNT=10", "RECEIVE_SECURE=TRUE", "DATA=BYTE[10]");
+                "TLS_RECEIVE_2", "EN_R=TRUE", "HANDLE=@1.HANDLE", "EXP_DATA_CNT=10", "RECEIVE_SECURE=TRUE", "DATA=BYTE[10]", "GET_MICROSECONDS");
             Assert.Equal(("TRUE", "TRUE", "0", "0"), (Last(lines, 1, "ACTIVE"), Last(lines, 2, "ACTIVE"), Last(lines, 1, "STATUS"), Last(lines, 2, "STATUS")));
-            Assert.Equal(("TRUE", "TRUE", "10", "[01 02 03 04 05 06 07 08 09 0A]"), (Last(lines, 3, "DONE"), Last(lines, 4, "NDR"), Last(lines, 4, "DATA_CNT"), Last(lines, 4, "DATA")));
+            Assert.True(Ever(lines, 3, "DONE", "TRUE") && Ever(lines, 4, "NDR", "TRUE") && Ever(lines, 4, "DATA_CNT", "10"));
+            Assert.Equal("[01 02 03 04 05 06 07 08 09 0A]", Last(lines, 4, "DATA"));
 
             lines = Host("_2", 21222, "ca1", "TLS_SEND_2", "REQ=@2.ACTIVE", "HANDLE=@2.HANDLE", "DATA_CNT=10", "SEND_SECURE=FALSE", "DATA=BYTE[10]");
             Assert.Equal(("TRUE", "49488"), (Last(lines, 3, "ERROR"), Last(lines, 3, "STATUS")));
