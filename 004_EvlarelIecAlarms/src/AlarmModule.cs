@@ -68,51 +68,9 @@ namespace Evlarel.Iec.Alarms
 		[ExecutionAttribute]
 		public unsafe void __Process()
 		{
-			// ACTIVE is compared with the alarm's own ACTIVE_STATE: a raised alarm carries MESSAGE and
-			// waits for an acknowledge and a confirm, unless AUTO_ACK / AUTO_CONF answer them at once.
-			if (this.ACTIVE != this.ALARM->ACTIVE_STATE)
-			{
-				this.ALARM->ACTIVE_STATE = this.ACTIVE;
-				if (this.ACTIVE == true)
-				{
-					IecStringEx.Copy(ref this.MESSAGE.s, ref this.ALARM->MESSAGE.s);
-					this.ALARM->ACKED_STATE = this.AUTO_ACK;
-					this.ALARM->CONFIRMED_STATE = this.AUTO_CONF;
-				}
-				this.sendEvent = true;
-			}
-			
-			// A rising RESET answers what is outstanding, as an acknowledge and a confirm together.
-			if (this.RESET == true && this.oldRESET == false)
-			{
-				this.ALARM->ACKED_STATE = this.ALARM->CONFIRMED_STATE = this.sendEvent = true;
-			}
-			
-			// A request from ALM_ACK / ALM_CONF is handed over once; its comment, language and user
-			// go into the alarm's record.
-			if (GetAckConfRequest(ref this.ALARM->ALARM_ID.s, ref this.AckConfRequest) == 0
-				&& (this.AckConfRequest.ACK_REQUESTED == true || this.AckConfRequest.CONF_REQUESTED == true))
-			{
-				this.ALARM->ACKED_STATE |= this.AckConfRequest.ACK_REQUESTED;
-				this.ALARM->CONFIRMED_STATE |= this.AckConfRequest.CONF_REQUESTED;
-				IecStringEx.Copy(ref this.AckConfRequest.COMMENT.s, ref this.ALARM->COMMENT.s);
-				IecStringEx.Copy(ref this.AckConfRequest.LANG.s, ref this.ALARM->LANG.s);
-				IecStringEx.Copy(ref this.AckConfRequest.USER.s, ref this.ALARM->USER.s);
-				this.sendEvent = true;
-			}
-			
-			// A change is sent again on every cycle until the alarm manager returns 0 (DONE), e.g.
-			// while the alarm is not registered yet.
-			if (this.sendEvent == true)
-			{
-				this.DONE = SendStateChange(ref *this.ALARM, ref PARAMETERS) == 0;
-				
-				if (DONE == true)
-					this.sendEvent = false;
-			}
-			
+			this.DONE = AlarmProcess.Process(this, this.ALARM, this.ACTIVE, ref this.MESSAGE, this.AUTO_ACK, this.AUTO_CONF,
+				this.RESET, ref this.oldRESET, ref this.sendEvent, ref this.AckConfRequest, ref PARAMETERS, this.DONE);
 			this.RETAIN_STATE = this.ALARM->RETAIN_STATE;
-			this.oldRESET = RESET;
 		}
 		
 		public ALM_ALARM_PARAM()
@@ -123,6 +81,65 @@ namespace Evlarel.Iec.Alarms
 		private bool sendEvent;
 		
 		private ALM_ACK_CONF_REQUEST AckConfRequest;
+	}
+	#endregion
+	
+	#region AlarmProcess
+	/// <summary>
+	/// The cycle of ALM_ALARM and ALM_ALARM_PARAM, which differ only in where their PARAMETERS live.
+	/// Returns DONE.
+	/// </summary>
+	internal static class AlarmProcess
+	{
+		internal static unsafe bool Process(AlarmBase block, ALM_STATE* alarm, bool active, ref IecString80 message, bool autoAck, bool autoConf,
+			bool reset, ref bool oldReset, ref bool sendEvent, ref ALM_ACK_CONF_REQUEST request, ref Any parameters, bool done)
+		{
+			// ACTIVE is compared with the alarm's own ACTIVE_STATE: a raised alarm carries MESSAGE and
+			// waits for an acknowledge and a confirm, unless AUTO_ACK / AUTO_CONF answer them at once.
+			if (active != alarm->ACTIVE_STATE)
+			{
+				alarm->ACTIVE_STATE = active;
+				if (active == true)
+				{
+					IecStringEx.Copy(ref message.s, ref alarm->MESSAGE.s);
+					alarm->ACKED_STATE = autoAck;
+					alarm->CONFIRMED_STATE = autoConf;
+				}
+				sendEvent = true;
+			}
+			
+			// A rising RESET answers what is outstanding, as an acknowledge and a confirm together.
+			if (reset == true && oldReset == false)
+			{
+				alarm->ACKED_STATE = alarm->CONFIRMED_STATE = sendEvent = true;
+			}
+			
+			// A request from ALM_ACK / ALM_CONF is handed over once; its comment, language and user
+			// go into the alarm's record.
+			if (block.GetAckConfRequest(ref alarm->ALARM_ID.s, ref request) == 0
+				&& (request.ACK_REQUESTED == true || request.CONF_REQUESTED == true))
+			{
+				alarm->ACKED_STATE |= request.ACK_REQUESTED;
+				alarm->CONFIRMED_STATE |= request.CONF_REQUESTED;
+				IecStringEx.Copy(ref request.COMMENT.s, ref alarm->COMMENT.s);
+				IecStringEx.Copy(ref request.LANG.s, ref alarm->LANG.s);
+				IecStringEx.Copy(ref request.USER.s, ref alarm->USER.s);
+				sendEvent = true;
+			}
+			
+			// A change is sent again on every cycle until the alarm manager returns 0 (DONE), e.g.
+			// while the alarm is not registered yet.
+			if (sendEvent == true)
+			{
+				done = block.SendStateChange(ref *alarm, ref parameters) == 0;
+				
+				if (done == true)
+					sendEvent = false;
+			}
+			
+			oldReset = reset;
+			return done;
+		}
 	}
 	#endregion
 	
@@ -237,51 +254,9 @@ namespace Evlarel.Iec.Alarms
 		[ExecutionAttribute]
 		public unsafe void __Process()
 		{
-			// ACTIVE is compared with the alarm's own ACTIVE_STATE: a raised alarm carries MESSAGE and
-			// waits for an acknowledge and a confirm, unless AUTO_ACK / AUTO_CONF answer them at once.
-			if (this.ACTIVE != this.ALARM->ACTIVE_STATE)
-			{
-				this.ALARM->ACTIVE_STATE = this.ACTIVE;
-				if (this.ACTIVE == true)
-				{
-					IecStringEx.Copy(ref this.MESSAGE.s, ref this.ALARM->MESSAGE.s);
-					this.ALARM->ACKED_STATE = this.AUTO_ACK;
-					this.ALARM->CONFIRMED_STATE = this.AUTO_CONF;
-				}
-				this.sendEvent = true;
-			}
-			
-			// A rising RESET answers what is outstanding, as an acknowledge and a confirm together.
-			if (this.RESET == true && this.oldRESET == false)
-			{
-				this.ALARM->ACKED_STATE = this.ALARM->CONFIRMED_STATE = this.sendEvent = true;
-			}
-			
-			// A request from ALM_ACK / ALM_CONF is handed over once; its comment, language and user
-			// go into the alarm's record.
-			if (GetAckConfRequest(ref this.ALARM->ALARM_ID.s, ref this.AckConfRequest) == 0
-				&& (this.AckConfRequest.ACK_REQUESTED == true || this.AckConfRequest.CONF_REQUESTED == true))
-			{
-				this.ALARM->ACKED_STATE |= this.AckConfRequest.ACK_REQUESTED;
-				this.ALARM->CONFIRMED_STATE |= this.AckConfRequest.CONF_REQUESTED;
-				IecStringEx.Copy(ref this.AckConfRequest.COMMENT.s, ref this.ALARM->COMMENT.s);
-				IecStringEx.Copy(ref this.AckConfRequest.LANG.s, ref this.ALARM->LANG.s);
-				IecStringEx.Copy(ref this.AckConfRequest.USER.s, ref this.ALARM->USER.s);
-				this.sendEvent = true;
-			}
-			
-			// A change is sent again on every cycle until the alarm manager returns 0 (DONE), e.g.
-			// while the alarm is not registered yet.
-			if (this.sendEvent == true)
-			{
-				this.DONE = SendStateChange(ref *this.ALARM, ref PARAMETERS) == 0;
-				
-				if (DONE == true)
-					this.sendEvent = false;
-			}
-			
+			this.DONE = AlarmProcess.Process(this, this.ALARM, this.ACTIVE, ref this.MESSAGE, this.AUTO_ACK, this.AUTO_CONF,
+				this.RESET, ref this.oldRESET, ref this.sendEvent, ref this.AckConfRequest, ref PARAMETERS, this.DONE);
 			this.RETAIN_STATE = this.ALARM->RETAIN_STATE;
-			this.oldRESET = RESET;
 		}
 		
 		/// <summary>
