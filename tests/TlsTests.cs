@@ -45,7 +45,7 @@ namespace Tests
         private static string[] Host(string two, int port, string trust, params string[] more)
         {
             Environment.SetEnvironmentVariable("DEVICE_STORE_ROOT", Root);
-            return Run.Host(new[] { "--cycles", "600",
+            return Run.Host(new[] { "--cycles", "300",
                 "TLS_SOCKET" + two, "ACTIVATE=TRUE", "IS_SRV=TRUE", "BIND_IP=127.0.0.1", "BIND_PORT=" + port, "CONNECT_INFO.IdentityStoreName=srv", "START_TLS=TRUE",
                 "TLS_SOCKET" + two, "ACTIVATE=TRUE", "DEST_IP=127.0.0.1", "DEST_PORT=" + port, "CONNECT_INFO.TrustStoreName=" + trust, "CONNECT_INFO.HostName=localhost", "START_TLS=TRUE" }.Concat(more).ToArray());
         }

@@ -147,7 +147,15 @@ namespace Eclr.Net.Security
             State h = Get(ref socketInfo);
             try
             {
-                h.S.Connect(new IPEndPoint(new IPAddress(address.IPAddress), address.Port));
+                IPEndPoint ep = new IPEndPoint(new IPAddress(address.IPAddress), address.Port);
+                try { h.S.Connect(ep); }
+                catch (PlatformNotSupportedException)
+                {
+                    // A native socket connects again after a failed attempt; .NET's cannot, so a fresh one does.
+                    h.S.Dispose();
+                    h.S = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp) { Blocking = false };
+                    h.S.Connect(ep);
+                }
                 return true;
             }
             catch (Exception e) { Fail(ref socketInfo, e); return false; }
