@@ -10,12 +10,6 @@ namespace Tests
 {
     public class DeviceBlockTests
     {
-        /// <summary>The lines of block n (1-based) of a run.</summary>
-        private static string[] Of(string[] lines, int n)
-        {
-            return lines.Where(l => l.Contains(": #" + n + " ")).ToArray();
-        }
-
         [Fact]
         public void GetLangString_GivesTheTextOfEachLanguage_AndTheServiceCodeForAnUnknownId()
         {
@@ -23,10 +17,10 @@ namespace Tests
                 "GET_LANG_STRING", "REQ=TRUE", "LANG_CODE=en", "STRING_NAME=MSG_DOOR_OPEN",
                 "GET_LANG_STRING", "REQ=@1.DONE", "LANG_CODE=de", "STRING_NAME=MSG_DOOR_OPEN",
                 "GET_LANG_STRING", "REQ=@2.DONE", "LANG_CODE=de", "STRING_NAME=MSG_NONE");
-            Assert.Equal("'Door open'", Run.Last(Of(lines, 1), "LOCALIZED_STRING"));
-            Assert.Equal("'Tür offen'", Run.Last(Of(lines, 2), "LOCALIZED_STRING"));
-            Assert.Equal("TRUE", Run.Last(Of(lines, 2), "DONE"));
-            Assert.Equal(("TRUE", "FALSE", "11"), (Run.Last(Of(lines, 3), "ERROR"), Run.Last(Of(lines, 3), "DONE"), Run.Last(Of(lines, 3), "STATUS")));
+            Assert.Equal("'Door open'", Run.Last(Run.Of(lines, 1), "LOCALIZED_STRING"));
+            Assert.Equal("'Tür offen'", Run.Last(Run.Of(lines, 2), "LOCALIZED_STRING"));
+            Assert.Equal("TRUE", Run.Last(Run.Of(lines, 2), "DONE"));
+            Assert.Equal(("TRUE", "FALSE", "11"), (Run.Last(Run.Of(lines, 3), "ERROR"), Run.Last(Run.Of(lines, 3), "DONE"), Run.Last(Run.Of(lines, 3), "STATUS")));
         }
 
         [Fact]
@@ -36,10 +30,10 @@ namespace Tests
                 "GET_LANG_WSTRING", "REQ=TRUE", "LANG_CODE=STRING[4]:el", "STRING_NAME=WSTRING[20]:MSG_DOOR_OPEN",
                 "GET_LANG_WSTRING", "REQ=@1.DONE", "LANG_CODE=DINT", "STRING_NAME=STRING[20]:MSG_DOOR_OPEN",
                 "GET_LANG_WSTRING", "REQ=@2.ERROR", "LANG_CODE=WSTRING[4]:en", "STRING_NAME=BYTE[4]");
-            Assert.Equal("\"Πόρτα ανοιχτή\"", Run.Last(Of(lines, 1), "LOCALIZED_STRING"));
-            Assert.Equal("TRUE", Run.Last(Of(lines, 1), "DONE"));
-            Assert.Equal(("20", "TRUE"), (Run.Last(Of(lines, 2), "STATUS"), Run.Last(Of(lines, 2), "ERROR")));
-            Assert.Equal(("21", "TRUE"), (Run.Last(Of(lines, 3), "STATUS"), Run.Last(Of(lines, 3), "ERROR")));
+            Assert.Equal("\"Πόρτα ανοιχτή\"", Run.Last(Run.Of(lines, 1), "LOCALIZED_STRING"));
+            Assert.Equal("TRUE", Run.Last(Run.Of(lines, 1), "DONE"));
+            Assert.Equal(("20", "TRUE"), (Run.Last(Run.Of(lines, 2), "STATUS"), Run.Last(Run.Of(lines, 2), "ERROR")));
+            Assert.Equal(("21", "TRUE"), (Run.Last(Run.Of(lines, 3), "STATUS"), Run.Last(Run.Of(lines, 3), "ERROR")));
         }
 
         [Fact]
@@ -53,13 +47,13 @@ namespace Tests
                 "NETLOAD_LIMITER_STATISTIC", "REQ=@2.DONE", "NETWORK_INTERFACE_ID=2",
                 "NETLOAD_LIMITER_STATISTIC", "REQ=@3.DONE", "RESET=@3.DONE", "NETWORK_INTERFACE_ID=2",
                 "NETLOAD_LIMITER_STATISTIC", "REQ=@4.ERROR", "NETWORK_INTERFACE_ID=9");
-            Assert.Contains("PACKET_LIMITER={MOVING_AVERAGE=", Run.Last(Of(lines, 1), "STATISTIC_RESULT"));
-            Assert.Contains("PEAK=1200, LIMITING_DURATION=", Run.Last(Of(lines, 1), "STATISTIC_RESULT"));
-            Assert.Equal(("TRUE", "0"), (Run.Last(Of(lines, 2), "DONE"), Run.Last(Of(lines, 2), "STATUS")));
+            Assert.Contains("PACKET_LIMITER={MOVING_AVERAGE=", Run.Last(Run.Of(lines, 1), "STATISTIC_RESULT"));
+            Assert.Contains("PEAK=1200, LIMITING_DURATION=", Run.Last(Run.Of(lines, 1), "STATISTIC_RESULT"));
+            Assert.Equal(("TRUE", "0"), (Run.Last(Run.Of(lines, 2), "DONE"), Run.Last(Run.Of(lines, 2), "STATUS")));
             string zero = "{MOVING_AVERAGE=0, MOVING_AVERAGE_MAX=0, PEAK=0, LIMITING_DURATION=0, LIMITING_EVENT_COUNT=0}";
-            Assert.StartsWith("{NETWORK_INTERFACE_ID=2, PACKET_LIMITER=" + zero + ", BYTE_LIMITER=" + zero, Run.Last(Of(lines, 3), "STATISTIC_RESULT"));
-            Assert.Equal(("5", "TRUE"), (Run.Last(Of(lines, 4), "STATUS"), Run.Last(Of(lines, 4), "ERROR")));
-            Assert.Equal(("1", "TRUE"), (Run.Last(Of(lines, 5), "STATUS"), Run.Last(Of(lines, 5), "ERROR")));
+            Assert.StartsWith("{NETWORK_INTERFACE_ID=2, PACKET_LIMITER=" + zero + ", BYTE_LIMITER=" + zero, Run.Last(Run.Of(lines, 3), "STATISTIC_RESULT"));
+            Assert.Equal(("5", "TRUE"), (Run.Last(Run.Of(lines, 4), "STATUS"), Run.Last(Run.Of(lines, 4), "ERROR")));
+            Assert.Equal(("1", "TRUE"), (Run.Last(Run.Of(lines, 5), "STATUS"), Run.Last(Run.Of(lines, 5), "ERROR")));
         }
 
         [Fact]

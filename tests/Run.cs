@@ -27,5 +27,17 @@ namespace Tests
         {
             return Values(lines, output).LastOrDefault();
         }
+
+        /// <summary>The lines of block n (1-based) of a run.</summary>
+        public static string[] Of(string[] lines, int n)
+        {
+            return lines.Where(l => l.Contains(": #" + n + " ")).ToArray();
+        }
+
+        /// <summary>The last printed value of one output of block n.</summary>
+        public static string Last(string[] lines, int block, string output)
+        {
+            return Last(Of(lines, block), output);
+        }
     }
 }

@@ -7,24 +7,19 @@ namespace Tests
     /// <summary>014's IP blocks on loopback, a server and a client (or sender) block in one task.</summary>
     public class SocketTests
     {
-        private static string Last(string[] lines, int block, string output)
-        {
-            return Run.Last(lines.Where(l => l.Contains(": #" + block + " ")).ToArray(), output);
-        }
-
         [Fact]
         public void TcpSocket_ServerAndClientGetActive_AndCount_ClientToClosedPortRetries()
         {
             int before = SysMem.sysVar.ActiveSocketCount;
             string[] lines = Run.Host("--cycles", "20", "TCP_SOCKET", "ACTIVATE=TRUE", "DEST_IP=127.0.0.1", "DEST_PORT=20101",
                 "TCP_SOCKET", "ACTIVATE=TRUE", "IS_SRV=TRUE", "BIND_IP=127.0.0.1", "BIND_PORT=20101");
-            Assert.Equal(("TRUE", "TRUE", "OK"), (Last(lines, 1, "ACTIVE"), Last(lines, 2, "ACTIVE"), Last(lines, 1, "STATUS")));
-            Assert.NotEqual(Last(lines, 1, "HANDLE"), Last(lines, 2, "HANDLE"));
+            Assert.Equal(("TRUE", "TRUE", "OK"), (Run.Last(lines, 1, "ACTIVE"), Run.Last(lines, 2, "ACTIVE"), Run.Last(lines, 1, "STATUS")));
+            Assert.NotEqual(Run.Last(lines, 1, "HANDLE"), Run.Last(lines, 2, "HANDLE"));
             Assert.Equal(before + 2, SysMem.sysVar.ActiveSocketCount);
 
             lines = Run.Host("--cycles", "10", "TCP_SOCKET", "ACTIVATE=TRUE", "DEST_IP=127.0.0.1", "DEST_PORT=20102",
                 "TCP_SOCKET", "ACTIVATE=TRUE", "IS_SRV=TRUE", "BIND_PORT=20103");
-            Assert.Equal(("FALSE", "TRUE", "S_TryConnect", "FALSE"), (Last(lines, 1, "ACTIVE"), Last(lines, 1, "BUSY"), Last(lines, 1, "STATUS"), Last(lines, 1, "ERROR")));
+            Assert.Equal(("FALSE", "TRUE", "S_TryConnect", "FALSE"), (Run.Last(lines, 1, "ACTIVE"), Run.Last(lines, 1, "BUSY"), Run.Last(lines, 1, "STATUS"), Run.Last(lines, 1, "ERROR")));
         }
 
         [Fact]
@@ -34,12 +29,12 @@ namespace Tests
                 "TCP_SOCKET", "ACTIVATE=TRUE", "DEST_IP=127.0.0.1", "DEST_PORT=20111",
                 "TCP_SEND", "REQ=@2.ACTIVE", "HANDLE=@2.HANDLE", "DATA=BYTE[10]:1,2,3,4,5,6,7,8,9,10", "DATA_CNT=10",
                 "TCP_RECEIVE", "EN_R=@1.ACTIVE", "HANDLE=@1.HANDLE", "DATA=BYTE[16]");
-            Assert.Equal("TRUE", Last(lines, 3, "DONE"));
-            Assert.Equal(("TRUE", "10", "'127.0.0.1'", Last(lines, 2, "USED_PORT")), (Last(lines, 4, "NDR"), Last(lines, 4, "DATA_CNT"), Last(lines, 4, "SOURCE_IP"), Last(lines, 4, "SOURCE_PORT")));
-            Assert.Equal("[01 02 03 04 05 06 07 08 09 0A 00 00 00 00 00 00]", Last(lines, 4, "DATA"));
+            Assert.Equal("TRUE", Run.Last(lines, 3, "DONE"));
+            Assert.Equal(("TRUE", "10", "'127.0.0.1'", Run.Last(lines, 2, "USED_PORT")), (Run.Last(lines, 4, "NDR"), Run.Last(lines, 4, "DATA_CNT"), Run.Last(lines, 4, "SOURCE_IP"), Run.Last(lines, 4, "SOURCE_PORT")));
+            Assert.Equal("[01 02 03 04 05 06 07 08 09 0A 00 00 00 00 00 00]", Run.Last(lines, 4, "DATA"));
 
             lines = Run.Host("--cycles", "5", "TCP_SEND", "REQ=TRUE", "HANDLE=99", "DATA=BYTE[4]", "TCP_RECEIVE", "EN_R=TRUE", "HANDLE=99", "DATA=BYTE[4]");
-            Assert.Equal(("TRUE", "E_NotConnected", "TRUE", "E_NotConnected"), (Last(lines, 1, "ERROR"), Last(lines, 1, "STATUS"), Last(lines, 2, "ERROR"), Last(lines, 2, "STATUS")));
+            Assert.Equal(("TRUE", "E_NotConnected", "TRUE", "E_NotConnected"), (Run.Last(lines, 1, "ERROR"), Run.Last(lines, 1, "STATUS"), Run.Last(lines, 2, "ERROR"), Run.Last(lines, 2, "STATUS")));
         }
 
         [Fact]
@@ -52,9 +47,9 @@ namespace Tests
                     "UDP_SOCKET" + two, "ACTIVATE=TRUE", "BIND_IP=127.0.0.1", two == "" ? "BIND_PORT=0" : "BROADCAST=TRUE",
                     "UDP_SEND" + two, "REQ=@2.ACTIVE", "HANDLE=@2.HANDLE", "DEST_IP=127.0.0.1", "DEST_PORT=" + port, "DATA=BYTE[10]:1,2,3,4,5,6,7,8,9,10",
                     "UDP_RECEIVE" + two, "EN_R=@1.ACTIVE", "HANDLE=@1.HANDLE", "DATA=BYTE[10]");
-                Assert.Equal(("TRUE", "10", Last(lines, 2, "USED_PORT")), (Last(lines, 4, "NDR"), Last(lines, 4, "DATA_CNT"), Last(lines, 4, "SOURCE_PORT")));
-                Assert.Equal("[01 02 03 04 05 06 07 08 09 0A]", Last(lines, 4, "DATA"));
-                Assert.Equal(two != "", int.Parse(Last(lines, 1, "HANDLE")) > 0x20000000);
+                Assert.Equal(("TRUE", "10", Run.Last(lines, 2, "USED_PORT")), (Run.Last(lines, 4, "NDR"), Run.Last(lines, 4, "DATA_CNT"), Run.Last(lines, 4, "SOURCE_PORT")));
+                Assert.Equal("[01 02 03 04 05 06 07 08 09 0A]", Run.Last(lines, 4, "DATA"));
+                Assert.Equal(two != "", int.Parse(Run.Last(lines, 1, "HANDLE")) > 0x20000000);
             }
         }
 
@@ -66,9 +61,9 @@ namespace Tests
                 "UDP_SEND_2", "REQ=TRUE", "HANDLE=@1.HANDLE", "DEST_IP=127.0.0.1", "DEST_PORT=20131", "DATA=BYTE[4]",
                 "UDP_SEND", "REQ=TRUE", "HANDLE=@1.HANDLE", "DEST_IP=127.0.0.1", "DEST_PORT=20131", "DATA=BYTE[10]",
                 "UDP_RECEIVE", "EN_R=TRUE", "HANDLE=@1.HANDLE", "DATA=BYTE[4]");
-            Assert.Equal("E_AddressAlreadyInUse", Last(lines, 2, "STATUS"));
-            Assert.Equal(("TRUE", "E_NotConnected"), (Last(lines, 3, "ERROR"), Last(lines, 3, "STATUS")));
-            Assert.Equal(("TRUE", "E_MessageSize", "FALSE"), (Last(lines, 5, "ERROR"), Last(lines, 5, "STATUS"), Last(lines, 5, "NDR")));
+            Assert.Equal("E_AddressAlreadyInUse", Run.Last(lines, 2, "STATUS"));
+            Assert.Equal(("TRUE", "E_NotConnected"), (Run.Last(lines, 3, "ERROR"), Run.Last(lines, 3, "STATUS")));
+            Assert.Equal(("TRUE", "E_MessageSize", "FALSE"), (Run.Last(lines, 5, "ERROR"), Run.Last(lines, 5, "STATUS"), Run.Last(lines, 5, "NDR")));
         }
     }
 }

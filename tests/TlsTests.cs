@@ -53,12 +53,7 @@ namespace Tests
         /// <summary>Whether the output had the value in some cycle (DONE, NDR and DATA_CNT hold for one cycle).</summary>
         private static bool Ever(string[] lines, int block, string output, string value)
         {
-            return Run.Values(lines.Where(l => l.Contains(": #" + block + " ")).ToArray(), output).Contains(value);
-        }
-
-        private static string Last(string[] lines, int block, string output)
-        {
-            return Run.Last(lines.Where(l => l.Contains(": #" + block + " ")).ToArray(), output);
+            return Run.Values(Run.Of(lines, block), output).Contains(value);
         }
 
         [Fact]
@@ -66,11 +61,11 @@ namespace Tests
         {
             int before = TlsSysMem.sysVar.ActiveTlsSocketCount;
             string[] lines = Host("", 21201, "ca1");
-            Assert.Equal(("TRUE", "OK", "TRUE", "OK"), (Last(lines, 1, "ACTIVE"), Last(lines, 1, "STATUS"), Last(lines, 2, "ACTIVE"), Last(lines, 2, "STATUS")));
+            Assert.Equal(("TRUE", "OK", "TRUE", "OK"), (Run.Last(lines, 1, "ACTIVE"), Run.Last(lines, 1, "STATUS"), Run.Last(lines, 2, "ACTIVE"), Run.Last(lines, 2, "STATUS")));
             Assert.Equal(before + 2, TlsSysMem.sysVar.ActiveTlsSocketCount);
 
             lines = Host("", 21202, "ca2");
-            Assert.Equal(("FALSE", "TRUE", "E_ConnectionAborted"), (Last(lines, 2, "ACTIVE"), Last(lines, 2, "ERROR"), Last(lines, 2, "STATUS")));
+            Assert.Equal(("FALSE", "TRUE", "E_ConnectionAborted"), (Run.Last(lines, 2, "ACTIVE"), Run.Last(lines, 2, "ERROR"), Run.Last(lines, 2, "STATUS")));
         }
 
         [Fact]
@@ -79,10 +74,10 @@ namespace Tests
             string[] lines = Host("", 21211, "ca1", "TLS_SEND", "REQ=@2.ACTIVE", "HANDLE=@2.HANDLE", "DATA_CNT=10", "SEND_SECURE=TRUE", "DATA=BYTE[10]:1,2,3,4,5,6,7,8,9,10",
                 "TLS_RECEIVE", "EN_R=@1.ACTIVE", "HANDLE=@1.HANDLE", "EXP_DATA_CNT=10", "RECEIVE_SECURE=TRUE", "DATA=BYTE[10]", "GET_MICROSECONDS");
             Assert.True(Ever(lines, 3, "DONE", "TRUE") && Ever(lines, 4, "NDR", "TRUE") && Ever(lines, 4, "DATA_CNT", "10"));
-            Assert.Equal("[01 02 03 04 05 06 07 08 09 0A]", Last(lines, 4, "DATA"));
+            Assert.Equal("[01 02 03 04 05 06 07 08 09 0A]", Run.Last(lines, 4, "DATA"));
 
             lines = Host("", 21212, "ca1", "TLS_SEND", "REQ=@2.ACTIVE", "HANDLE=@2.HANDLE", "DATA_CNT=10", "SEND_SECURE=FALSE", "DATA=BYTE[10]");
-            Assert.Equal(("TRUE", "E_TlsInconsistent"), (Last(lines, 3, "ERROR"), Last(lines, 3, "STATUS")));
+            Assert.Equal(("TRUE", "E_TlsInconsistent"), (Run.Last(lines, 3, "ERROR"), Run.Last(lines, 3, "STATUS")));
         }
 
         [Fact]
@@ -90,12 +85,12 @@ namespace Tests
         {
             string[] lines = Host("_2", 21221, "ca1", "TLS_SEND_2", "REQ=@2.ACTIVE", "HANDLE=@2.HANDLE", "DATA_CNT=10", "SEND_SECURE=TRUE", "DATA=BYTE[10]:1,2,3,4,5,6,7,8,9,10",
                 "TLS_RECEIVE_2", "EN_R=TRUE", "HANDLE=@1.HANDLE", "EXP_DATA_CNT=10", "RECEIVE_SECURE=TRUE", "DATA=BYTE[10]", "GET_MICROSECONDS");
-            Assert.Equal(("TRUE", "TRUE", "0", "0"), (Last(lines, 1, "ACTIVE"), Last(lines, 2, "ACTIVE"), Last(lines, 1, "STATUS"), Last(lines, 2, "STATUS")));
+            Assert.Equal(("TRUE", "TRUE", "0", "0"), (Run.Last(lines, 1, "ACTIVE"), Run.Last(lines, 2, "ACTIVE"), Run.Last(lines, 1, "STATUS"), Run.Last(lines, 2, "STATUS")));
             Assert.True(Ever(lines, 3, "DONE", "TRUE") && Ever(lines, 4, "NDR", "TRUE") && Ever(lines, 4, "DATA_CNT", "10"));
-            Assert.Equal("[01 02 03 04 05 06 07 08 09 0A]", Last(lines, 4, "DATA"));
+            Assert.Equal("[01 02 03 04 05 06 07 08 09 0A]", Run.Last(lines, 4, "DATA"));
 
             lines = Host("_2", 21222, "ca1", "TLS_SEND_2", "REQ=@2.ACTIVE", "HANDLE=@2.HANDLE", "DATA_CNT=10", "SEND_SECURE=FALSE", "DATA=BYTE[10]");
-            Assert.Equal(("TRUE", "49488"), (Last(lines, 3, "ERROR"), Last(lines, 3, "STATUS")));
+            Assert.Equal(("TRUE", "49488"), (Run.Last(lines, 3, "ERROR"), Run.Last(lines, 3, "STATUS")));
         }
     }
 }
