@@ -112,7 +112,8 @@ namespace Example
                 unsafe { f.SetValue(b.Instance, Pointer.Box(Values.NewAny(f.FieldType.GetElementType().Name).pValue, f.FieldType)); }
             foreach (var input in b.Inputs)
             {
-                FieldInfo f = b.Type.GetField(input.Key.Split('.')[0], All) ?? throw new ArgumentException(b.Type.Name + " has no " + input.Key);
+                FieldInfo f = b.Type.GetField(input.Key.Split('.')[0], All);
+                if (f == null || !f.IsDefined(typeof(InputAttribute)) && !f.IsDefined(typeof(InOutAttribute))) throw new ArgumentException(b.Type.Name + " has no " + input.Key);
                 if (!input.Value.StartsWith("@") && f.IsDefined(typeof(InOutAttribute)))
                     f.SetValue(b.Instance, Values.Parse(f.FieldType, input.Value, f.GetValue(b.Instance)));
             }

@@ -61,6 +61,7 @@ namespace Tests
         {
             string[] lines = Run.Host("--cycles", "200", "LICENSE_STATUS", "REQ=TRUE", "PRODUCT_CODE=1234", "FEATURE_CODE=1");
             Assert.Equal(("2", "TRUE"), (Run.Last(lines, "STATUS"), Run.Last(lines, "DONE")));
+            Assert.Throws<ArgumentException>(() => Run.Host("LICENSE_STATUS", "REQ=TRUE", "transferStatus=1"));
 
             // The device stops offering the service: its entry gets a name no proxy asks for.
             Device.Start();
