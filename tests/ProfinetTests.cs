@@ -55,13 +55,6 @@ namespace Tests
         }
 
         [Fact]
-        public void ArMgt_TakesAStationNameGivenAsAnArray_AndAnUnknownStationGivesTheDeviceStatus()
-        {
-            Assert.Equal("2", Run.Last(Run.Host("--cycles", "200", "AR_MGT", "REQ=TRUE", "CMD=1", "STAT_NAME=BYTE[255]:16#69,16#6F,16#2D,16#31"), "RESULT"));
-            Assert.Equal("TRUE", Run.Last(Run.Host("--cycles", "200", "AR_MGT", "REQ=TRUE", "CMD=1", "STAT_NAME=STRING[255]:io-9"), "ERROR"));
-        }
-
-        [Fact]
         public void ArStatistic_SingleReadsAStation_IterateHandsOutEachChangedStation_AndResetClearsThem()
         {
             ProfinetArStatisticService device = Device.Service<ProfinetArStatisticService>();

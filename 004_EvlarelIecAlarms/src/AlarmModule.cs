@@ -86,11 +86,14 @@ namespace Evlarel.Iec.Alarms
 	
 	#region AlarmProcess
 	/// <summary>
-	/// The cycle of ALM_ALARM and ALM_ALARM_PARAM, which differ only in where their PARAMETERS live.
-	/// Returns DONE.
+	/// The cycles that ALM_ALARM and ALM_ALARM_PARAM, and ALM_REGISTER and ALM_REGISTER_PARAM, share.
 	/// </summary>
 	internal static class AlarmProcess
 	{
+		/// <summary>
+		/// The cycle of ALM_ALARM and ALM_ALARM_PARAM, which differ only in where their PARAMETERS live.
+		/// Returns DONE.
+		/// </summary>
 		internal static unsafe bool Process(AlarmBase block, ALM_STATE* alarm, bool active, ref IecString80 message, bool autoAck, bool autoConf,
 			bool reset, ref bool oldReset, ref bool sendEvent, ref ALM_ACK_CONF_REQUEST request, ref Any parameters, bool done)
 		{
@@ -140,6 +143,42 @@ namespace Evlarel.Iec.Alarms
 			oldReset = reset;
 			return done;
 		}
+		
+		/// <summary>
+		/// The cycle of ALM_REGISTER and ALM_REGISTER_PARAM, which differ only in where their PARAMETERS live.
+		/// Returns DONE.
+		/// </summary>
+		internal static unsafe bool Register(AlarmBase block, ALM_STATE* alarm, bool execute, ref bool oldExecute, ref IecString80 alarmId,
+			ref IecString80 alarmType, short severity, ref bool sendEvent, ref Any parameters, bool done)
+		{
+			// A rising EXECUTE starts the alarm's record afresh with ALARM_ID, ALARM_TYPE and
+			// SEVERITY and registers it, sent again each cycle until the alarm manager returns 0
+			// (DONE); a falling EXECUTE clears DONE and drops a pending registration, as in ALM_ACK.
+			if (execute == true && oldExecute == false)
+			{
+				alarm->Init();
+				IecStringEx.Copy(ref alarmId.s, ref alarm->ALARM_ID.s);
+				IecStringEx.Copy(ref alarmType.s, ref alarm->ALARM_TYPE.s);
+				alarm->SEVERITY = severity;
+				sendEvent = true;
+			}
+			else if (execute == false && oldExecute == true)
+			{
+				done = false;
+				sendEvent = false;
+			}
+			
+			if (sendEvent == true)
+			{
+				done = block.SendAddAlarm(ref *alarm, ref parameters) == 0;
+				
+				if (done == true)
+					sendEvent = false;
+			}
+			
+			oldExecute = execute;
+			return done;
+		}
 	}
 	#endregion
 	
@@ -162,7 +201,6 @@ namespace Evlarel.Iec.Alarms
 		[InitializationAttribute]
 		public void __Init()
 		{
-			this.ALARM_ID.ctor();
 		}
 		
 		[ExecutionAttribute]
@@ -201,6 +239,7 @@ namespace Evlarel.Iec.Alarms
 		
 		public ALM_CONF()
 		{
+			this.ALARM_ID.ctor();
 		}
 		
 		private bool oldEXECUTE;
@@ -317,32 +356,8 @@ namespace Evlarel.Iec.Alarms
 		[ExecutionAttribute]
 		public unsafe void __Process()
 		{
-			// A rising EXECUTE starts the alarm's record afresh with ALARM_ID, ALARM_TYPE and
-			// SEVERITY and registers it, sent again each cycle until the alarm manager returns 0
-			// (DONE); a falling EXECUTE clears DONE and drops a pending registration, as in ALM_ACK.
-			if (this.EXECUTE == true && this.oldEXECUTE == false)
-			{
-				this.ALARM->Init();
-				IecStringEx.Copy(ref this.ALARM_ID.s, ref this.ALARM->ALARM_ID.s);
-				IecStringEx.Copy(ref this.ALARM_TYPE.s, ref this.ALARM->ALARM_TYPE.s);
-				this.ALARM->SEVERITY = this.SEVERITY;
-				this.sendEvent = true;
-			}
-			else if (this.EXECUTE == false && this.oldEXECUTE == true)
-			{
-				this.DONE = false;
-				this.sendEvent = false;
-			}
-			
-			if (this.sendEvent == true)
-			{
-				this.DONE = SendAddAlarm(ref *this.ALARM, ref PARAMETERS) == 0;
-				
-				if (DONE == true)
-					this.sendEvent = false;
-			}
-			
-			this.oldEXECUTE = EXECUTE;
+			this.DONE = AlarmProcess.Register(this, this.ALARM, this.EXECUTE, ref this.oldEXECUTE, ref this.ALARM_ID, ref this.ALARM_TYPE,
+				this.SEVERITY, ref this.sendEvent, ref PARAMETERS, this.DONE);
 		}
 		
 		public ALM_REGISTER_PARAM()
@@ -393,32 +408,8 @@ namespace Evlarel.Iec.Alarms
 		[ExecutionAttribute]
 		public unsafe void __Process()
 		{
-			// A rising EXECUTE starts the alarm's record afresh with ALARM_ID, ALARM_TYPE and
-			// SEVERITY and registers it, sent again each cycle until the alarm manager returns 0
-			// (DONE); a falling EXECUTE clears DONE and drops a pending registration, as in ALM_ACK.
-			if (this.EXECUTE == true && this.oldEXECUTE == false)
-			{
-				this.ALARM->Init();
-				IecStringEx.Copy(ref this.ALARM_ID.s, ref this.ALARM->ALARM_ID.s);
-				IecStringEx.Copy(ref this.ALARM_TYPE.s, ref this.ALARM->ALARM_TYPE.s);
-				this.ALARM->SEVERITY = this.SEVERITY;
-				this.sendEvent = true;
-			}
-			else if (this.EXECUTE == false && this.oldEXECUTE == true)
-			{
-				this.DONE = false;
-				this.sendEvent = false;
-			}
-			
-			if (this.sendEvent == true)
-			{
-				this.DONE = SendAddAlarm(ref *this.ALARM, ref Parameter) == 0;
-				
-				if (DONE == true)
-					this.sendEvent = false;
-			}
-			
-			this.oldEXECUTE = EXECUTE;
+			this.DONE = AlarmProcess.Register(this, this.ALARM, this.EXECUTE, ref this.oldEXECUTE, ref this.ALARM_ID, ref this.ALARM_TYPE,
+				this.SEVERITY, ref this.sendEvent, ref Parameter, this.DONE);
 		}
 		
 		/// <summary>

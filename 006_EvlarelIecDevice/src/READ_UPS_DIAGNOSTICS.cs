@@ -110,7 +110,7 @@ namespace Evlarel.Iec.Device
                Log.Debug("Value: {0}", GetValue("Status.Ups.ChargeLevel"));
                // Each debug line makes a separate service call, so the charge level is queried
                // three times for every request.
-               Log.Debug("Type: {0}", GetValue("Status.Ups.ChargeLevel")?.GetType());
+               Log.Debug("Type: {0}", GetValue("Status.Ups.ChargeLevel").GetType());
               
                // The unboxing cast needs the boxed value to be exactly int. Any other type, or
                // null, throws and is caught below as an error.

@@ -132,6 +132,7 @@ namespace Evlarel.Iec.Ehmi
 					
 					serviceResultValue = (int) ret;
 					
+                    SetOutputs();
                 }
                 catch (global::System.Exception e)
                 {

@@ -152,6 +152,7 @@ namespace Evlarel.Iec.Ehmi
 					// GetServiceResult therefore reports as failures.
 					serviceResultValue = STATUS;
 					
+                    SetOutputs();
                 }
                 catch (global::System.Exception e)
                 {

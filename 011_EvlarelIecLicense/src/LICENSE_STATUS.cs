@@ -49,7 +49,7 @@ namespace Evlarel.Iec.License
 
     [Output]
     [DataType("INT")]
-    public short STATUS;
+    public int STATUS;
 
     // Internal variables
     private FbState fbState;
@@ -202,7 +202,8 @@ namespace Evlarel.Iec.License
     }
 
     /// <summary>
-    /// Not entered: ExecuteAsync hands its failures to StateWaiting like a result.
+    /// Entered only from ExecuteAsync. The outputs set before entering stay as they are, and REQ is
+    /// not read here.
     /// </summary>
     private void StateError()
     { }
@@ -250,7 +251,7 @@ namespace Evlarel.Iec.License
         this.ERROR = true;
       }
 
-      this.STATUS = (short)status;
+      this.STATUS = (int)status;
     }
 
     private void ResetOutputs()
@@ -259,7 +260,7 @@ namespace Evlarel.Iec.License
       this.DONE = false;
       this.BUSY = false;
       this.ERROR = false;
-      this.STATUS = (short)StatusCode.LicenseNotChecked;
+      this.STATUS = (int)StatusCode.LicenseNotChecked;
     }
 
     private void StartTimer()
@@ -325,10 +326,10 @@ namespace Evlarel.Iec.License
           Log.Error("LICENCE_STATUS Exception: {0}", ex);
 
           // Buffer FB outputs
-          this.transferStatus = StatusCode.ServiceException;
+          this.InternalFbError(StatusCode.ServiceException);
 
-          // StateWaiting takes the status over
-          this.serviceExecuted = true;
+          // Set next state
+          this.SetNextState(FbState.Error);
         }
       }
       else
@@ -337,10 +338,10 @@ namespace Evlarel.Iec.License
         Log.Error("LICENCE_STATUS: Failed to subscribe service!");
 
         // Buffer FB outputs
-        this.transferStatus = StatusCode.ServiceSubscriptionFailed;
+        this.InternalFbError(StatusCode.ServiceSubscriptionFailed);
 
-        // StateWaiting takes the status over
-        this.serviceExecuted = true;
+        // Set next state
+        this.SetNextState(FbState.Error);
       }
     }
   }

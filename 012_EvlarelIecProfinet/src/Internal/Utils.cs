@@ -113,7 +113,7 @@ namespace Evlarel.Iec.Profinet.Internal
                     Eclr.Pcos.TypeInfo.GetIecArrayProperty(stationName.pRuntimeTypeHandle, ref arrType, ref arrLen, ref ubound);
                     if (arrLen == 255)
                     {
-                        check = true;
+                        check = false;
                     }
                 }
             }
@@ -124,9 +124,7 @@ namespace Evlarel.Iec.Profinet.Internal
         public static unsafe void CopyStationName(Any stationName, ref string str)
         {
             var ptr = (IecStringEx*) stationName.pValue;
-            var name = Eclr.Pcos.TypeInfo.IsIecArray(stationName.pRuntimeTypeHandle)
-                ? new string((sbyte*) stationName.pValue, 0, 255).Split('\0')[0]
-                : new string((sbyte*) ptr->GetIecString());
+            var name = new string((sbyte*) ptr->GetIecString());
             str = String.Copy(name);
         }
 

@@ -248,7 +248,7 @@ namespace Evlarel.Iec.Sockets.IP
 		{
 			var impl = CacheFB.Instance.Udp(IN.Handle);
 			// The check is skipped for WHOLE_DATA because -1 cast to UInt32 is 0xFFFFFFFF and
-			// would always fail. For example, DATA_CNT 100 with a 64-byte DATA gives E_TooFewData.
+			// would always fail. For example, DATA_CNT 100 with a 64-byte DATA gives E_MessageSize4.
 			if (DATA.nLength < (UInt32)IN.SendLength && IN.SendLength != WHOLE_DATA)
 			{
 				Diag.SetResult(out result, Diag.Code.E_MessageSize4);
@@ -291,7 +291,7 @@ namespace Evlarel.Iec.Sockets.IP
 				else if (send_offset <= send_length)
 				{
 					// The destination is parsed on every call, so an invalid IP string raises an
-					// exception and gives E_SendTOError.
+					// exception and gives E_Send0.
 					EndPoint remoteTo = new IPEndPoint(utl.GetIpAddress(IN.DestinationIp), IN.DestinationPort);
 
 					Int32 count = impl.socket.SendTo(send_bytes, send_offset, send_length - send_offset, SocketFlags.None, remoteTo);
