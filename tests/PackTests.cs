@@ -26,7 +26,12 @@ namespace Tests
 
         private static PACK Pack<T>(T* src, string dst) where T : unmanaged
         {
-            PACK fb = new PACK { REQ = true, SRC = AnyOf(src), DST = Example.Values.NewAny(dst) };
+            return Pack(AnyOf(src), dst);
+        }
+
+        private static PACK Pack(Any src, string dst)
+        {
+            PACK fb = new PACK { REQ = true, SRC = src, DST = Example.Values.NewAny(dst) };
             fb.__Init();
             Cycles(fb.__Process, () => fb.DONE);
             return fb;
@@ -34,7 +39,12 @@ namespace Tests
 
         private static UNPACK Unpack<T>(Any packed, T* dst) where T : unmanaged
         {
-            UNPACK fb = new UNPACK { REQ = true, SRC = packed, DST = AnyOf(dst) };
+            return Unpack(packed, AnyOf(dst));
+        }
+
+        private static UNPACK Unpack(Any packed, Any dst)
+        {
+            UNPACK fb = new UNPACK { REQ = true, SRC = packed, DST = dst };
             fb.__Init();
             Cycles(fb.__Process, () => fb.DONE);
             return fb;
@@ -64,6 +74,31 @@ namespace Tests
             INT_INT_BYTE other = default;
             fb = Unpack(packed, &other);
             Assert.Equal((ErrorValues.NOTKONGRUENT, true, default(INT_INT_BYTE)), (fb.ERROR_ID, fb.ERROR, other));
+        }
+
+        [Fact]
+        public void PackUnpack_IecArrayAndString_TravelWhole()
+        {
+            // CNT: the 8-byte header, then INT[3] as 3 x 2 bytes, STRING[20] as its 4-byte header and 22 character bytes
+            foreach ((string type, string value, uint cnt) in new[] { ("INT[3]", "100,-2,300", 14u), ("STRING[20]", "hello", 34u) })
+            {
+                Any src = Example.Values.NewAny(type + ":" + value), dst = Example.Values.NewAny(type);
+                PACK pack = Pack(src, "BYTE[40]");
+                UNPACK fb = Unpack(pack.DST, dst);
+                Assert.Equal((cnt, ErrorValues.PACK_OK, Example.Values.Format(src)), (pack.CNT, fb.ERROR_ID, Example.Values.Format(dst)));
+            }
+        }
+
+        [Fact]
+        public void Unpack_RefusesAnotherVersionAndADataSizeBeyondSrc()
+        {
+            // a DINT's header (CRC 0x9DC1, 4 data bytes) with version 9, then with version 2 in a 10-byte SRC
+            foreach (string packed in new[] { "BYTE[12]:9,0,193,157,4,0,0,0,120,86,52,18", "BYTE[10]:2,0,193,157,4,0,0,0,120,86" })
+            {
+                int dst = 0;
+                UNPACK fb = Unpack(Example.Values.NewAny(packed), &dst);
+                Assert.Equal((ErrorValues.FORMATERR, true, 0), (fb.ERROR_ID, fb.ERROR, dst));
+            }
         }
 
         [Fact]

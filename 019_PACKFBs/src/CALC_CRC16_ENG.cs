@@ -914,7 +914,9 @@ namespace PACK_FBs
 
         /// <summary>
         /// Walks a type: an elementary one goes to elementaryCrcNCopy, a structure is walked field
-        /// by field at the field offsets, one nesting level deeper. Returns the running checksum.
+        /// by field at the field offsets, an IEC array element by element and an IEC (W)STRING as
+        /// its header and the characters after it, one nesting level deeper. Returns the running
+        /// checksum.
         /// </summary>
         public unsafe ushort getCRCAndCopy(nuint typeHandle, ref ushort crc, Jobs jobs)
         {
@@ -933,12 +935,41 @@ namespace PACK_FBs
             else if (this.checkAndIncrementNestingDepth())
             {
                 byte* pStruct = this.pData;
+                int fields = Eclr.TypeInfo.GetFieldAmount(typeHandle);
+                nuint elemType = 0;
+                int elements = 0;
+                int bound = 0;
 
-                for (int i = 0; i < Eclr.TypeInfo.GetFieldAmount(typeHandle) && this.err == ErrorValues.PACK_OK; i++)
+                // The type information of an IEC array reports only its Anchor, the first element.
+                if (Eclr.Pcos.TypeInfo.GetIecArrayProperty(typeHandle, ref elemType, ref elements, ref bound))
+                {
+                    fields = 0;
+
+                    for (int i = 0; i < elements && this.err == ErrorValues.PACK_OK; i++)
+                    {
+                        this.pData = pStruct + i * Eclr.TypeInfo.GetSize(elemType);
+                        this.getCRCAndCopy(elemType, ref crc, jobs);
+                    }
+                }
+
+                for (int i = 0; i < fields && this.err == ErrorValues.PACK_OK; i++)
                 {
                     nuint field = Eclr.TypeInfo.GetFieldInfo(typeHandle, i);
                     this.pData = pStruct + Eclr.FieldInfo.GetOffset(field);
                     this.getCRCAndCopy(Eclr.FieldInfo.GetTypeInfo(field), ref crc, jobs);
+                }
+
+                // The type information of an IEC (W)STRING reports only its 4-byte header s; the
+                // characters follow it to the end of the layout, one byte each (WSTRING: 16 bits).
+                if (Eclr.Pcos.TypeInfo.IsIecString(typeHandle) || Eclr.Pcos.TypeInfo.IsIecWString(typeHandle))
+                {
+                    int charSize = Eclr.Pcos.TypeInfo.IsIecWString(typeHandle) ? sizeof(ushort) : sizeof(byte);
+
+                    for (int i = sizeof(IecStringEx); i + charSize <= Eclr.TypeInfo.GetSize(typeHandle) && this.err == ErrorValues.PACK_OK; i += charSize)
+                    {
+                        this.pData = pStruct + i;
+                        this.elementaryCrcNCopy(charSize == sizeof(byte) ? ElemType.Uint8 : ElemType.Uint16, charSize, ref crc, jobs);
+                    }
                 }
 
                 this.nDepth--;
@@ -1213,7 +1244,18 @@ namespace PACK_FBs
         {
             PackStru* pHead = (PackStru*)this.unPackInst.pvPackedData.pValue;
             this.unPackInst.err = ErrorValues.PACK_OK;
-            this.UnPackData((byte*)(pHead + 1), (byte*)this.unPackInst.pvData.pValue, pHead->usTypeCRC);
+
+            // Only a header as PACK writes it, whose data lies within SRC, is unpacked.
+            if (this.unPackInst.pvPackedData.nLength < sizeof(PackStru)
+            || pHead->usVer != Version.firstVer
+            || pHead->ulDataSize > this.unPackInst.pvPackedData.nLength - sizeof(PackStru))
+            {
+                this.unPackInst.err = ErrorValues.FORMATERR;
+            }
+            else
+            {
+                this.UnPackData((byte*)(pHead + 1), (byte*)this.unPackInst.pvData.pValue, pHead->usTypeCRC, pHead->ulDataSize);
+            }
 
             this.tempError = this.unPackInst.err;
             this.unPackInst.inUse = false;
@@ -1224,7 +1266,8 @@ namespace PACK_FBs
         unsafe ushort UnPackData(
             byte* pPackedData,
             byte* pData,
-            UInt16 crcOfBuffer)
+            UInt16 crcOfBuffer,
+            UInt32 sizeOfBuffer)
         {
             bool isElementary;
             ElemType memberType;
@@ -1247,7 +1290,10 @@ namespace PACK_FBs
                     Jobs.FUNPACK | Jobs.CRC16
                     );
 
-                if (crcCalculated == crcOfBuffer)
+                // The first pass moved pPackD by the packed size of DST, which must be the
+                // header's data size, so the copy pass reads nothing beyond it.
+                if (crcCalculated == crcOfBuffer
+                && this.unPackInst.pPackD - pPackedData == sizeOfBuffer)
                 {
                     crcRet = crcCalculated;
                     // The pointers were moved by the first pass, so they must be reset to the
@@ -1263,8 +1309,9 @@ namespace PACK_FBs
                 }
                 else
                 {
-                    // A checksum mismatch means the packed buffer was built from a different type
-                    // layout than DST. Nothing is copied in that case, and crcRet stays 0.
+                    // A checksum or size mismatch means the packed buffer was built from a
+                    // different type layout than DST. Nothing is copied in that case, and crcRet
+                    // stays 0.
                     this.unPackInst.err = ErrorValues.NOTKONGRUENT;
                 }
             }
