@@ -1,10 +1,10 @@
 // Stand-in for the controller firmware's PCP service (the fieldbus parameter channel): the
 // communication references CR2 to CR4 are offered; PcpInitiate opens one, PcpAbort closes it, and
 // PcpRead / PcpWrite reach the object dictionary behind an open one by index and subindex (a write
-// stores, a read gives it back). A reference not offered or not open gives the service error
+// stores, a read gives it back); PcpIdentify names the device behind an open one and PcpStatus
+// reports it ready and operational. A reference not offered or not open gives the service error
 // 0x488D (additional code NotOffered / NotOpen); an object never written gives 0x0607 (access:
 // object does not exist).
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using Evlarel.Io.Interbus.Services;
@@ -59,8 +59,26 @@ namespace DeviceStub
             }
         }
 
-        public IdentifyResult PcpIdentify(byte communicationReference, byte invokeId) { throw new NotSupportedException(); }
-        public StatusResult PcpStatus(byte communicationReference, byte invokeId) { throw new NotSupportedException(); }
+        public IdentifyResult PcpIdentify(byte communicationReference, byte invokeId)
+        {
+            lock (open)
+            {
+                if (!open.Contains(communicationReference))
+                    return new IdentifyResult { Result = ServiceError, AdditionalCode = offered.Contains(communicationReference) ? NotOpen : NotOffered };
+                return new IdentifyResult { VendorName = "Evlarel", ModelName = "PCP device CR" + communicationReference, Revision = "1" };
+            }
+        }
+
+        /// <summary>An open reference's device is ready for communication (logical status 0) and operational (physical status 0).</summary>
+        public StatusResult PcpStatus(byte communicationReference, byte invokeId)
+        {
+            lock (open)
+            {
+                if (!open.Contains(communicationReference))
+                    return new StatusResult { Result = ServiceError, AdditionalCode = offered.Contains(communicationReference) ? NotOpen : NotOffered };
+                return new StatusResult { LocalDetail = new byte[0] };
+            }
+        }
 
         private static InterbusResult Error(ushort additional) { return new InterbusResult { Result = ServiceError, AdditionalErrorInfo = additional }; }
     }
