@@ -1,7 +1,8 @@
 // Stand-in for the controller firmware's device identity validator: the identity certificate is
 // the one in the identity store of that name (a folder under DEVICE_STORE_ROOT, default "stores"
-// beside the program, holding a .pfx or a .pem with its key); its chain is built against the
-// trusted PEM certificates given, and its subject, common name and serial number are answered.
+// beside the program, holding a .pfx or a .pem with its key; a key that is not the certificate's, or
+// none, gives VerificationFailureKeyMismatch); its chain is built against the trusted PEM
+// certificates given, and its subject, common name and serial number are answered.
 using System;
 using System.IO;
 using System.Linq;
@@ -25,7 +26,12 @@ namespace DeviceStub
             string file = Directory.Exists(store) ? Directory.GetFiles(store).Where(f => f.EndsWith(".pfx") || f.EndsWith(".pem")).OrderBy(f => f).FirstOrDefault() : null;
             if (file == null)
                 return new IdentityValidationResult { Error = IdentityValidationError.ArgumentExceptionUnknownIdentity };
-            using X509Certificate2 identity = file.EndsWith(".pfx") ? X509CertificateLoader.LoadPkcs12FromFile(file, null) : X509Certificate2.CreateFromPemFile(file);
+            X509Certificate2 loaded;
+            try { loaded = file.EndsWith(".pfx") ? X509CertificateLoader.LoadPkcs12FromFile(file, null) : X509Certificate2.CreateFromPemFile(file); }
+            catch (Exception e) when (e is CryptographicException || e is ArgumentException) { loaded = null; }
+            using X509Certificate2 identity = loaded;
+            if (identity == null || !identity.HasPrivateKey)
+                return new IdentityValidationResult { Error = IdentityValidationError.VerificationFailureKeyMismatch };
             using X509Chain chain = new X509Chain();
             chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
             chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
