@@ -14,7 +14,8 @@ namespace DeviceStub
         public static readonly (uint Id, ProfinetAddress Address)[] Submodules =
         {
             (0x1001, Address("io-1", 1, 1)), (0x1002, Address("io-1", 2, 1)),
-            (0x2001, Address("io-2", 1, 1)), (0x3001, Address("io-3", 1, 1)),
+            (0x2001, Address("io-2", 1, 1)), (0x2002, Address("io-2", 2, 1)), (0x2003, Address("io-2", 2, 2)),
+            (0x3001, Address("io-3", 1, 1)),
         };
 
         /// <summary>Status of a call naming a station, an address or an id that is not configured.</summary>
@@ -24,7 +25,5 @@ namespace DeviceStub
         {
             return new ProfinetAddress { StationName = station, Instance = 1, Device = 0x0100, Vendor = 0x0100, Api = 0, Slot = slot, Subslot = subslot };
         }
-
-        public static bool IsStation(string name) { return System.Array.IndexOf(Names, name) >= 0; }
     }
 }
