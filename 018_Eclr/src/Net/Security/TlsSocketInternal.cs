@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Security;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Eclr.Net.Security
@@ -16,7 +17,10 @@ namespace Eclr.Net.Security
     /// a GCHandle of the socket's state. Sockets are non-blocking: a call that cannot finish at
     /// once sets WouldBlock, a pending Connect then reports IsConnected. InitClient/InitServer
     /// start the handshake and report WouldBlock until it ends, then Success, ConnectionAborted
-    /// (handshake failed) or InvalidArgument (store or cipher list not usable). A store name is a
+    /// (handshake failed) or InvalidArgument (store or cipher list not usable). Send over TLS hands
+    /// the data to a background write and answers WouldBlock while that write is not done; Close
+    /// sends close_notify in the background. The handshake, reads and writes run on the layer's own
+    /// threads, not the thread pool's (the blocks' loops hold pool threads). A store name is a
     /// folder under DEVICE_STORE_ROOT (default: "stores" beside the program): a trust store holds
     /// CA certificates (.pem/.crt), an identity store a certificate with its key (.pfx or .pem).
     /// The cipher list names TlsCipherSuite members, split by ':' or ','. SendTo and ReceiveFrom
@@ -29,6 +33,7 @@ namespace Eclr.Net.Security
             internal Socket S;
             internal SslStream Ssl;
             internal Task Auth;
+            internal Task Write;        // the TLS write in flight
             internal string Ciphers;
             internal List<byte> In;     // decrypted bytes not yet received; set once TLS is up
             internal bool Closed;
@@ -68,8 +73,18 @@ namespace Eclr.Net.Security
             if (socketInfo.SocketHandle == null) return false;
             GCHandle g = GCHandle.FromIntPtr((IntPtr)socketInfo.SocketHandle);
             State h = (State)g.Target;
-            h.Ssl?.Dispose();
-            h.S.Dispose();
+            if (h.Ssl == null) h.S.Dispose();
+            else Run(() =>
+            {
+                try
+                {
+                    // close_notify after the write in flight, then FIN; a write stuck for a second goes with the link
+                    if (h.Auth.IsCompletedSuccessfully && (h.Write == null || h.Write.Wait(1000)) && h.Ssl.ShutdownAsync().Wait(1000)) h.S.Shutdown(SocketShutdown.Both);
+                }
+                catch (Exception) { }
+                h.Ssl.Dispose();
+                h.S.Dispose();
+            });
             g.Free();
             socketInfo.SocketHandle = null;
             return true;
@@ -91,7 +106,10 @@ namespace Eclr.Net.Security
             try
             {
                 if (h.In == null) return h.S.Send(new ReadOnlySpan<byte>(buffer, length));
-                h.Ssl.Write(new ReadOnlySpan<byte>(buffer, length));
+                if (h.Write != null && !h.Write.IsCompleted) throw new SocketException((int)SocketError.WouldBlock);
+                h.Write?.GetAwaiter().GetResult(); // an earlier write's failure
+                byte[] data = new ReadOnlySpan<byte>(buffer, length).ToArray();
+                h.Write = Run(() => h.Ssl.Write(data));
                 return length;
             }
             catch (Exception e) { return Fail(ref socketInfo, e); }
@@ -261,8 +279,13 @@ namespace Eclr.Net.Security
 
         private static SslStream Start(State h)
         {
-            h.S.Blocking = true; // NetworkStream's rule; the handshake and reads run asynchronously
+            h.S.Blocking = true; // NetworkStream's rule; the handshake, reads and writes run on their own threads
             return h.Ssl = new SslStream(new NetworkStream(h.S, false));
+        }
+
+        private static Task Run(Action work)
+        {
+            return Task.Factory.StartNew(work, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
         }
 
         private static CipherSuitesPolicy Ciphers(State h)
@@ -277,16 +300,16 @@ namespace Eclr.Net.Security
             else if (h.In == null)
             {
                 h.In = new List<byte>();
-                Read(h);
+                Run(() => Read(h));
             }
         }
 
-        private static async void Read(State h)
+        private static void Read(State h)
         {
             byte[] buffer = new byte[16384];
             try
             {
-                for (int n; (n = await h.Ssl.ReadAsync(buffer, 0, buffer.Length)) > 0;)
+                for (int n; (n = h.Ssl.Read(buffer, 0, buffer.Length)) > 0;)
                     lock (h) { h.In.AddRange(new ArraySegment<byte>(buffer, 0, n)); }
             }
             catch (Exception) { }
@@ -310,7 +333,8 @@ namespace Eclr.Net.Security
                         // No host name: the name is not checked.
                         RemoteCertificateValidationCallback = (s, c, ch, errors) => (errors & ~(string.IsNullOrEmpty(hostName) ? SslPolicyErrors.RemoteCertificateNameMismatch : 0)) == 0,
                     };
-                    h.Auth = Start(h).AuthenticateAsClientAsync(options);
+                    SslStream ssl = Start(h);
+                    h.Auth = Run(() => ssl.AuthenticateAsClient(options));
                 }
                 catch (Exception) { socketInfo.ErrorCode = (int)SocketError.InvalidArgument; return; }
             }
@@ -334,7 +358,8 @@ namespace Eclr.Net.Security
                         CertificateChainPolicy = Trust(trustStoreName),
                         CipherSuitesPolicy = Ciphers(h),
                     };
-                    h.Auth = Start(h).AuthenticateAsServerAsync(options);
+                    SslStream ssl = Start(h);
+                    h.Auth = Run(() => ssl.AuthenticateAsServer(options));
                 }
                 catch (Exception) { socketInfo.ErrorCode = (int)SocketError.InvalidArgument; return; }
             }
