@@ -47,6 +47,8 @@ namespace Example
             }
             if (blocks.Count == 0) throw new ArgumentException("usage: [--cycles N] BLOCK NAME=value ... [BLOCK2 ...]");
 
+            // The runtime's thread pool has a thread ready for each block's work that waits in it.
+            ThreadPool.SetMinThreads(64, 64);
             DeviceStub.Device.Start();
             Domain("OnSetupPlc", false);
             try
