@@ -17,6 +17,14 @@ namespace Tests
             Assert.Equal(new[] { "0" }, Run.Values(Run.Host("--cycles", "3", "GET_MICROSECONDS", "EXECUTE=FALSE"), "RESULT"));
         }
 
+        [Fact]
+        public unsafe void HelperMove_KeepsTheSourceWhereTheRangesOverlap()
+        {
+            byte[] b = { 1, 2, 3, 4, 5 };
+            fixed (byte* p = b) Eclr.Helper.Move(p + 1, p, 4);
+            Assert.Equal(new byte[] { 1, 1, 2, 3, 4 }, b);
+        }
+
         private static bool Entry(string name, params object[] args)
         {
             return (bool)typeof(EvlarelDomain).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);

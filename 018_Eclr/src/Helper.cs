@@ -80,14 +80,14 @@ namespace Eclr
         }
 
         /// <summary>
-        /// Delegates to the forward copy, so it has the same overlap behaviour as Copy.
+        /// Copies as if through a temporary buffer, so overlapping ranges keep the source's bytes.
         /// </summary>
         public static unsafe void Move(
             void                  * dst,
             void                  * src,
             uint    size)
         {
-            Copy(dst, src, size);
+            Buffer.MemoryCopy(src, dst, size, size);
         }
 
         /// <summary>

@@ -475,10 +475,9 @@ namespace Eclr
             {
              	fixed (byte* p = m_utf8Path)
                 {
-			      // new string(sbyte*) stops at the first zero byte and decodes with the system's
-			      // default code page, not UTF-8. A string passed to the first constructor that
-			      // contains a '\0' is cut at that point.
-			      string accessPath = new string((sbyte*)p);
+			      // The path stops at the first zero byte and is decoded as UTF-8. A string passed
+			      // to the first constructor that contains a '\0' is cut at that point.
+			      string accessPath = Marshal.PtrToStringUTF8((IntPtr)p);
 	                  if (m_parent == null)
 	                    {
 	                        return accessPath;
@@ -500,7 +499,7 @@ namespace Eclr
             {
                     fixed (byte* p = m_utf8Path)
                     {
-                        return new string((sbyte*)p);
+                        return Marshal.PtrToStringUTF8((IntPtr)p);
                     }
             }
         }

@@ -817,7 +817,7 @@ namespace Eclr.Net.Security
             int receiveStarted = System.Environment.TickCount;
             int localSize = 0;
 
-            fixed (byte* localBuffer = &buffer[offset])
+            fixed (byte* localBuffer = buffer.AsSpan(offset))
             {
                 while (true)
                 {
@@ -951,7 +951,7 @@ namespace Eclr.Net.Security
 
                 // The buffer is pinned only for the single native call, so it is not pinned during
                 // the sleep between attempts.
-                fixed (byte* localBuffer = &buffer[offset])
+                fixed (byte* localBuffer = buffer.AsSpan(offset))
                 {
                     sendSize = TlsSocketInternal.Send(ref this.socketInfo, localBuffer + sendedBytes, size - sendedBytes);
                 }
@@ -1191,6 +1191,11 @@ namespace Eclr.Net.Security
         public void SetCipherList(string cipherList)
         {
             TlsSocketInternal.SetCipherList(ref this.socketInfo, cipherList);
+
+            if (this.socketInfo.ErrorCode != (int)SocketError.Success)
+            {
+                throw new SocketException(this.socketInfo.ErrorCode);
+            }
         }
 
         #endregion
