@@ -391,8 +391,12 @@ namespace Evlarel.Iec.Axioline
         catch (Exception e)
         {
           Log.Error("AX_CONTROL Exception: {0}", e);
-          InternalFbError(AxControlStatus.InternalError);
-          SetNextState(FbState.Done);
+          // The error goes to the cycle as a result does, and StateWaiting reports it.
+          if (fbState == FbState.Waiting)
+          {
+            this.transferStatus = (UInt16)AxControlStatus.InternalError;
+            serviceExecuted = true;
+          }
         }
       }
 

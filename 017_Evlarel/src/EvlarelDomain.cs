@@ -319,12 +319,12 @@ namespace Evlarel
             try
             {
                 // The field is read twice, once for the null check and once for the call. A remove
-                // on another thread between the two reads could leave it null.
+                // on another thread between the two reads leaves it null, and ?. skips the call then.
                 if (instance.loadPlc != null)
                 {
                     // Subscribers run in subscription order. An exception stops the handlers after
                     // the one that threw, so those never see this notification.
-                    instance.loadPlc(instance, new PlcChangeArgs(isChanging));
+                    instance.loadPlc?.Invoke(instance, new PlcChangeArgs(isChanging));
                 }
             }
             catch (Exception ex)
@@ -349,7 +349,7 @@ namespace Evlarel
             {
                 if (instance.setupPlc != null)
                 {
-                    instance.setupPlc(instance, new PlcChangeArgs(isChanging));
+                    instance.setupPlc?.Invoke(instance, new PlcChangeArgs(isChanging));
                 }
             }
             catch (Exception ex)
@@ -372,7 +372,7 @@ namespace Evlarel
             {
                 if (instance.startPlc != null)
                 {
-                    instance.startPlc(instance, new PlcStartArgs(startKind));
+                    instance.startPlc?.Invoke(instance, new PlcStartArgs(startKind));
                 }
             }
             catch (Exception ex)
@@ -395,7 +395,7 @@ namespace Evlarel
             {
                 if (instance.stopPlc != null)
                 {
-                    instance.stopPlc(instance, EventArgs.Empty);
+                    instance.stopPlc?.Invoke(instance, EventArgs.Empty);
                 }
             }
             catch (Exception ex)
@@ -417,7 +417,7 @@ namespace Evlarel
             {
                 if (instance.resetPlc != null)
                 {
-                    instance.resetPlc(instance, new PlcChangeArgs(isChanging));
+                    instance.resetPlc?.Invoke(instance, new PlcChangeArgs(isChanging));
                 }
             }
             catch (Exception ex)
@@ -440,7 +440,7 @@ namespace Evlarel
             {
                 if (instance.unloadPlc != null)
                 {
-                    instance.unloadPlc(instance, new PlcChangeArgs(isChanging));
+                    instance.unloadPlc?.Invoke(instance, new PlcChangeArgs(isChanging));
                 }
             }
             catch (Exception ex)
@@ -464,7 +464,7 @@ namespace Evlarel
                 {
                     // Handlers receive null as the event args and must not dereference e.
                     // GetIsChanging returns false for null.
-                    instance.initExceptionTask(instance, null);
+                    instance.initExceptionTask?.Invoke(instance, null);
                 }
             }
             catch (Exception ex)

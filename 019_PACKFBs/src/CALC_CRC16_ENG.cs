@@ -561,7 +561,7 @@ namespace PACK_FBs
             this.packInst.pData = pData;
 
             // The type of SRC decides how the data is walked. A type that checkType rejects is
-            // reported as PBUFF2SMALL.
+            // reported as TYPEERR, as UNPACK does.
             memberType = (ElemType)Eclr.TypeInfo.GetType(this.packInst.pvData.pRuntimeTypeHandle);
 
             if (this.packInst.checkType(memberType, out sizeOfType, out isElementary))
@@ -572,7 +572,7 @@ namespace PACK_FBs
             else
             {
 
-                this.packInst.err = ErrorValues.PBUFF2SMALL;
+                this.packInst.err = ErrorValues.TYPEERR;
             }
 
             return crcRet;
