@@ -39,11 +39,13 @@ namespace Tests
                 "PCP_CONNECT", "EN_C=@1.NDR", "PARTNER=STRING[8]:CR3", "ADD_ERROR=WORD[7]",
                 "PCP_CONNECT", "EN_C=TRUE", "PARTNER=STRING[8]:CR2", "ADD_ERROR=WORD[7]",
                 "PCP_CONNECT", "EN_C=TRUE", "PARTNER=STRING[8]:CR9", "ADD_ERROR=WORD[7]",
+                "PCP_CONNECT", "EN_C=@1.NDR", "PARTNER=STRING[8]:XX", "ADD_ERROR=WORD[7]",
                 "PCP_READ", "ID=3", "VAR_1=WORD[2]", "RD_1=BYTE[2]", "ADD_ERROR=WORD[2]");
             Assert.Equal(new[] { "FALSE", "TRUE", "FALSE" }, Run.Values(Run.Of(lines, 2), "VALID"));
             Assert.Equal(new[] { "0", "3", "0" }, Run.Values(Run.Of(lines, 2), "ID"));
             Assert.Equal(("TRUE", "2"), (Run.Last(Run.Of(lines, 3), "VALID"), Run.Last(Run.Of(lines, 3), "ID")));
             Assert.Equal(("TRUE", "[18573, 1, 0, 0, 0, 0, 0]"), (Run.Last(Run.Of(lines, 4), "ERROR"), Run.Last(Run.Of(lines, 4), "ADD_ERROR")));
+            Assert.Equal(new[] { "FALSE", "TRUE" }, Run.Values(Run.Of(lines, 5), "ERROR")); // the abort's invalid PARTNER too
             lines = Run.Host("--cycles", "150", "PCP_READ", "REQ=TRUE", "ID=3", "VAR_1=WORD[2]", "RD_1=BYTE[2]", "ADD_ERROR=WORD[2]");
             Assert.Equal("[18573, 2]", Run.Last(lines, "ADD_ERROR"));
         }
@@ -55,9 +57,11 @@ namespace Tests
                 "PCP_CONNECT", "EN_C=TRUE", "PARTNER=STRING[8]:CR2", "ADD_ERROR=WORD[7]",
                 "PCP_WRITE", "REQ=@1.VALID", "ID=@1.ID", "DATA_CNT=4", "VAR_1=WORD[2]:16#5FFF,1", "SD_1=BYTE[4]:16#DE,16#AD,16#BE,16#EF", "ADD_ERROR=WORD[2]",
                 "PCP_READ", "REQ=@2.DONE", "ID=@1.ID", "VAR_1=WORD[2]:16#5FFF,1", "RD_1=BYTE[6]", "ADD_ERROR=WORD[2]",
-                "PCP_READ", "REQ=@3.NDR", "ID=@1.ID", "VAR_1=WORD[2]:16#5FFF,2", "RD_1=BYTE[6]", "ADD_ERROR=WORD[2]");
+                "PCP_READ", "REQ=@3.NDR", "ID=@1.ID", "VAR_1=WORD[2]:16#5FFF,1", "RD_1=WORD[2]", "ADD_ERROR=WORD[2]",
+                "PCP_READ", "REQ=@4.NDR", "ID=@1.ID", "VAR_1=WORD[2]:16#5FFF,2", "RD_1=BYTE[6]", "ADD_ERROR=WORD[2]");
             Assert.Equal(("4", "[DE AD BE EF 00 00]"), (Run.Last(Run.Of(lines, 3), "DATA_CNT"), Run.Last(Run.Of(lines, 3), "RD_1")));
-            Assert.Equal(("TRUE", "[1543, 0]"), (Run.Last(Run.Of(lines, 4), "ERROR"), Run.Last(Run.Of(lines, 4), "ADD_ERROR")));
+            Assert.Equal("[57005, 48879]", Run.Last(Run.Of(lines, 4), "RD_1")); // four bytes fill two words
+            Assert.Equal(("TRUE", "[1543, 0]"), (Run.Last(Run.Of(lines, 5), "ERROR"), Run.Last(Run.Of(lines, 5), "ADD_ERROR")));
         }
 
         [Fact]

@@ -338,8 +338,8 @@ namespace Evlarel.Iec.Interbus
     {
      bool sizesAreOk = false;
 
-     // DATA_CNT counts bytes and must be 1 to the SD_1 element count; zero or negative is rejected.
-     if ((this.DATA_CNT > 0) && (this.DATA_CNT <= this.sd1BufferLength))
+     // DATA_CNT counts bytes and must be 1 to the SD_1 size in bytes (two a word); zero or negative is rejected.
+     if ((this.DATA_CNT > 0) && (this.DATA_CNT <= (this.sd1TypeCode == TypeCode.UInt16 ? 2 : 1) * this.sd1BufferLength))
      {
        // CopyAnyToWordArray replaces this array with a new one of var1Length words.
        ushort[] transferObjectAddress = new ushort[1];

@@ -328,7 +328,7 @@ namespace Evlarel.Iec.Interbus
         {
             // The function block is not yet able to set an ID that would come close to the IEC spec.
             // Should the return code indicate an error, the ID is set to 0 for now.
-            if (this.serviceType == PcpConnectServiceType.Initiate || this.serviceType == PcpConnectServiceType.None)
+            if (this.serviceType == PcpConnectServiceType.Initiate || this.serviceType == PcpConnectServiceType.None || status[0] != 0)
             {
                 if (status[0] == 0)
                 {
@@ -347,8 +347,8 @@ namespace Evlarel.Iec.Interbus
             }
             else if (this.serviceType == PcpConnectServiceType.Abort)
             {
-                // A completed abort clears VALID and ID and reports no error, even though the
-                // status array is not checked.
+                // A completed abort clears VALID and ID and reports no error; a failed one is
+                // reported by the error branch above.
                 this.VALID = false;
                 this.ERROR = false;
                 this.ID = 0;

@@ -292,9 +292,9 @@ namespace Evlarel.Iec.Interbus
             }
             else
             {
-                // This compares the number of received bytes with the RD_1 length found by
-                // CheckTypes. On overflow, RD_1 is left unchanged and DATA_CNT stays 0.
-                if (this.transferOutData.Length > this.rd1BufferLength)
+                // This compares the number of received bytes with the RD_1 size in bytes (two a
+                // word). On overflow, RD_1 is left unchanged and DATA_CNT stays 0.
+                if (this.transferOutData.Length > (this.rd1TypeCode == TypeCode.UInt16 ? 2 : 1) * this.rd1BufferLength)
                 {
                     this.NDR = false;
                     this.ERROR = true;
@@ -417,8 +417,13 @@ namespace Evlarel.Iec.Interbus
                 {
                     Log.Error("PCP_READ Exception: {0}", e);
 
-                    InternalFbError(IbStatusCode.FbError, IbStatusCode.InternalError);
-                    SetNextState(FbState.Done);
+                    // The error goes to the cycle as a result does, and StateWaiting reports it.
+                    if (this.fbState == FbState.Waiting)
+                    {
+                        this.transferResult.Result = (UInt16)IbStatusCode.FbError;
+                        this.transferResult.AdditionalErrorInfo = (UInt16)IbStatusCode.InternalError;
+                        this.serviceExecuted = true;
+                    }
                 }
             }
             else
