@@ -321,8 +321,9 @@ namespace Evlarel.Iec.Profinet
                 try
                 {
                     ArDifference dcompareResult = service.GetDifference(AR_USER_ID);
-                    // A result for a different user ID is dropped, and the previous buffer
-                    // contents are used in its place.
+                    // A result for a different user ID is dropped, and the buffer is left empty, so
+                    // no earlier differences are given out as current.
+                    moduleDifferenceBuffer = new ArDifference();
                     if(dcompareResult.ARUserID == AR_USER_ID)
                     {
                         moduleDifferenceBuffer = dcompareResult;
