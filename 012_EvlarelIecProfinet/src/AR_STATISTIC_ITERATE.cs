@@ -263,7 +263,7 @@ namespace Evlarel.Iec.Profinet
 
         /// <summary>
         /// Passing false returns at once with a failed try instead of blocking; only the service
-        /// thread passes true.
+        /// and update threads pass true.
         /// </summary>
         private Boolean EnterSync(Boolean blockingWait)
         {
@@ -377,7 +377,9 @@ namespace Evlarel.Iec.Profinet
 
         private void ClearStatisticList()
         {
+            EnterSync(true);
             statisticList.Clear();
+            this.LeaveSync();
         }
 
         private void InitializeThread()
@@ -422,8 +424,10 @@ namespace Evlarel.Iec.Profinet
                     // after a reset, changes the counter without setting CHANGED_VALUE.
                     if (newValue > 0)
                     {
+                        EnterSync(true);
                         this.CHANGED_VALUE = true;
                         this.newStatisticAvailable = true;
+                        this.LeaveSync();
                     }
                 }
             }
@@ -488,8 +492,16 @@ namespace Evlarel.Iec.Profinet
                 {
                     // The service and local list are cleared together, so cached entries from
                     // before the reset are never handed out.
-                    service.Reset();
-                    ClearStatisticList();
+                    try
+                    {
+                        service.Reset();
+                        ClearStatisticList();
+                    }
+                    catch (Exception e)
+                    {
+                        Log.Error("Exception in AR_STATISTIC_ITERATE: {0}", e);
+                        SetStatus(StatusCode.InternalError);
+                    }
                 }
 
             }
