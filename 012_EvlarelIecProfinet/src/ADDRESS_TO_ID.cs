@@ -190,6 +190,7 @@ namespace Evlarel.Iec.Profinet
             {
                 if (oldFbState == FbState.Error)
                 {
+                    ResetOutputs();
                     SetNextState(FbState.Idle);
                     return;
                 }

@@ -182,6 +182,7 @@ namespace Evlarel.Iec.Profinet
             {
                 if(currentState == FbState.Error)
                 {
+                    ResetOutputs();
                     SetNextState(FbState.Idle);
                 }
                 else

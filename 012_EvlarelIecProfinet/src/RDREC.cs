@@ -328,7 +328,7 @@ namespace Evlarel.Iec.Profinet
         {
             // The data is copied only if both RECORD and MLEN can hold the received length.
             // Otherwise RECORD is left unchanged and InvalidLength is reported.
-            if ((bufferLength >= transferRecvBuffer.Length) && (bufferLength >= MLEN))
+            if ((bufferLength >= transferRecvBuffer.Length) && (MLEN >= transferRecvBuffer.Length))
             {
                 Utils.CopyByteArrayToAny(RECORD, transferRecvBuffer);
                 LEN = (short)transferRecvBuffer.Length;

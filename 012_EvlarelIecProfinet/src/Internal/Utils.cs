@@ -652,7 +652,7 @@ namespace Evlarel.Iec.Profinet.Internal
 
         private static bool CheckSubmoduleStructArray(nuint rthndl, ref int arrayLength)
         {
-            var check = true;
+            var check = false;
             nuint arrayType = 0;
             if (Eclr.Pcos.TypeInfo.IsIecArray(rthndl))
             {
