@@ -75,6 +75,17 @@ namespace Tests
         }
 
         [Fact]
+        public void ArStatisticIterate_ReadsMissedFramesGlobal_AfterThePlcIsStoppedAndStartedAgain()
+        {
+            var block = new Evlarel.Iec.Profinet.AR_STATISTIC_ITERATE();
+            block.__Init();
+            Run.Host("--cycles", "2", "AR_STATISTIC_ITERATE");
+            Device.Service<ProfinetArStatisticService>().MissFrames("io-3", 1);
+            Run.Host("--cycles", "50", "AR_STATISTIC_ITERATE");
+            Assert.Equal(Device.Service<ProfinetArStatisticService>().ReadMissedFramesGlobal(), block.MISSED_FRAMES_GLOBAL);
+        }
+
+        [Fact]
         public void GetModuleDiffBlock_GivesOneModulePerRequest_WhileMoreAreAvailable_AndArUserId0IsF009()
         {
             string[] lines = Run.Host("--cycles", "60", "AR_STATISTIC_SINGLE", "REQ=TRUE", "STAT_NAME=io-1",
