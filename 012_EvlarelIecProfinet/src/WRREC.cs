@@ -335,8 +335,12 @@ namespace Evlarel.Iec.Profinet
                 {
                     Log.Error("WRREC Exception: {0}", e);
 
-                    InternalFbError(StatusCode.InternalError);
-                    SetNextState(FbState.Done);
+                    // The error goes to the cycle as a result does, and StateWaiting reports it.
+                    if (fbState == FbState.Waiting)
+                    {
+                        transferResult = new RecordResult { ErrorCode1 = (byte)((ushort)StatusCode.InternalError >> 8), ErrorCode2 = (byte)((ushort)StatusCode.InternalError & 0xFF) };
+                        serviceExecuted = true;
+                    }
                 }
             }
             else
