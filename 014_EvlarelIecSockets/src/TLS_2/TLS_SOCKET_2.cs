@@ -354,10 +354,12 @@ namespace Evlarel.Iec.Sockets.TLS_2
 
 				this.BUSY = true;
 				this.SetACTIVE(false);
+				// A START_TLS still held high asks for TLS on the new socket.
+				this.m_START_TLS = false;
 				this.StartListen();
 			}
 
-			if (!m_socket.IsEstablished())
+			if (m_socket != null && !m_socket.IsEstablished())
 			{
 				// Poll.
 				m_socket.ProcessAccepting();
@@ -428,10 +430,11 @@ namespace Evlarel.Iec.Sockets.TLS_2
 				this.BUSY = true;
 				this.USED_PORT = 0;
 				this.SetACTIVE(false);
+				this.m_START_TLS = false;
 				this.StartConnect();
 			}
 
-			if (!m_socket.IsEstablished())
+			if (m_socket != null && !m_socket.IsEstablished())
 			{
 				// Async poll.
 				m_socket.ProcessConnectingAsync();
