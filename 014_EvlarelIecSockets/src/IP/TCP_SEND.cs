@@ -258,11 +258,16 @@ namespace Evlarel.Iec.Sockets.IP
             }
             catch (Exception e)
             {
+                var previous_result = result.status;
                 Diag.SetResult(out result, e, Diag.Code.E_Send); // 49410
 
                 // WouldBlock means there are no more buffer places for more space
                 // This is Ok for a polling sending FB
                 broken = (result.status != Diag.Status.E_WouldBlock);
+                if (!broken)
+                {
+                    result.status = previous_result;
+                }
             }
 
             if (broken && tcp != null)

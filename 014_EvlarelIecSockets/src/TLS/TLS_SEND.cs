@@ -229,6 +229,8 @@ namespace Evlarel.Iec.Sockets.TLS
                         {
                             int sent = tls_socket.socket.Send(send_bytes, send_offset, send_length - send_offset, System.Net.Sockets.SocketFlags.None);
                             send_offset += sent;
+                            // A send that goes through clears a would-block left from an earlier cycle.
+                            result = Shared.Diag.Result_OK;
                         }
                     }
                 }
