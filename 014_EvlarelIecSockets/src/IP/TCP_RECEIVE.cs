@@ -155,6 +155,7 @@ namespace Evlarel.Iec.Sockets.IP
             // Dropping EN_R mid-receive abandons the partial data; the next enable starts again at
             // offset zero.
             Diag.SetResult(out result, Diag.Code.OK_Tpc_RcvDisabled); // 57376
+            initialized = false;
             Next(State.Ready);
             return;
           }

@@ -115,6 +115,7 @@ namespace Evlarel.Iec.Sockets.TLS
                     if (!EN_R)
                     {
                         Shared.Diag.SetResult(out result, Evlarel.Iec.Sockets.Shared.Diag.Code.OK_Tpc_RcvDisabled);
+                        initialized = false;
                         Next(State.Ready);
                         return;
                     }
