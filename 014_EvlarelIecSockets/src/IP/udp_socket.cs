@@ -568,7 +568,7 @@ namespace Evlarel.Iec.Sockets.IP
 				case System.Net.Sockets.SocketOptionName.Broadcast:
 				case System.Net.Sockets.SocketOptionName.Linger:
 				{
-					result = socket.GetSocketOption(optionLevel, optionName);
+					result = socket?.GetSocketOption(optionLevel, optionName);
 					break;
 				}
 			}
@@ -582,7 +582,7 @@ namespace Evlarel.Iec.Sockets.IP
 			// error.
 			if (optionName == System.Net.Sockets.SocketOptionName.Debug || optionName == System.Net.Sockets.SocketOptionName.KeepAlive)
 			{
-				socket.SetSocketOption(optionLevel, optionName, optionValue);
+				socket?.SetSocketOption(optionLevel, optionName, optionValue);
 			}
 		}
 
@@ -590,7 +590,7 @@ namespace Evlarel.Iec.Sockets.IP
 		{
 			if (optionName == System.Net.Sockets.SocketOptionName.Linger)
 			{
-				socket.SetSocketOption(optionLevel, optionName, optionValue);
+				socket?.SetSocketOption(optionLevel, optionName, optionValue);
 			}
 		}
 

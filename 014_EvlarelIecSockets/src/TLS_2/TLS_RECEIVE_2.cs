@@ -110,7 +110,7 @@ namespace Evlarel.Iec.Sockets.TLS_2
 							this.SetInternalStatus(StatusCodes.InvalidDataSize);
 
 							Eclr.Log.Debug("TLS_RECEIVE_2 Handle={0} - Error (0x{1:X}) = Invalid Expected Data Size: {2}",
-								this.HANDLE, this.STATUS, this.EXP_DATA_CNT);
+								this.HANDLE, (ushort)StatusCodes.InvalidDataSize, this.EXP_DATA_CNT);
 						}
 						else
 						{
@@ -154,7 +154,7 @@ namespace Evlarel.Iec.Sockets.TLS_2
 						// Clear booleans
 						this.m_ndr = false;
 						this.m_receiving = false;
-						this.m_asyncBusy = false;
+						// m_asyncBusy is left to the worker, so a new request waits until it ends.
 
 						// Clear status
 						this.m_statusCode = StatusCodes.NoError;
@@ -245,8 +245,9 @@ namespace Evlarel.Iec.Sockets.TLS_2
 			{
 				// Leaves without reading if a falling EN_R cleared the request before this worker
 				// ran.
-				if (!this.m_receiving && !this.m_asyncBusy)
+				if (!this.m_receiving)
 				{
+					this.m_asyncBusy = false;
 					return;
 				}
 			}
@@ -319,6 +320,7 @@ namespace Evlarel.Iec.Sockets.TLS_2
 					this.m_asyncBusy = false;
 					this.m_statusCode = statusCode;
 				}
+				this.m_asyncBusy = false;
 			}
 		}
 

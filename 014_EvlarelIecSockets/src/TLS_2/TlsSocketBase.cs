@@ -1730,13 +1730,14 @@ namespace Evlarel.Iec.Sockets.TLS_2
                 }
             }
 
-            // If the socket could not be created, the state stays ListenerStarting and no Error is
-            // set, so GetListener still finds this listener.
+            // If the socket could not be created, the listener goes to Error, so GetListener no
+            // longer finds it.
             if (m_tlsSocket == null)
             {
                 StartAsyncListenerDelay();
                 m_asyncBusy = false;
                 m_externalStatusCode = StatusCodes.Errors_Start;
+                m_state = State.Error;
                 return;
             }
 
@@ -2047,8 +2048,7 @@ namespace Evlarel.Iec.Sockets.TLS_2
                     {
                         m_state = State.TlsEstablished;
                         Log.Debug("ProcessTls Handle={0} - IsServer = {1} - State = TLS initialized", m_handle, m_isServer);
-                        // A failed handshake still reaches TlsEstablished, but keeps its error
-                        // status and leaves the listener in place.
+                        // A failed handshake goes to Error in InitializeTls and does not get here.
                         if (m_error == Error.None)
                         {
                             m_externalStatusCode = StatusCodes.NoError;
@@ -2122,9 +2122,12 @@ namespace Evlarel.Iec.Sockets.TLS_2
                     }
                 }
             }
-            // Any error code other than None makes ProcessTls keep the failure status after the
-            // handshake ends.
+            // A handshake that failed for good leaves the handle in Error with the failure status.
             m_error = isOk;
+            if (isOk != Error.None)
+            {
+                m_state = State.Error;
+            }
         }
 
         private bool IsConnectingElapsed()
