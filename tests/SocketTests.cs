@@ -1,4 +1,8 @@
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using Evlarel.Iec.Sockets.IP;
 using IP_FBs.SysVar;
 using Xunit;
 
@@ -64,6 +68,29 @@ namespace Tests
             Assert.Equal("E_AddressAlreadyInUse", Run.Last(lines, 2, "STATUS"));
             Assert.Equal(("TRUE", "E_NotConnected"), (Run.Last(lines, 3, "ERROR"), Run.Last(lines, 3, "STATUS")));
             Assert.Equal(("TRUE", "E_MessageSize", "FALSE"), (Run.Last(lines, 5, "ERROR"), Run.Last(lines, 5, "STATUS"), Run.Last(lines, 5, "NDR")));
+        }
+
+        [Fact]
+        public void TcpReceive_EnRDroppedMidMessage_TheNextEnableStartsAtOffsetZero()
+        {
+            Assert.Equal("[05 06 07 08 00 00 00 00]", Run.Reenabled(new TCP_SOCKET(), new TCP_RECEIVE(), 20141));
+        }
+
+        [Fact]
+        public unsafe void TcpSend_AFullSendBufferWaits_Then8MBAreDone()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 20142);
+            listener.Server.ReceiveBufferSize = 1 << 18;
+            listener.Start();
+            var client = new TCP_SOCKET();
+            using Socket peer = Run.Connect(client, listener, client.__Process);
+            var send = new TCP_SEND { REQ = true, HANDLE = client.HANDLE, DATA = new System.Iec61131Lib.Any { pValue = System.Runtime.InteropServices.NativeMemory.AllocZeroed(8000000), nLength = 8000000 } };
+            Task<int> read = null;
+            int cycle = 0;
+            Run.Cycles(() => { send.__Process(); if (++cycle == 5) read = Task.Run(() => { int n = 0; for (var b = new byte[65536]; n < 8000000;) n += peer.Receive(b); return n; }); },
+                () => send.DONE || send.ERROR);
+            Assert.Equal((true, false), (send.DONE, send.ERROR));
+            Assert.Equal(8000000, read.Result);
         }
     }
 }

@@ -1,8 +1,14 @@
 using System;
+using System.Iec61131Lib;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using Evlarel.Iec.Sockets.TLS;
+using Evlarel.Iec.Sockets.TLS_2;
 using TLS_FBs.TlsSysVar;
 using Xunit;
 
@@ -91,6 +97,41 @@ namespace Tests
 
             lines = Host("_2", 21222, "ca1", "TLS_SEND_2", "REQ=@2.ACTIVE", "HANDLE=@2.HANDLE", "DATA_CNT=10", "SEND_SECURE=FALSE", "DATA=BYTE[10]");
             Assert.Equal(("TRUE", "49488"), (Run.Last(lines, 3, "ERROR"), Run.Last(lines, 3, "STATUS")));
+        }
+
+        [Fact]
+        public void TlsSend_ASecondSendOnTheLinkWaitsForTheFirst_ThenIsDone_AndTlsReceiveStartsAgainAtOffsetZero()
+        {
+            string[] lines = Host("", 21213, "ca1", "TLS_SEND", "REQ=@2.ACTIVE", "HANDLE=@2.HANDLE", "SEND_SECURE=TRUE", "DATA=BYTE[10]",
+                "TLS_SEND", "REQ=@2.ACTIVE", "HANDLE=@2.HANDLE", "SEND_SECURE=TRUE", "DATA=BYTE[4]", "GET_MICROSECONDS");
+            Assert.True(Ever(lines, 3, "DONE", "TRUE") && Ever(lines, 4, "DONE", "TRUE"));
+            Assert.Equal("FALSE", Run.Last(lines, 4, "BUSY"));
+
+            Assert.Equal("[05 06 07 08 00 00 00 00]", Run.Reenabled(new TLS_SOCKET(), new TLS_RECEIVE(), 21214));
+        }
+
+        [Fact]
+        public void Tls2Client_ReconnectsWithTlsAfterThePeerCloses_AndThenAWrongDestIpIsAnError()
+        {
+            Environment.SetEnvironmentVariable("DEVICE_STORE_ROOT", Root);
+            var cert = X509Certificate2.CreateFromPemFile(Path.Combine(Root, "srv", "id.pem"));
+            Action<Socket> handshake = s => { s.ReceiveTimeout = 3000; new SslStream(new NetworkStream(s)).AuthenticateAsServer(cert); };
+            var listener = new TcpListener(IPAddress.Loopback, 21223);
+            listener.Start();
+            var client = new TLS_SOCKET_2 { START_TLS = true };
+            client.CONNECT_INFO.TrustStoreName = new IecString80("ca1");
+            var receive = new TLS_RECEIVE_2 { EN_R = true, RECEIVE_SECURE = true, DATA = Example.Values.NewAny("BYTE[4]") };
+            Action cycle = () => { client.__Process(); receive.HANDLE = client.HANDLE; receive.__Process(); };
+            for (int link = 0; link < 2; link++)
+            {
+                using (Run.Connect(client, listener, cycle, handshake))
+                {
+                    Assert.True(client.ACTIVE && client.HANDLE != 0);
+                    client.DEST_IP = new IecString80(link == 0 ? "127.0.0.1" : "x");
+                }
+                Run.Cycles(cycle, () => !client.ACTIVE);
+            }
+            Assert.Equal((false, (ushort)StatusCodes.WrongIpFormat), (client.ACTIVE, client.STATUS));
         }
     }
 }
