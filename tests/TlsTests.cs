@@ -99,14 +99,35 @@ namespace Tests
             Assert.Equal(("TRUE", "49488"), (Run.Last(lines, 3, "ERROR"), Run.Last(lines, 3, "STATUS")));
         }
 
-        [Fact]
-        public void TlsSend_ASecondSendOnTheLinkWaitsForTheFirst_ThenIsDone_AndTlsReceiveStartsAgainAtOffsetZero()
+        /// <summary>A TLS server's handshake with the srv identity on an accepted socket (reads wait 3 s at most).</summary>
+        private static SslStream Handshake(Socket s)
         {
-            string[] lines = Host("", 21213, "ca1", "TLS_SEND", "REQ=@2.ACTIVE", "HANDLE=@2.HANDLE", "SEND_SECURE=TRUE", "DATA=BYTE[10]",
-                "TLS_SEND", "REQ=@2.ACTIVE", "HANDLE=@2.HANDLE", "SEND_SECURE=TRUE", "DATA=BYTE[4]", "GET_MICROSECONDS");
-            Assert.True(Ever(lines, 3, "DONE", "TRUE") && Ever(lines, 4, "DONE", "TRUE"));
-            Assert.Equal("FALSE", Run.Last(lines, 4, "BUSY"));
+            s.ReceiveTimeout = 3000;
+            var ssl = new SslStream(new NetworkStream(s));
+            ssl.AuthenticateAsServer(X509Certificate2.CreateFromPemFile(Path.Combine(Root, "srv", "id.pem")));
+            return ssl;
+        }
 
+        [Fact]
+        public unsafe void TlsSend_ASendWhileTheLayerStillWritesAnotherWaits_ThenIsDone()
+        {
+            Environment.SetEnvironmentVariable("DEVICE_STORE_ROOT", Root);
+            var listener = new TcpListener(IPAddress.Loopback, 21213);
+            listener.Start();
+            var client = new TLS_SOCKET { START_TLS = true };
+            client.CONNECT_INFO.TrustStoreName = new IecString80("ca1");
+            SslStream ssl = null;
+            using Socket peer = Run.Connect(client, listener, client.__Process, s => ssl = Handshake(s));
+            var big = new TLS_SEND { REQ = true, HANDLE = client.HANDLE, SEND_SECURE = true, DATA = new Any { pValue = System.Runtime.InteropServices.NativeMemory.AllocZeroed(8000000), nLength = 8000000 } };
+            var small = new TLS_SEND { REQ = true, HANDLE = client.HANDLE, SEND_SECURE = true, DATA = Example.Values.NewAny("BYTE[4]") };
+            int cycle = 0;
+            Run.Cycles(() => { big.__Process(); small.__Process(); if (++cycle == 5) System.Threading.Tasks.Task.Run(() => ssl.CopyTo(Stream.Null)); }, () => small.DONE);
+            Assert.Equal((true, false), (small.DONE, small.BUSY));
+        }
+
+        [Fact]
+        public void TlsReceive_EnRDroppedMidMessage_TheNextEnableStartsAtOffsetZero()
+        {
             Assert.Equal("[05 06 07 08 00 00 00 00]", Run.Reenabled(new TLS_SOCKET(), new TLS_RECEIVE(), 21214));
         }
 
@@ -114,8 +135,6 @@ namespace Tests
         public void Tls2Client_ReconnectsWithTlsAfterThePeerCloses_AndThenAWrongDestIpIsAnError()
         {
             Environment.SetEnvironmentVariable("DEVICE_STORE_ROOT", Root);
-            var cert = X509Certificate2.CreateFromPemFile(Path.Combine(Root, "srv", "id.pem"));
-            Action<Socket> handshake = s => { s.ReceiveTimeout = 3000; new SslStream(new NetworkStream(s)).AuthenticateAsServer(cert); };
             var listener = new TcpListener(IPAddress.Loopback, 21223);
             listener.Start();
             var client = new TLS_SOCKET_2 { START_TLS = true };
@@ -124,7 +143,7 @@ namespace Tests
             Action cycle = () => { client.__Process(); receive.HANDLE = client.HANDLE; receive.__Process(); };
             for (int link = 0; link < 2; link++)
             {
-                using (Run.Connect(client, listener, cycle, handshake))
+                using (Run.Connect(client, listener, cycle, s => Handshake(s)))
                 {
                     Assert.True(client.ACTIVE && client.HANDLE != 0);
                     client.DEST_IP = new IecString80(link == 0 ? "127.0.0.1" : "x");
