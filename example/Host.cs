@@ -74,10 +74,11 @@ namespace Example
         /// <summary>Loads the parts beside the host and finds a block, function or type by name.</summary>
         internal static Type FindType(string name)
         {
-            foreach (string dll in Directory.GetFiles(AppContext.BaseDirectory, "0*_*.dll"))
-                Assembly.LoadFrom(dll);
+            string[] parts = typeof(Host).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(m => m.Key == "Parts").Value.Split(';');
+            foreach (string part in parts)
+                Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, part + ".dll"));
             return AppDomain.CurrentDomain.GetAssemblies()
-                .Where(a => Path.GetFileName(a.Location).StartsWith("0") || a == typeof(Host).Assembly || a.IsDynamic == false && a.GetName().Name.StartsWith("Iec61131"))
+                .Where(a => parts.Contains(a.GetName().Name) || a == typeof(Host).Assembly || a.IsDynamic == false && a.GetName().Name.StartsWith("Iec61131"))
                 .SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); } })
                 .Where(t => t.Name == name || t.FullName == name)
                 .OrderByDescending(t => t.IsDefined(typeof(FunctionBlockAttribute)) || t.IsDefined(typeof(FunctionAttribute)))
