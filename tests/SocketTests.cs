@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>014's IP blocks on loopback, a server and a client (or sender) block in one task.</summary>
+    /// <summary>Evlarel.Iec.Sockets' IP blocks on loopback, a server and a client (or sender) block in one task.</summary>
     public class SocketTests
     {
         [Fact]
