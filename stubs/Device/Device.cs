@@ -21,12 +21,12 @@ namespace DeviceStub
         static readonly List<KeyValuePair<Type, object>> services = new List<KeyValuePair<Type, object>>();
         static int providerPort;
 
-        /// <summary>One instance of every service class, offered under each interface of 016 it implements.</summary>
+        /// <summary>One instance of every service class, offered under each interface of Evlarel.ServiceProxies it implements.</summary>
         static Device()
         {
             foreach (Type t in typeof(Device).Assembly.GetTypes().Where(t => t.IsClass && t.IsPublic && !t.IsAbstract && t.Namespace == "DeviceStub"))
             {
-                Type[] interfaces = t.GetInterfaces().Where(i => i.Assembly.GetName().Name == "016_Evlarel").ToArray();
+                Type[] interfaces = t.GetInterfaces().Where(i => i.Assembly.GetName().Name == "Evlarel.ServiceProxies").ToArray();
                 object instance = interfaces.Length > 0 ? Activator.CreateInstance(t) : null;
                 foreach (Type i in interfaces) services.Add(new KeyValuePair<Type, object>(i, instance));
             }
