@@ -14,7 +14,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Evlarel.Iec.Sockets' TLS blocks on loopback over 018's TLS layer, with certificate stores made here.</summary>
+    /// <summary>Evlarel.Iec.Sockets' TLS blocks on loopback over Eclr's TLS layer, with certificate stores made here.</summary>
     public class TlsTests
     {
         private static readonly string Root = Stores();
