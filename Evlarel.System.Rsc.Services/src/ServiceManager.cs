@@ -185,9 +185,9 @@ namespace Evlarel.System.Rsc.Services
                 }
             }
 
-            client.GetServiceHandles(serviceTypeName, serviceProviderName, ref serviceProviderHandle, ref serviceHandle);
+            client.GetServiceHandles(serviceTypeName, serviceProviderName, ref serviceHandle, ref serviceProviderHandle);
 
-            serviceProxy.Initialize(serviceProviderHandle, serviceHandle, client.Stream, this.connectionState);
+            serviceProxy.Initialize(serviceHandle, serviceProviderHandle, client.Stream, this.connectionState);
             return true;
         }
 
