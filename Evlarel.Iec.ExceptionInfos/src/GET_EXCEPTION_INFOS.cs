@@ -69,9 +69,9 @@ namespace Evlarel.Iec.ExceptionInfos
       UIntPtr arrayElementRuntimeTypeHandle = default(UIntPtr);
       int elementCount = 0, arrayBound = 0;
 
-      // 17 is the runtime's type kind of a structure
+      // ValueType is the runtime's type kind of a structure
       if (Eclr.Pcos.TypeInfo.IsIecArray(this.EXCEPTION_INFO_ARRAY.pRuntimeTypeHandle) &&
-          kind == 17)
+          kind == (ushort)Eclr.TypeCode.ValueType)
       {
         Eclr.Pcos.TypeInfo.GetIecArrayProperty(this.EXCEPTION_INFO_ARRAY.pRuntimeTypeHandle,
                                                ref arrayElementRuntimeTypeHandle,
