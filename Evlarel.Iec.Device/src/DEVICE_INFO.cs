@@ -502,7 +502,7 @@ namespace Evlarel.Iec.Device
          }
          else if (oType == typeof(int))
          {
-            int ret = (int)val;
+            int ret = val;
             int* ptrOut = (int*)type.pValue;
             *ptrOut = ret;
          }
