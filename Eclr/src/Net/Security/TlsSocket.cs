@@ -336,14 +336,14 @@ namespace Eclr.Net.Security
 
             if (this.protocolType != ProtocolType.Tcp)
             {
-                throw new SocketException(10043);
+                throw new SocketException((int)SocketError.ProtocolNotSupported);
             }
 
             // A listening socket must be bound, listening and not connected. The order of these
             // checks decides which exception a caller sees when several conditions fail.
             if (this.isConnected)
             {
-                throw new SocketException(10056);
+                throw new SocketException((int)SocketError.IsConnected);
             }
 
             if (!this.IsBound)
@@ -464,7 +464,7 @@ namespace Eclr.Net.Security
             // Unlike Bind, Listen and Accept, the protocol check runs before the disposed check.
             if (this.protocolType != ProtocolType.Tcp)
             {
-                throw new SocketException(10043);
+                throw new SocketException((int)SocketError.ProtocolNotSupported);
             }
 
             this.CheckDisposed();
@@ -498,7 +498,7 @@ namespace Eclr.Net.Security
 
             if (endPointInternal.IPAddress == 0)
             {
-                throw new SocketException(10049);
+                throw new SocketException((int)SocketError.AddressNotAvailable);
             }
 
             // An unbound socket is first bound to any address with port 0, so IsBound is true
@@ -596,19 +596,19 @@ namespace Eclr.Net.Security
 
             if (this.protocolType != ProtocolType.Tcp)
             {
-                throw new SocketException(10043);
+                throw new SocketException((int)SocketError.ProtocolNotSupported);
             }
 
             if (this.isConnected)
             {
-                throw new SocketException(10056);
+                throw new SocketException((int)SocketError.IsConnected);
             }
 
             // The socket must be bound before Listen. Unlike Connect, there is no implicit bind
             // here.
             if (this.localEndPoint == null)
             {
-                throw new SocketException(10022);
+                throw new SocketException((int)SocketError.InvalidArgument);
             }
 
             // True means success, following the same return convention as Bind.
@@ -780,14 +780,14 @@ namespace Eclr.Net.Security
         {
             if (this.protocolType != ProtocolType.Tcp)
             {
-                throw new SocketException(10043);
+                throw new SocketException((int)SocketError.ProtocolNotSupported);
             }
 
             this.CheckDisposed();
 
             if (!this.isConnected)
             {
-                throw new SocketException(10057);
+                throw new SocketException((int)SocketError.NotConnected);
             }
 
             if (buffer == null)
@@ -910,14 +910,14 @@ namespace Eclr.Net.Security
         {
             if (this.protocolType != ProtocolType.Tcp)
             {
-                throw new SocketException(10043);
+                throw new SocketException((int)SocketError.ProtocolNotSupported);
             }
 
             this.CheckDisposed();
 
             if (!this.isConnected)
             {
-                throw new SocketException(10057);
+                throw new SocketException((int)SocketError.NotConnected);
             }
 
             if (buffer == null)
