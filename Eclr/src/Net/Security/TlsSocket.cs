@@ -182,8 +182,8 @@ namespace Eclr.Net.Security
             get
             {
                 // GetSocketOption returns a boxed int. The option is read and written through the
-                // Tcp-level Debug name, and that name is accepted only at Tcp level.
-                int value = (int)this.GetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.Debug);
+                // Tcp-level NoDelay name, and that name is accepted only at Tcp level.
+                int value = (int)this.GetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.NoDelay);
 
                 if (value != 0)
                 {
@@ -194,7 +194,7 @@ namespace Eclr.Net.Security
                     return false;
                 }
             }
-            set { this.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.Debug, value); }
+            set { this.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.NoDelay, value); }
         }
 
         /// <summary>
@@ -1286,7 +1286,7 @@ namespace Eclr.Net.Security
         }
 
         /// <summary>
-        /// Accepts only ReuseAddress and KeepAlive at Socket level and Debug at Tcp level. Every
+        /// Accepts only ReuseAddress and KeepAlive at Socket level and NoDelay at Tcp level. Every
         /// other level or name throws before any native call.
         /// </summary>
         private void CheckSocketOptionArguments(SocketOptionLevel optionLevel, SocketOptionName optionName)
@@ -1308,7 +1308,7 @@ namespace Eclr.Net.Security
                             }
 
                             break;
-                        case SocketOptionName.Debug:
+                        case SocketOptionName.NoDelay:
                             if (optionLevel != SocketOptionLevel.Tcp)
                             {
                                 throw new SocketException((int)SocketError.InvalidArgument);
