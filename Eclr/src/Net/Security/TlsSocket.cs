@@ -309,9 +309,9 @@ namespace Eclr.Net.Security
 
             // The native call returns true on success. On false the error code must be non-Success
             // and is thrown unchanged.
-            bool wouldBlock = TlsSocketInternal.Bind(ref this.socketInfo, ref endPointInternal);
+            bool succeeded = TlsSocketInternal.Bind(ref this.socketInfo, ref endPointInternal);
 
-            if (!wouldBlock)
+            if (!succeeded)
             {
                 CheckIsNotErrorCodeSuccess(this.socketInfo.ErrorCode, "TlsSocketInternal.Bind()");
                 throw new SocketException(this.socketInfo.ErrorCode);
@@ -521,9 +521,9 @@ namespace Eclr.Net.Security
 
             if (this.socketType != SocketType.Dgram)
             {
-                bool wouldBlock = TlsSocketInternal.Connect(ref this.socketInfo, ref endPointInternal);
+                bool succeeded = TlsSocketInternal.Connect(ref this.socketInfo, ref endPointInternal);
 
-                if (!wouldBlock)
+                if (!succeeded)
                 {
                     CheckIsNotErrorCodeSuccess(this.socketInfo.ErrorCode, "TlsSocketInternal.Connect()");
 
@@ -612,9 +612,9 @@ namespace Eclr.Net.Security
             }
 
             // True means success, following the same return convention as Bind.
-            bool wouldBlock = TlsSocketInternal.Listen(ref this.socketInfo, backlog);
+            bool succeeded = TlsSocketInternal.Listen(ref this.socketInfo, backlog);
 
-            if (!wouldBlock)
+            if (!succeeded)
             {
                 CheckIsNotErrorCodeSuccess(this.socketInfo.ErrorCode, "TlsSocketInternal.Listen()");
                 throw new SocketException(this.socketInfo.ErrorCode);
@@ -667,14 +667,14 @@ namespace Eclr.Net.Security
         /// </summary>
         internal bool PollInternal(int microSeconds, SelectModeInternal mode)
         {
-            bool operationWouldBlock = false;
+            bool conditionMet = false;
 
             // Zero means a single poll with no wait and no sleep.
             if (microSeconds == 0)
             {
-                operationWouldBlock = TlsSocketInternal.Poll(ref this.socketInfo, (int)mode, 0);
+                conditionMet = TlsSocketInternal.Poll(ref this.socketInfo, (int)mode, 0);
 
-                if (operationWouldBlock == false)
+                if (conditionMet == false)
                 {
                     if (this.IsCriticalError(this.socketInfo.ErrorCode))
                     {
@@ -692,7 +692,7 @@ namespace Eclr.Net.Security
                 // Converts microseconds to milliseconds to compare with TickCount. For example,
                 // 2500000 becomes 2500 ms. Negative values, and values from 1 to 999 that divide
                 // to 0, leave no limit, so the loop runs until the condition or a critical error.
-                int localMicroSeconds = microSeconds / 1000;
+                int timeoutMilliseconds = microSeconds / 1000;
 
                 while (true)
                 {
@@ -701,7 +701,7 @@ namespace Eclr.Net.Security
                     if (TlsSocketInternal.Poll(ref this.socketInfo, (int)mode, 0))
                     {
                         this.CheckIsErrorCodeSuccess(this.socketInfo.ErrorCode, "TlsSocketInternal.Poll()");
-                        operationWouldBlock = true;
+                        conditionMet = true;
                         break;
                     }
                     else
@@ -710,12 +710,12 @@ namespace Eclr.Net.Security
                         {
                             throw new SocketException(this.socketInfo.ErrorCode);
                         }
-                        else if (localMicroSeconds > 0)
+                        else if (timeoutMilliseconds > 0)
                         {
                             // time-out wait for response
                             int pollTime = System.Environment.TickCount - pollStarted;
 
-                            if (pollTime >= localMicroSeconds)
+                            if (pollTime >= timeoutMilliseconds)
                             {
                                 // time-out
                                 break;
@@ -727,12 +727,12 @@ namespace Eclr.Net.Security
                 }
             }
 
-            if (operationWouldBlock && mode == SelectModeInternal.SelectConnect)
+            if (conditionMet && mode == SelectModeInternal.SelectConnect)
             {
                 this.isConnected = true;
             }
 
-            return operationWouldBlock;
+            return conditionMet;
         }
 
         /// <summary>
