@@ -220,10 +220,10 @@ namespace Eclr.Net.Security
         {
             switch (name)
             {
-                case 1: return (SocketOptionLevel.Tcp, SocketOptionName.NoDelay);
-                case 101: return (SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveTime);
-                case 102: return (SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveInterval);
-                case 103: return (SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveRetryCount);
+                case (int)SocketOptionName.NoDelay: return (SocketOptionLevel.Tcp, SocketOptionName.NoDelay);
+                case (int)SocketOptionNameExtended.KeepAliveIdleTime: return (SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveTime);
+                case (int)SocketOptionNameExtended.KeepAliveProbeInterval: return (SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveInterval);
+                case (int)SocketOptionNameExtended.KeepAliveProbeCount: return (SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveRetryCount);
                 default: return (SocketOptionLevel.Socket, (SocketOptionName)name);
             }
         }
@@ -233,7 +233,7 @@ namespace Eclr.Net.Security
             State h = Get(ref socketInfo);
             try
             {
-                if (socketOptionName == (int)SocketOptionNameExtended.UserTimeout) h.S.SetRawSocketOption(6, 18, BitConverter.GetBytes(optionValue));
+                if (socketOptionName == (int)SocketOptionNameExtended.UserTimeout) h.S.SetRawSocketOption((int)SocketOptionLevel.Tcp, 18, BitConverter.GetBytes(optionValue));
                 else h.S.SetSocketOption(Option(socketOptionName).Item1, Option(socketOptionName).Item2, optionValue);
             }
             catch (Exception e) { Fail(ref socketInfo, e); }
@@ -246,7 +246,7 @@ namespace Eclr.Net.Security
             {
                 if (socketOptionName != (int)SocketOptionNameExtended.UserTimeout) return (int)h.S.GetSocketOption(Option(socketOptionName).Item1, Option(socketOptionName).Item2);
                 byte[] value = new byte[4];
-                h.S.GetRawSocketOption(6, 18, value);
+                h.S.GetRawSocketOption((int)SocketOptionLevel.Tcp, 18, value);
                 return BitConverter.ToInt32(value, 0);
             }
             catch (Exception e) { Fail(ref socketInfo, e); return 0; }
