@@ -1472,7 +1472,7 @@ namespace Eclr
 		{
 			// Errors and warnings share identifier 18 and differ only in the qualifier, 0x8000
 			// here and 0x2000 in SetWarning.
-			SetError2(0x8000, 18, Helper.GetHandle(), message);
+			SetError2((ushort)ErrorCodes.ErrorQualifier, (ushort)ErrorCodes.UniversalMessage, Helper.GetHandle(), message);
 		}
 
 		/// <summary>Adds a warning message to the error queue.</summary>
@@ -1480,7 +1480,7 @@ namespace Eclr
 		[Managed]
 		public static void SetWarning(string message)
 		{
-			SetError2(0x2000, 18, Helper.GetHandle(), message);
+			SetError2((ushort)ErrorCodes.WarningLevel1Qualifier, (ushort)ErrorCodes.UniversalMessage, Helper.GetHandle(), message);
 		}
 
 		/// <summary>Clears the error queue.</summary>
