@@ -673,7 +673,7 @@ namespace Eclr
     {
         public static Type GetTypeFromHandle(UIntPtr rtthandle)
         {
-            return rtthandle == UIntPtr.Zero ? null : Type.GetTypeFromHandle(RuntimeTypeHandle.FromIntPtr((IntPtr)(nint)(nuint)rtthandle));
+            return rtthandle == UIntPtr.Zero ? null : Type.GetTypeFromHandle(RuntimeTypeHandle.FromIntPtr((nint)rtthandle));
         }
 
         [Managed]
@@ -779,7 +779,7 @@ namespace Eclr
         public static UIntPtr GetFieldInfo(UIntPtr rthndl, int index)
         {
             System.Reflection.FieldInfo[] fields = Layout.Fields(GetTypeFromHandle(rthndl));
-            return index < 0 || index >= fields.Length ? UIntPtr.Zero : (UIntPtr)(nuint)fields[index].FieldHandle.Value;
+            return index < 0 || index >= fields.Length ? UIntPtr.Zero : (nuint)fields[index].FieldHandle.Value;
         }
 
         public static int GetSize(UIntPtr rtihndl)
@@ -807,7 +807,7 @@ namespace Eclr
 
         internal static System.Reflection.FieldInfo Field(UIntPtr rfihndl)
         {
-            return System.Reflection.FieldInfo.GetFieldFromHandle(RuntimeFieldHandle.FromIntPtr((IntPtr)(nint)(nuint)rfihndl));
+            return System.Reflection.FieldInfo.GetFieldFromHandle(RuntimeFieldHandle.FromIntPtr((nint)rfihndl));
         }
 
         internal static ushort Code(Type t)
