@@ -516,9 +516,8 @@ namespace Eclr
                 // This reads the runtime type of m_value, so the property needs a non-null value.
                 // A null m_value throws NullReferenceException.
                 Type type = m_value.GetType();
-                UIntPtr ret = TypeInfo.GetHandleFromType(type);
-                int typecode = TypeInfo.GetTypeCode(ret);
-                return typecode;
+                UIntPtr handle = TypeInfo.GetHandleFromType(type);
+                return TypeInfo.GetTypeCode(handle);
             }
         }
 
@@ -688,8 +687,7 @@ namespace Eclr
             System.RuntimeTypeHandle handle = type.TypeHandle;
             // The runtime type handle pointer itself is returned as the handle value, so handles
             // from this method can be compared by value for the same type.
-            UIntPtr ret = new UIntPtr(handle.Value.ToPointer());
-            return ret;
+            return new UIntPtr(handle.Value.ToPointer());
         }
 
         public static ushort GetType(UIntPtr rtihndl)
@@ -1314,9 +1312,7 @@ namespace Eclr
 		public unsafe static UIntPtr GetCurrentDomainHandle()
 		{
 			// A null AppDomainHandle yields UIntPtr.Zero.
-			UIntPtr handle = new UIntPtr(AppDomainHandle);
-
-			return handle;
+			return new UIntPtr(AppDomainHandle);
 		}
 		#endregion
 
@@ -1442,8 +1438,7 @@ namespace Eclr
 		{
 			// The qualifier goes in the high half and the code in the low half. Code 0x0012 with
 			// qualifier 0x2000 gives 0x20000012, the inverse of the two getters.
-			uint errorNumber = code + ((uint)qualifier << 16);
-			this.uErrorNumber = errorNumber;
+			this.uErrorNumber = code + ((uint)qualifier << 16);
 		}
 		#endregion
 	}

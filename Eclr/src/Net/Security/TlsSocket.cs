@@ -356,7 +356,6 @@ namespace Eclr.Net.Security
                 throw new InvalidOperationException();
             }
 
-            TlsSocket remoteHost = null;
             EndPointInternal endPointInternal = new EndPointInternal();
             void* socketHandle;
 
@@ -397,9 +396,7 @@ namespace Eclr.Net.Security
             // write.
             IPAddress address = new IPAddress(endPointInternal.IPAddress);
             IPEndPoint remoteEP = new IPEndPoint(address, endPointInternal.Port);
-            remoteHost = new TlsSocket(this, remoteEP, socketHandle);
-
-            return remoteHost;
+            return new TlsSocket(this, remoteEP, socketHandle);
         }
 
         /// <summary>
