@@ -516,9 +516,8 @@ namespace Eclr
                 // This reads the runtime type of m_value, so the property needs a non-null value.
                 // A null m_value throws NullReferenceException.
                 Type type = m_value.GetType();
-                UIntPtr ret = TypeInfo.GetHandleFromType(type);
-                int typecode = TypeInfo.GetTypeCode(ret);
-                return typecode;
+                UIntPtr handle = TypeInfo.GetHandleFromType(type);
+                return TypeInfo.GetTypeCode(handle);
             }
         }
 
@@ -673,7 +672,7 @@ namespace Eclr
     {
         public static Type GetTypeFromHandle(UIntPtr rtthandle)
         {
-            return rtthandle == UIntPtr.Zero ? null : Type.GetTypeFromHandle(RuntimeTypeHandle.FromIntPtr((IntPtr)(nint)(nuint)rtthandle));
+            return rtthandle == UIntPtr.Zero ? null : Type.GetTypeFromHandle(RuntimeTypeHandle.FromIntPtr((nint)rtthandle));
         }
 
         [Managed]
@@ -688,8 +687,7 @@ namespace Eclr
             System.RuntimeTypeHandle handle = type.TypeHandle;
             // The runtime type handle pointer itself is returned as the handle value, so handles
             // from this method can be compared by value for the same type.
-            UIntPtr ret = new UIntPtr(handle.Value.ToPointer());
-            return ret;
+            return new UIntPtr(handle.Value.ToPointer());
         }
 
         public static ushort GetType(UIntPtr rtihndl)
@@ -779,7 +777,7 @@ namespace Eclr
         public static UIntPtr GetFieldInfo(UIntPtr rthndl, int index)
         {
             System.Reflection.FieldInfo[] fields = Layout.Fields(GetTypeFromHandle(rthndl));
-            return index < 0 || index >= fields.Length ? UIntPtr.Zero : (UIntPtr)(nuint)fields[index].FieldHandle.Value;
+            return index < 0 || index >= fields.Length ? UIntPtr.Zero : (nuint)fields[index].FieldHandle.Value;
         }
 
         public static int GetSize(UIntPtr rtihndl)
@@ -807,7 +805,7 @@ namespace Eclr
 
         internal static System.Reflection.FieldInfo Field(UIntPtr rfihndl)
         {
-            return System.Reflection.FieldInfo.GetFieldFromHandle(RuntimeFieldHandle.FromIntPtr((IntPtr)(nint)(nuint)rfihndl));
+            return System.Reflection.FieldInfo.GetFieldFromHandle(RuntimeFieldHandle.FromIntPtr((nint)rfihndl));
         }
 
         internal static ushort Code(Type t)
@@ -1314,9 +1312,7 @@ namespace Eclr
 		public unsafe static UIntPtr GetCurrentDomainHandle()
 		{
 			// A null AppDomainHandle yields UIntPtr.Zero.
-			UIntPtr handle = new UIntPtr(AppDomainHandle);
-
-			return handle;
+			return new UIntPtr(AppDomainHandle);
 		}
 		#endregion
 
@@ -1442,8 +1438,7 @@ namespace Eclr
 		{
 			// The qualifier goes in the high half and the code in the low half. Code 0x0012 with
 			// qualifier 0x2000 gives 0x20000012, the inverse of the two getters.
-			uint errorNumber = code + ((uint)qualifier << 16);
-			this.uErrorNumber = errorNumber;
+			this.uErrorNumber = code + ((uint)qualifier << 16);
 		}
 		#endregion
 	}
@@ -1472,7 +1467,7 @@ namespace Eclr
 		{
 			// Errors and warnings share identifier 18 and differ only in the qualifier, 0x8000
 			// here and 0x2000 in SetWarning.
-			SetError2(0x8000, 18, Helper.GetHandle(), message);
+			SetError2((ushort)ErrorCodes.ErrorQualifier, (ushort)ErrorCodes.UniversalMessage, Helper.GetHandle(), message);
 		}
 
 		/// <summary>Adds a warning message to the error queue.</summary>
@@ -1480,7 +1475,7 @@ namespace Eclr
 		[Managed]
 		public static void SetWarning(string message)
 		{
-			SetError2(0x2000, 18, Helper.GetHandle(), message);
+			SetError2((ushort)ErrorCodes.WarningLevel1Qualifier, (ushort)ErrorCodes.UniversalMessage, Helper.GetHandle(), message);
 		}
 
 		/// <summary>Clears the error queue.</summary>

@@ -182,8 +182,8 @@ namespace Eclr.Net.Security
             get
             {
                 // GetSocketOption returns a boxed int. The option is read and written through the
-                // Tcp-level Debug name, and that name is accepted only at Tcp level.
-                int value = (int)this.GetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.Debug);
+                // Tcp-level NoDelay name, and that name is accepted only at Tcp level.
+                int value = (int)this.GetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.NoDelay);
 
                 if (value != 0)
                 {
@@ -194,7 +194,7 @@ namespace Eclr.Net.Security
                     return false;
                 }
             }
-            set { this.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.Debug, value); }
+            set { this.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.NoDelay, value); }
         }
 
         /// <summary>
@@ -309,9 +309,9 @@ namespace Eclr.Net.Security
 
             // The native call returns true on success. On false the error code must be non-Success
             // and is thrown unchanged.
-            bool wouldBlock = TlsSocketInternal.Bind(ref this.socketInfo, ref endPointInternal);
+            bool succeeded = TlsSocketInternal.Bind(ref this.socketInfo, ref endPointInternal);
 
-            if (!wouldBlock)
+            if (!succeeded)
             {
                 CheckIsNotErrorCodeSuccess(this.socketInfo.ErrorCode, "TlsSocketInternal.Bind()");
                 throw new SocketException(this.socketInfo.ErrorCode);
@@ -336,14 +336,14 @@ namespace Eclr.Net.Security
 
             if (this.protocolType != ProtocolType.Tcp)
             {
-                throw new SocketException(10043);
+                throw new SocketException((int)SocketError.ProtocolNotSupported);
             }
 
             // A listening socket must be bound, listening and not connected. The order of these
             // checks decides which exception a caller sees when several conditions fail.
             if (this.isConnected)
             {
-                throw new SocketException(10056);
+                throw new SocketException((int)SocketError.IsConnected);
             }
 
             if (!this.IsBound)
@@ -356,7 +356,6 @@ namespace Eclr.Net.Security
                 throw new InvalidOperationException();
             }
 
-            TlsSocket remoteHost = null;
             EndPointInternal endPointInternal = new EndPointInternal();
             void* socketHandle;
 
@@ -397,9 +396,7 @@ namespace Eclr.Net.Security
             // write.
             IPAddress address = new IPAddress(endPointInternal.IPAddress);
             IPEndPoint remoteEP = new IPEndPoint(address, endPointInternal.Port);
-            remoteHost = new TlsSocket(this, remoteEP, socketHandle);
-
-            return remoteHost;
+            return new TlsSocket(this, remoteEP, socketHandle);
         }
 
         /// <summary>
@@ -464,7 +461,7 @@ namespace Eclr.Net.Security
             // Unlike Bind, Listen and Accept, the protocol check runs before the disposed check.
             if (this.protocolType != ProtocolType.Tcp)
             {
-                throw new SocketException(10043);
+                throw new SocketException((int)SocketError.ProtocolNotSupported);
             }
 
             this.CheckDisposed();
@@ -498,7 +495,7 @@ namespace Eclr.Net.Security
 
             if (endPointInternal.IPAddress == 0)
             {
-                throw new SocketException(10049);
+                throw new SocketException((int)SocketError.AddressNotAvailable);
             }
 
             // An unbound socket is first bound to any address with port 0, so IsBound is true
@@ -521,9 +518,9 @@ namespace Eclr.Net.Security
 
             if (this.socketType != SocketType.Dgram)
             {
-                bool wouldBlock = TlsSocketInternal.Connect(ref this.socketInfo, ref endPointInternal);
+                bool succeeded = TlsSocketInternal.Connect(ref this.socketInfo, ref endPointInternal);
 
-                if (!wouldBlock)
+                if (!succeeded)
                 {
                     CheckIsNotErrorCodeSuccess(this.socketInfo.ErrorCode, "TlsSocketInternal.Connect()");
 
@@ -596,25 +593,25 @@ namespace Eclr.Net.Security
 
             if (this.protocolType != ProtocolType.Tcp)
             {
-                throw new SocketException(10043);
+                throw new SocketException((int)SocketError.ProtocolNotSupported);
             }
 
             if (this.isConnected)
             {
-                throw new SocketException(10056);
+                throw new SocketException((int)SocketError.IsConnected);
             }
 
             // The socket must be bound before Listen. Unlike Connect, there is no implicit bind
             // here.
             if (this.localEndPoint == null)
             {
-                throw new SocketException(10022);
+                throw new SocketException((int)SocketError.InvalidArgument);
             }
 
             // True means success, following the same return convention as Bind.
-            bool wouldBlock = TlsSocketInternal.Listen(ref this.socketInfo, backlog);
+            bool succeeded = TlsSocketInternal.Listen(ref this.socketInfo, backlog);
 
-            if (!wouldBlock)
+            if (!succeeded)
             {
                 CheckIsNotErrorCodeSuccess(this.socketInfo.ErrorCode, "TlsSocketInternal.Listen()");
                 throw new SocketException(this.socketInfo.ErrorCode);
@@ -667,14 +664,14 @@ namespace Eclr.Net.Security
         /// </summary>
         internal bool PollInternal(int microSeconds, SelectModeInternal mode)
         {
-            bool operationWouldBlock = false;
+            bool conditionMet = false;
 
             // Zero means a single poll with no wait and no sleep.
             if (microSeconds == 0)
             {
-                operationWouldBlock = TlsSocketInternal.Poll(ref this.socketInfo, (int)mode, 0);
+                conditionMet = TlsSocketInternal.Poll(ref this.socketInfo, (int)mode, 0);
 
-                if (operationWouldBlock == false)
+                if (conditionMet == false)
                 {
                     if (this.IsCriticalError(this.socketInfo.ErrorCode))
                     {
@@ -692,7 +689,7 @@ namespace Eclr.Net.Security
                 // Converts microseconds to milliseconds to compare with TickCount. For example,
                 // 2500000 becomes 2500 ms. Negative values, and values from 1 to 999 that divide
                 // to 0, leave no limit, so the loop runs until the condition or a critical error.
-                int localMicroSeconds = microSeconds / 1000;
+                int timeoutMilliseconds = microSeconds / 1000;
 
                 while (true)
                 {
@@ -701,7 +698,7 @@ namespace Eclr.Net.Security
                     if (TlsSocketInternal.Poll(ref this.socketInfo, (int)mode, 0))
                     {
                         this.CheckIsErrorCodeSuccess(this.socketInfo.ErrorCode, "TlsSocketInternal.Poll()");
-                        operationWouldBlock = true;
+                        conditionMet = true;
                         break;
                     }
                     else
@@ -710,12 +707,12 @@ namespace Eclr.Net.Security
                         {
                             throw new SocketException(this.socketInfo.ErrorCode);
                         }
-                        else if (localMicroSeconds > 0)
+                        else if (timeoutMilliseconds > 0)
                         {
                             // time-out wait for response
                             int pollTime = System.Environment.TickCount - pollStarted;
 
-                            if (pollTime >= localMicroSeconds)
+                            if (pollTime >= timeoutMilliseconds)
                             {
                                 // time-out
                                 break;
@@ -727,12 +724,12 @@ namespace Eclr.Net.Security
                 }
             }
 
-            if (operationWouldBlock && mode == SelectModeInternal.SelectConnect)
+            if (conditionMet && mode == SelectModeInternal.SelectConnect)
             {
                 this.isConnected = true;
             }
 
-            return operationWouldBlock;
+            return conditionMet;
         }
 
         /// <summary>
@@ -780,14 +777,14 @@ namespace Eclr.Net.Security
         {
             if (this.protocolType != ProtocolType.Tcp)
             {
-                throw new SocketException(10043);
+                throw new SocketException((int)SocketError.ProtocolNotSupported);
             }
 
             this.CheckDisposed();
 
             if (!this.isConnected)
             {
-                throw new SocketException(10057);
+                throw new SocketException((int)SocketError.NotConnected);
             }
 
             if (buffer == null)
@@ -910,14 +907,14 @@ namespace Eclr.Net.Security
         {
             if (this.protocolType != ProtocolType.Tcp)
             {
-                throw new SocketException(10043);
+                throw new SocketException((int)SocketError.ProtocolNotSupported);
             }
 
             this.CheckDisposed();
 
             if (!this.isConnected)
             {
-                throw new SocketException(10057);
+                throw new SocketException((int)SocketError.NotConnected);
             }
 
             if (buffer == null)
@@ -1286,7 +1283,7 @@ namespace Eclr.Net.Security
         }
 
         /// <summary>
-        /// Accepts only ReuseAddress and KeepAlive at Socket level and Debug at Tcp level. Every
+        /// Accepts only ReuseAddress and KeepAlive at Socket level and NoDelay at Tcp level. Every
         /// other level or name throws before any native call.
         /// </summary>
         private void CheckSocketOptionArguments(SocketOptionLevel optionLevel, SocketOptionName optionName)
@@ -1308,7 +1305,7 @@ namespace Eclr.Net.Security
                             }
 
                             break;
-                        case SocketOptionName.Debug:
+                        case SocketOptionName.NoDelay:
                             if (optionLevel != SocketOptionLevel.Tcp)
                             {
                                 throw new SocketException((int)SocketError.InvalidArgument);
