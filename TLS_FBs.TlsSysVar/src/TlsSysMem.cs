@@ -18,7 +18,7 @@ namespace TLS_FBs.TlsSysVar
     /// <summary>
     /// Size must stay 32 to match the mapped block; ActiveTlsSocketCount is read from offset 0.
     /// </summary>
-    [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Explicit, Size = 32)]
+    [StructLayout(LayoutKind.Explicit, Size = 32)]
     public struct TlsSysVar
     {
         [FieldOffset(0)]
