@@ -342,8 +342,7 @@ namespace Evlarel.Iec.Axioline
         // A reply longer than RD_1 is rejected as a whole and nothing is copied.
         if (transferRxBuffer.Length > rd1BufferLength)
         {
-          // Same value as AxControlStatus.BufferToSmallRD1.
-          STATUS = 0x90b;
+          STATUS = (UInt16)AxControlStatus.BufferToSmallRD1;
           NDR = false;
           ERROR = true;
         }
