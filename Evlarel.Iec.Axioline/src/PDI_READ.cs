@@ -313,7 +313,7 @@ namespace Evlarel.Iec.Axioline
     private void InternalFbError(PdiStatus status)
     {
       PdiResult fbResult = new PdiResult();
-      fbResult.ErrorCode = 0x90b;
+      fbResult.ErrorCode = (UInt16)PdiStatus.PdiError;
       fbResult.AddInfo = (UInt16)status;
       SetOutputs(fbResult);
     }
@@ -344,7 +344,7 @@ namespace Evlarel.Iec.Axioline
           NDR = false;
           ERROR = true;
 
-          SetStatus(0x90b, 0x0b);
+          SetStatus((UInt16)PdiStatus.PdiError, (UInt16)PdiStatus.BufferToSmallRD1);
         }
         else
         {

@@ -293,7 +293,7 @@ namespace Evlarel.Iec.Axioline
     private void InternalFbError(PdiStatus status)
     {
       PdiResult fbResult = new PdiResult();
-      fbResult.ErrorCode = 0x90b;
+      fbResult.ErrorCode = (UInt16)PdiStatus.PdiError;
       fbResult.AddInfo = (UInt16)status;
       SetOutputs(fbResult);
     }
