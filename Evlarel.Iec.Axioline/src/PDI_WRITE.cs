@@ -364,9 +364,8 @@ namespace Evlarel.Iec.Axioline
         try
         {
           PdiResult transferResult_result = new PdiResult();
-          byte[] transferBuffer = new byte[1];
+          byte[] transferBuffer = this.transferBuffer;
 
-          transferBuffer = this.transferBuffer;
           transferResult_result = service.PdiWrite(transferPdiParam, transferBuffer);
           // The write has already happened even when the result is dropped because the block left
           // Waiting.
