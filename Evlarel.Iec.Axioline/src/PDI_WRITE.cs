@@ -293,7 +293,7 @@ namespace Evlarel.Iec.Axioline
     private void InternalFbError(PdiStatus status)
     {
       PdiResult fbResult = new PdiResult();
-      fbResult.ErrorCode = 0x90b;
+      fbResult.ErrorCode = (UInt16)PdiStatus.PdiError;
       fbResult.AddInfo = (UInt16)status;
       SetOutputs(fbResult);
     }
@@ -364,9 +364,8 @@ namespace Evlarel.Iec.Axioline
         try
         {
           PdiResult transferResult_result = new PdiResult();
-          byte[] transferBuffer = new byte[1];
+          byte[] transferBuffer = this.transferBuffer;
 
-          transferBuffer = this.transferBuffer;
           transferResult_result = service.PdiWrite(transferPdiParam, transferBuffer);
           // The write has already happened even when the result is dropped because the block left
           // Waiting.
