@@ -26,7 +26,7 @@ namespace Evlarel.Plc.Domain.Services
             // cast it.
             TagInfo returnValueTag = new TagInfo(CoreType.VARANY, AdeMarshalType.VARYING, typeof(object), false);
             CallMessage callMessage = new CallMessage(inArgsTags, inArgs, returnValueTag);
-            ResponseMessage responseMessage = base.Invoke(callMessage, (short)1);
+            ResponseMessage responseMessage = base.Invoke(callMessage, 1);
             return responseMessage.ReturnValue;
         }
         
@@ -41,7 +41,7 @@ namespace Evlarel.Plc.Domain.Services
             TagInfo returnValueTag = new TagInfo(CoreType.ARRAY, AdeMarshalType.VARYING, typeof(object[]), false);
             returnValueTag.ElementTag = new TagInfo(CoreType.VARANY,AdeMarshalType.VARYING,typeof(object),false);
 			CallMessage callMessage = new CallMessage(inArgsTags, inArgs, returnValueTag);
-            ResponseMessage responseMessage = base.Invoke(callMessage, (short)2);
+            ResponseMessage responseMessage = base.Invoke(callMessage, 2);
             return (object[])responseMessage.ReturnValue;
         }
         #endregion

@@ -28,7 +28,7 @@ namespace Evlarel.Plc.Domain.Services
             // failures surface only as exceptions from Invoke.
             TagInfo returnValueTag = new TagInfo(CoreType.VOID, AdeMarshalType.Default, typeof(void), false);
             CallMessage callMessage = new CallMessage(inArgsTags, inArgs, returnValueTag);
-            base.Invoke(callMessage, (short)1);
+            base.Invoke(callMessage, 1);
         }
         
         public void Start(PlcStartKind startKind, bool @async)
@@ -40,7 +40,7 @@ namespace Evlarel.Plc.Domain.Services
 			object[] inArgs = new object[]{startKind, @async};
             TagInfo returnValueTag = new TagInfo(CoreType.VOID, AdeMarshalType.Default, typeof(void), false);
             CallMessage callMessage = new CallMessage(inArgsTags, inArgs, returnValueTag);
-            base.Invoke(callMessage, (short)2);
+            base.Invoke(callMessage, 2);
         }
         
         public void Stop(bool @async)
@@ -49,7 +49,7 @@ namespace Evlarel.Plc.Domain.Services
 			object[] inArgs = new object[]{@async};
             TagInfo returnValueTag = new TagInfo(CoreType.VOID, AdeMarshalType.Default, typeof(void), false);
             CallMessage callMessage = new CallMessage(inArgsTags, inArgs, returnValueTag);
-            base.Invoke(callMessage, (short)3);
+            base.Invoke(callMessage, 3);
         }
         
         public void Reset(bool @async)
@@ -58,7 +58,7 @@ namespace Evlarel.Plc.Domain.Services
 			object[] inArgs = new object[]{@async};
             TagInfo returnValueTag = new TagInfo(CoreType.VOID, AdeMarshalType.Default, typeof(void), false);
             CallMessage callMessage = new CallMessage(inArgsTags, inArgs, returnValueTag);
-            base.Invoke(callMessage, (short)4);
+            base.Invoke(callMessage, 4);
         }
         
         public PlcState GetPlcState()
@@ -71,7 +71,7 @@ namespace Evlarel.Plc.Domain.Services
             // byte.
             returnValueTag.ElementTag = new TagInfo(CoreType.UINT,AdeMarshalType.Default,null,false);
 			CallMessage callMessage = new CallMessage(inArgsTags, inArgs, returnValueTag);
-            ResponseMessage responseMessage = base.Invoke(callMessage, (short)5);
+            ResponseMessage responseMessage = base.Invoke(callMessage, 5);
             return (PlcState)responseMessage.ReturnValue;
         }
 
@@ -81,7 +81,7 @@ namespace Evlarel.Plc.Domain.Services
 			object[] inArgs = new object[]{@async};
             TagInfo returnValueTag = new TagInfo(CoreType.VOID, AdeMarshalType.Default, typeof(void), false);
             CallMessage callMessage = new CallMessage(inArgsTags, inArgs, returnValueTag);
-            base.Invoke(callMessage, (short)6);
+            base.Invoke(callMessage, 6);
         }
         
         /// <summary>
@@ -94,7 +94,7 @@ namespace Evlarel.Plc.Domain.Services
 			object[] inArgs = new object[]{startKind, @async};
             TagInfo returnValueTag = new TagInfo(CoreType.VOID, AdeMarshalType.Default, typeof(void), false);
             CallMessage callMessage = new CallMessage(inArgsTags, inArgs, returnValueTag);
-            base.Invoke(callMessage, (short)7);
+            base.Invoke(callMessage, 7);
         }
         #endregion
     }

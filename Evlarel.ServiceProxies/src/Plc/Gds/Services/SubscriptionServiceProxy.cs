@@ -35,7 +35,7 @@ namespace Evlarel.Plc.Gds.Services
             CallMessage callMessage = new CallMessage(inArgsTags, inArgs, returnValueTag);
             // Index 1. Every method in this class uses its own index from 1 to 15, in declaration
             // order. Renumbering or inserting a method shifts every call after it.
-            ResponseMessage responseMessage = base.Invoke(callMessage, (short)1);
+            ResponseMessage responseMessage = base.Invoke(callMessage, 1);
             return (uint)responseMessage.ReturnValue;
         }
         
@@ -47,7 +47,7 @@ namespace Evlarel.Plc.Gds.Services
 			object[] inArgs = new object[]{recordCount};
             TagInfo returnValueTag = new TagInfo(CoreType.UINT, AdeMarshalType.Default, typeof(uint), false);
             CallMessage callMessage = new CallMessage(inArgsTags, inArgs, returnValueTag);
-            ResponseMessage responseMessage = base.Invoke(callMessage, (short)2);
+            ResponseMessage responseMessage = base.Invoke(callMessage, 2);
             return (uint)responseMessage.ReturnValue;
         }
         
@@ -62,7 +62,7 @@ namespace Evlarel.Plc.Gds.Services
             // an exception.
             returnValueTag.ElementTag = new TagInfo(CoreType.BYTE,AdeMarshalType.Default,null,false);
 			CallMessage callMessage = new CallMessage(inArgsTags, inArgs, returnValueTag);
-            ResponseMessage responseMessage = base.Invoke(callMessage, (short)3);
+            ResponseMessage responseMessage = base.Invoke(callMessage, 3);
             return (DataAccessError)responseMessage.ReturnValue;
         }
         
@@ -79,7 +79,7 @@ namespace Evlarel.Plc.Gds.Services
 			// one error per entry of variableNames, matched by position.
 			returnValueTag.ElementTag.ElementTag = new TagInfo(CoreType.BYTE,AdeMarshalType.Default,null,false);
 			CallMessage callMessage = new CallMessage(inArgsTags, inArgs, returnValueTag);
-            ResponseMessage responseMessage = base.Invoke(callMessage, (short)4);
+            ResponseMessage responseMessage = base.Invoke(callMessage, 4);
             return (DataAccessError[])responseMessage.ReturnValue;
         }
         
@@ -90,7 +90,7 @@ namespace Evlarel.Plc.Gds.Services
             TagInfo returnValueTag = new TagInfo(CoreType.ENUM, AdeMarshalType.Default, typeof(DataAccessError), false);
             returnValueTag.ElementTag = new TagInfo(CoreType.BYTE,AdeMarshalType.Default,null,false);
 			CallMessage callMessage = new CallMessage(inArgsTags, inArgs, returnValueTag);
-            ResponseMessage responseMessage = base.Invoke(callMessage, (short)5);
+            ResponseMessage responseMessage = base.Invoke(callMessage, 5);
             return (DataAccessError)responseMessage.ReturnValue;
         }
 
@@ -102,7 +102,7 @@ namespace Evlarel.Plc.Gds.Services
             TagInfo returnValueTag = new TagInfo(CoreType.ENUM, AdeMarshalType.Default, typeof(DataAccessError), false);
             returnValueTag.ElementTag = new TagInfo(CoreType.BYTE,AdeMarshalType.Default,null,false);
 			CallMessage callMessage = new CallMessage(inArgsTags, inArgs, returnValueTag);
-            ResponseMessage responseMessage = base.Invoke(callMessage, (short)6);
+            ResponseMessage responseMessage = base.Invoke(callMessage, 6);
             return (DataAccessError)responseMessage.ReturnValue;
         }
 
@@ -117,7 +117,7 @@ namespace Evlarel.Plc.Gds.Services
             TagInfo returnValueTag = new TagInfo(CoreType.ENUM, AdeMarshalType.Default, typeof(DataAccessError), false);
             returnValueTag.ElementTag = new TagInfo(CoreType.BYTE,AdeMarshalType.Default,null,false);
 			CallMessage callMessage = new CallMessage(inArgsTags, inArgs, returnValueTag);
-            ResponseMessage responseMessage = base.Invoke(callMessage, (short)7);
+            ResponseMessage responseMessage = base.Invoke(callMessage, 7);
             return (DataAccessError)responseMessage.ReturnValue;
         }
 
@@ -128,7 +128,7 @@ namespace Evlarel.Plc.Gds.Services
             TagInfo returnValueTag = new TagInfo(CoreType.ENUM, AdeMarshalType.Default, typeof(DataAccessError), false);
             returnValueTag.ElementTag = new TagInfo(CoreType.BYTE,AdeMarshalType.Default,null,false);
 			CallMessage callMessage = new CallMessage(inArgsTags, inArgs, returnValueTag);
-            ResponseMessage responseMessage = base.Invoke(callMessage, (short)8);
+            ResponseMessage responseMessage = base.Invoke(callMessage, 8);
             return (DataAccessError)responseMessage.ReturnValue;
         }
         
@@ -139,7 +139,7 @@ namespace Evlarel.Plc.Gds.Services
             TagInfo returnValueTag = new TagInfo(CoreType.ENUM, AdeMarshalType.Default, typeof(DataAccessError), false);
             returnValueTag.ElementTag = new TagInfo(CoreType.BYTE,AdeMarshalType.Default,null,false);
 			CallMessage callMessage = new CallMessage(inArgsTags, inArgs, returnValueTag);
-            ResponseMessage responseMessage = base.Invoke(callMessage, (short)9);
+            ResponseMessage responseMessage = base.Invoke(callMessage, 9);
             return (DataAccessError)responseMessage.ReturnValue;
         }
         
@@ -156,7 +156,7 @@ namespace Evlarel.Plc.Gds.Services
             TagInfo returnValueTag = new TagInfo(CoreType.ENUM, AdeMarshalType.Default, typeof(DataAccessError), false);
             returnValueTag.ElementTag = new TagInfo(CoreType.BYTE,AdeMarshalType.Default,null,false);
 			CallMessage callMessage = new CallMessage(inArgsTags, inArgs, returnValueTag);
-            ResponseMessage responseMessage = base.Invoke(callMessage, (short)10);
+            ResponseMessage responseMessage = base.Invoke(callMessage, 10);
             // OutArgs is indexed by the argument's position, and the out array sits at position 1.
             // Setting the out value before reading the return value still leaves variableInfo
             // assigned if the later cast throws.
@@ -173,7 +173,7 @@ namespace Evlarel.Plc.Gds.Services
             TagInfo returnValueTag = new TagInfo(CoreType.ENUM, AdeMarshalType.Default, typeof(DataAccessError), false);
             returnValueTag.ElementTag = new TagInfo(CoreType.BYTE,AdeMarshalType.Default,null,false);
 			CallMessage callMessage = new CallMessage(inArgsTags, inArgs, returnValueTag);
-            ResponseMessage responseMessage = base.Invoke(callMessage, (short)11);
+            ResponseMessage responseMessage = base.Invoke(callMessage, 11);
             variableInfo = (VariableInfo[])((object[])responseMessage.OutArgs)[1];
             return (DataAccessError)responseMessage.ReturnValue;
         }
@@ -190,7 +190,7 @@ namespace Evlarel.Plc.Gds.Services
             TagInfo returnValueTag = new TagInfo(CoreType.ENUM, AdeMarshalType.Default, typeof(DataAccessError), false);
             returnValueTag.ElementTag = new TagInfo(CoreType.BYTE,AdeMarshalType.Default,null,false);
 			CallMessage callMessage = new CallMessage(inArgsTags, inArgs, returnValueTag);
-            ResponseMessage responseMessage = base.Invoke(callMessage, (short)12);
+            ResponseMessage responseMessage = base.Invoke(callMessage, 12);
             recordInfos = (VariableInfo[][])((object[])responseMessage.OutArgs)[1];
             return (DataAccessError)responseMessage.ReturnValue;
         }
@@ -205,7 +205,7 @@ namespace Evlarel.Plc.Gds.Services
             TagInfo returnValueTag = new TagInfo(CoreType.ENUM, AdeMarshalType.Default, typeof(DataAccessError), false);
             returnValueTag.ElementTag = new TagInfo(CoreType.BYTE,AdeMarshalType.Default,null,false);
 			CallMessage callMessage = new CallMessage(inArgsTags, inArgs, returnValueTag);
-            ResponseMessage responseMessage = base.Invoke(callMessage, (short)13);
+            ResponseMessage responseMessage = base.Invoke(callMessage, 13);
             values = (object[])((object[])responseMessage.OutArgs)[1];
             return (DataAccessError)responseMessage.ReturnValue;
         }
@@ -218,7 +218,7 @@ namespace Evlarel.Plc.Gds.Services
             TagInfo returnValueTag = new TagInfo(CoreType.ENUM, AdeMarshalType.Default, typeof(DataAccessError), false);
             returnValueTag.ElementTag = new TagInfo(CoreType.BYTE,AdeMarshalType.Default,null,false);
 			CallMessage callMessage = new CallMessage(inArgsTags, inArgs, returnValueTag);
-            ResponseMessage responseMessage = base.Invoke(callMessage, (short)14);
+            ResponseMessage responseMessage = base.Invoke(callMessage, 14);
             values = (object[])((object[])responseMessage.OutArgs)[1];
             return (DataAccessError)responseMessage.ReturnValue;
         }
@@ -233,7 +233,7 @@ namespace Evlarel.Plc.Gds.Services
             TagInfo returnValueTag = new TagInfo(CoreType.ENUM, AdeMarshalType.Default, typeof(DataAccessError), false);
             returnValueTag.ElementTag = new TagInfo(CoreType.BYTE,AdeMarshalType.Default,null,false);
 			CallMessage callMessage = new CallMessage(inArgsTags, inArgs, returnValueTag);
-            ResponseMessage responseMessage = base.Invoke(callMessage, (short)15);
+            ResponseMessage responseMessage = base.Invoke(callMessage, 15);
             // The index 2 must track the argument position. Adding a parameter before it moves
             // this index.
             records = (object[])((object[])responseMessage.OutArgs)[2];
