@@ -21,7 +21,7 @@ namespace Evlarel.Device.Interface.Services
 		{
 			TagInfo[] argTags = new TagInfo[]{ new TagInfo( CoreType.UInt16, AdeMarshalType.None, typeof(ushort), false ) };
 			TagInfo resultTag = new TagInfo( CoreType.Enum, AdeMarshalType.None, typeof(AccessErrorCode), false );
-			resultTag.ElementTag = new TagInfo( CoreType.Int32, AdeMarshalType.None, (Type)null, false );
+			resultTag.ElementTag = new TagInfo( CoreType.Int32, AdeMarshalType.None, null, false );
 			CallMessage call = new CallMessage( argTags, new object[]{ type }, resultTag );
 			return (AccessErrorCode) Invoke( call, methodId ).ReturnValue;
 		}

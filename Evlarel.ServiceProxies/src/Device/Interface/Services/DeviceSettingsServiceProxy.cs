@@ -20,7 +20,7 @@ namespace Evlarel.Device.Interface.Services
 		private static TagInfo ErrorCodeTag()
 		{
 			TagInfo tag = new TagInfo( CoreType.Enum, AdeMarshalType.None, typeof(AccessErrorCode), false );
-			tag.ElementTag = new TagInfo( CoreType.Int32, AdeMarshalType.None, (Type)null, false );
+			tag.ElementTag = new TagInfo( CoreType.Int32, AdeMarshalType.None, null, false );
 			return tag;
 		}
 

@@ -29,7 +29,7 @@ namespace Evlarel.Hardware.Nim.Services
 		private static TagInfo ErrorCodeTag()
 		{
 			TagInfo tag = new TagInfo( CoreType.Enum, AdeMarshalType.None, typeof(NetloadLimiterErrorCode), false );
-			tag.ElementTag = new TagInfo( CoreType.Int32, AdeMarshalType.None, (Type)null, false );
+			tag.ElementTag = new TagInfo( CoreType.Int32, AdeMarshalType.None, null, false );
 			return tag;
 		}
 		/// <summary>

@@ -42,7 +42,7 @@ namespace Evlarel.Hardware.Nim.Services
 			TagInfo[] argTags = new TagInfo[]{ new TagInfo( CoreType.UInt8, AdeMarshalType.None, typeof(byte), false ) };
 			// The error code enum travels as a 32-bit integer, set through the element tag.
 			TagInfo resultTag = new TagInfo( CoreType.Enum, AdeMarshalType.None, typeof(NetloadLimiterErrorCode), false );
-			resultTag.ElementTag = new TagInfo( CoreType.Int32, AdeMarshalType.None, (Type)null, false );
+			resultTag.ElementTag = new TagInfo( CoreType.Int32, AdeMarshalType.None, null, false );
 			CallMessage call = new CallMessage( argTags, new object[]{ networkInterfaceId }, resultTag );
 			return (NetloadLimiterErrorCode) Invoke( call, 3 ).ReturnValue;
 		}
