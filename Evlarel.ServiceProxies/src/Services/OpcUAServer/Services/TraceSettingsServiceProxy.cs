@@ -20,8 +20,8 @@ namespace Evlarel.Services.OpcUAServer.Services
 			};
             object[] args = new object[] { };
             // TraceLevel travels as a single byte, in both directions.
-            var rtnTag = new TagInfo(CoreType.Enum, (AdeMarshalType)0, typeof(TraceLevel), false) {
-				ElementTag = new TagInfo(CoreType.UInt8, (AdeMarshalType)0, null, false)
+            var rtnTag = new TagInfo(CoreType.Enum, AdeMarshalType.None, typeof(TraceLevel), false) {
+				ElementTag = new TagInfo(CoreType.UInt8, AdeMarshalType.None, null, false)
 			};
             var callMsg = new CallMessage(inArgTags, args, rtnTag);
             return (TraceLevel)base.Invoke(callMsg, 1).ReturnValue;
@@ -33,12 +33,12 @@ namespace Evlarel.Services.OpcUAServer.Services
         public Boolean SetServerTraceLevel(TraceLevel level)
         {
             var inArgTags = new TagInfo[] {
-				new TagInfo(CoreType.Enum, (AdeMarshalType)0, typeof(TraceLevel), false) {
-					ElementTag = new TagInfo(CoreType.UInt8, (AdeMarshalType)0, null, false)
+				new TagInfo(CoreType.Enum, AdeMarshalType.None, typeof(TraceLevel), false) {
+					ElementTag = new TagInfo(CoreType.UInt8, AdeMarshalType.None, null, false)
 				}
 			};
             object[] args = new object[] { level };
-            var rtnTag = new TagInfo(CoreType.Boolean, (AdeMarshalType)0, typeof(Boolean), false);
+            var rtnTag = new TagInfo(CoreType.Boolean, AdeMarshalType.None, typeof(Boolean), false);
             var callMsg = new CallMessage(inArgTags, args, rtnTag);
             return (Boolean)base.Invoke(callMsg, 2).ReturnValue;
         }

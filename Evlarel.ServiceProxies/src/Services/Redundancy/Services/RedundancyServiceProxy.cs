@@ -25,8 +25,8 @@ namespace Evlarel.Services.Redundancy.Services
             object[] args = new object[] { };
             // RedundancyType is marshalled as a single byte. Enum values outside 0 to 255 cannot
             // cross the wire.
-            var rtnTag = new TagInfo(CoreType.Enum, (AdeMarshalType)0, typeof(RedundancyType), false) {
-				ElementTag = new TagInfo(CoreType.UInt8, (AdeMarshalType)0, null, false)
+            var rtnTag = new TagInfo(CoreType.Enum, AdeMarshalType.None, typeof(RedundancyType), false) {
+				ElementTag = new TagInfo(CoreType.UInt8, AdeMarshalType.None, null, false)
 			};
             var callMsg = new CallMessage(inArgTags, args, rtnTag);
             return (RedundancyType)base.Invoke(callMsg, 1).ReturnValue;
@@ -35,15 +35,15 @@ namespace Evlarel.Services.Redundancy.Services
         public ErrorCode SetType(RedundancyType value)
         {
             var inArgTags = new TagInfo[] {
-				new TagInfo(CoreType.Enum, (AdeMarshalType)0, typeof(RedundancyType), false) {
-					ElementTag = new TagInfo(CoreType.UInt8, (AdeMarshalType)0, null, false)
+				new TagInfo(CoreType.Enum, AdeMarshalType.None, typeof(RedundancyType), false) {
+					ElementTag = new TagInfo(CoreType.UInt8, AdeMarshalType.None, null, false)
 				}
 			};
             object[] args = new object[] { value };
             // ErrorCode is a one-byte enum here. The localization proxy sends its own ErrorCode as
             // Int32, so the two are not interchangeable on the wire.
-            var rtnTag = new TagInfo(CoreType.Enum, (AdeMarshalType)0, typeof(ErrorCode), false) {
-				ElementTag = new TagInfo(CoreType.UInt8, (AdeMarshalType)0, null, false)
+            var rtnTag = new TagInfo(CoreType.Enum, AdeMarshalType.None, typeof(ErrorCode), false) {
+				ElementTag = new TagInfo(CoreType.UInt8, AdeMarshalType.None, null, false)
 			};
             var callMsg = new CallMessage(inArgTags, args, rtnTag);
             return (ErrorCode)base.Invoke(callMsg, 2).ReturnValue;
@@ -58,8 +58,8 @@ namespace Evlarel.Services.Redundancy.Services
             var inArgTags = new TagInfo[] {
 			};
             object[] args = new object[] { };
-            var rtnTag = new TagInfo(CoreType.Enum, (AdeMarshalType)0, typeof(ErrorCode), false) {
-				ElementTag = new TagInfo(CoreType.UInt8, (AdeMarshalType)0, null, false)
+            var rtnTag = new TagInfo(CoreType.Enum, AdeMarshalType.None, typeof(ErrorCode), false) {
+				ElementTag = new TagInfo(CoreType.UInt8, AdeMarshalType.None, null, false)
 			};
             var callMsg = new CallMessage(inArgTags, args, rtnTag);
             return (ErrorCode)base.Invoke(callMsg, 3).ReturnValue;
@@ -70,7 +70,7 @@ namespace Evlarel.Services.Redundancy.Services
             var inArgTags = new TagInfo[] {
 			};
             object[] args = new object[] { };
-            var rtnTag = new TagInfo(CoreType.Boolean, (AdeMarshalType)0, typeof(Boolean), false);
+            var rtnTag = new TagInfo(CoreType.Boolean, AdeMarshalType.None, typeof(Boolean), false);
             var callMsg = new CallMessage(inArgTags, args, rtnTag);
             return (Boolean)base.Invoke(callMsg, 4).ReturnValue;
         }
@@ -81,11 +81,11 @@ namespace Evlarel.Services.Redundancy.Services
         public ErrorCode SetSynchronizeRtcEnable(Boolean value)
         {
             var inArgTags = new TagInfo[] {
-				new TagInfo(CoreType.Boolean, (AdeMarshalType)0, typeof(Boolean), false)
+				new TagInfo(CoreType.Boolean, AdeMarshalType.None, typeof(Boolean), false)
 			};
             object[] args = new object[] { value };
-            var rtnTag = new TagInfo(CoreType.Enum, (AdeMarshalType)0, typeof(ErrorCode), false) {
-				ElementTag = new TagInfo(CoreType.UInt8, (AdeMarshalType)0, null, false)
+            var rtnTag = new TagInfo(CoreType.Enum, AdeMarshalType.None, typeof(ErrorCode), false) {
+				ElementTag = new TagInfo(CoreType.UInt8, AdeMarshalType.None, null, false)
 			};
             var callMsg = new CallMessage(inArgTags, args, rtnTag);
             return (ErrorCode)base.Invoke(callMsg, 5).ReturnValue;

@@ -20,17 +20,17 @@ namespace Evlarel.Services.SpnsProxy.Services
             // The second tag is marked as an out argument. The tag list must line up one-to-one
             // with the args array.
             var inArgTags = new TagInfo[] {
-				new TagInfo(CoreType.Array, (AdeMarshalType)0, typeof(byte[]), false) {
-					ElementTag = new TagInfo(CoreType.UInt8, (AdeMarshalType)0, typeof(byte), false)
+				new TagInfo(CoreType.Array, AdeMarshalType.None, typeof(byte[]), false) {
+					ElementTag = new TagInfo(CoreType.UInt8, AdeMarshalType.None, typeof(byte), false)
 				},
-				new TagInfo(CoreType.Array, (AdeMarshalType)0, typeof(byte[]), true) {
-					ElementTag = new TagInfo(CoreType.UInt8, (AdeMarshalType)0, typeof(byte), false)
+				new TagInfo(CoreType.Array, AdeMarshalType.None, typeof(byte[]), true) {
+					ElementTag = new TagInfo(CoreType.UInt8, AdeMarshalType.None, typeof(byte), false)
 				}
 			};
             // The null fills the out slot. The server's value comes back at the same index, 1, in
             // OutArgs.
             object[] args = new object[] { request, null };
-            var rtnTag = new TagInfo(CoreType.Void, (AdeMarshalType)0, typeof(void), false);
+            var rtnTag = new TagInfo(CoreType.Void, AdeMarshalType.None, typeof(void), false);
             var callMsg = new CallMessage(inArgTags, args, rtnTag);
             // Call number 1. Renumbering methods here without changing the service breaks the
             // pairing.
@@ -41,10 +41,10 @@ namespace Evlarel.Services.SpnsProxy.Services
         public void StartSpnsFirmwareUpdate(UInt32 options)
         {
             var inArgTags = new TagInfo[] {
-				new TagInfo(CoreType.UInt32, (AdeMarshalType)0, typeof(UInt32), false)
+				new TagInfo(CoreType.UInt32, AdeMarshalType.None, typeof(UInt32), false)
 			};
             object[] args = new object[] { options };
-            var rtnTag = new TagInfo(CoreType.Void, (AdeMarshalType)0, typeof(void), false);
+            var rtnTag = new TagInfo(CoreType.Void, AdeMarshalType.None, typeof(void), false);
             var callMsg = new CallMessage(inArgTags, args, rtnTag);
             base.Invoke(callMsg, 2);
         }
@@ -55,8 +55,8 @@ namespace Evlarel.Services.SpnsProxy.Services
 			};
             object[] args = new object[] { };
             // The enum travels as Int32, so SpnsFWUpdateStatus values are read as 32-bit integers.
-            var rtnTag = new TagInfo(CoreType.Enum, (AdeMarshalType)0, typeof(SpnsFWUpdateStatus), false) {
-				ElementTag = new TagInfo(CoreType.Int32, (AdeMarshalType)0, null, false)
+            var rtnTag = new TagInfo(CoreType.Enum, AdeMarshalType.None, typeof(SpnsFWUpdateStatus), false) {
+				ElementTag = new TagInfo(CoreType.Int32, AdeMarshalType.None, null, false)
 			};
             var callMsg = new CallMessage(inArgTags, args, rtnTag);
             return (SpnsFWUpdateStatus)base.Invoke(callMsg, 3).ReturnValue;
