@@ -20,7 +20,7 @@ namespace Evlarel.Hardware.Nim.Services
 		NetloadLimiterErrorCode ResetStatistic(byte networkInterfaceId);
 	}
 
-	/// <summary>009's Internal.ErrorCode takes these by value.</summary>
+	/// <summary>Evlarel.Iec.Hardware's Internal.ErrorCode takes these by value.</summary>
 	public enum NetloadLimiterErrorCode
 	{
 		None = 0,

@@ -6,6 +6,6 @@ namespace Evlarel.Services.Ehmi.Services
 		ErrorCode SetStringResource(string languageId, string id, string text);
 	}
 
-	/// <summary>007 counts codes 0 to 9 as success.</summary>
-	public enum ErrorCode { None, UnknownLanguage = 10, UnknownId = 11 } // 007 counts 0 to 9 as success
+	/// <summary>Evlarel.Iec.Ehmi counts codes 0 to 9 as success.</summary>
+	public enum ErrorCode { None, UnknownLanguage = 10, UnknownId = 11 }
 }

@@ -5,7 +5,7 @@ namespace Evlarel.System.Commons.Services.Security
 		IdentityValidationResult Validate(string pemTrustedCertificates, string identityName);
 	}
 
-	/// <summary>Same values as 013's SEC_IDENTITY_VALIDATION_ERROR.</summary>
+	/// <summary>Same values as Evlarel.Iec.Security's SEC_IDENTITY_VALIDATION_ERROR.</summary>
 	public enum IdentityValidationError : ushort
 	{
 		None = 0x0000,
