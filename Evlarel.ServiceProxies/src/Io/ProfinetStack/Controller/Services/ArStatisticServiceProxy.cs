@@ -93,7 +93,7 @@ namespace Evlarel.Io.ProfinetStack.Controller.Services
             CallMessage call = new CallMessage(sTags, sInitArgs, rTag);
 
             // The response is not used; a void call only needs Invoke to finish.
-            ResponseMessage resp = Invoke(call, 4);
+            Invoke(call, 4);
         }
     }
 }
