@@ -281,16 +281,16 @@ namespace Evlarel.Iec.Profinet.Internal
                             address);           
                         break;
                     case 3: // api
-                        var pTime = (uint*) (pData + offset);
-                        *pTime = address.Api;
+                        var pApi = (uint*) (pData + offset);
+                        *pApi = address.Api;
                         break;
                     case 4: // slot
-                        var pHar = (ushort*) (pData + offset);
-                        *pHar = address.Slot;
+                        var pSlot = (ushort*) (pData + offset);
+                        *pSlot = address.Slot;
                         break;
                     case 5: // subslot
-                        var pSession = (ushort*) (pData + offset);
-                        *pSession = address.Subslot;
+                        var pSubslot = (ushort*) (pData + offset);
+                        *pSubslot = address.Subslot;
                         break;
                 }
             }
@@ -318,16 +318,16 @@ namespace Evlarel.Iec.Profinet.Internal
                         CopyDStructToProfinetAddress(pData, offset, structRthndl, ref address);  
                         break;
                     case 3: // api
-                        var pTime = (uint*) (pData + offset);
-                        address.Api = *pTime;
+                        var pApi = (uint*) (pData + offset);
+                        address.Api = *pApi;
                         break;
                     case 4: // slot
-                        var pHar = (ushort*) (pData + offset);
-                        address.Slot = *pHar;
+                        var pSlot = (ushort*) (pData + offset);
+                        address.Slot = *pSlot;
                         break;
                     case 5: // subslot
-                        var pSession = (ushort*) (pData + offset);
-                        address.Subslot = *pSession;
+                        var pSubslot = (ushort*) (pData + offset);
+                        address.Subslot = *pSubslot;
                         break;
                 }
             }
@@ -343,8 +343,8 @@ namespace Evlarel.Iec.Profinet.Internal
                 {
                     case 0:
                         var pIecString = (IecStringEx*) (pData + offset);
-                        var stat = new string((sbyte*) pIecString->GetIecString());
-                        address.StationName = String.Copy(stat);
+                        var stationName = new string((sbyte*) pIecString->GetIecString());
+                        address.StationName = String.Copy(stationName);
                         break;
                     case 1:
                         var pIns = (ushort*) (pData + offset);
@@ -659,13 +659,13 @@ namespace Evlarel.Iec.Profinet.Internal
                 var ubound = -1;
                 Eclr.Pcos.TypeInfo.GetIecArrayProperty(rthndl, ref arrayType, ref arrayLength,
                     ref ubound);
-                var fdams = Eclr.TypeInfo.GetFieldAmount(arrayType);
-                if (fdams == 4)
+                var fieldAmount = Eclr.TypeInfo.GetFieldAmount(arrayType);
+                if (fieldAmount == 4)
                 {
-                    for (var i = 0; i < fdams; i++)
+                    for (var i = 0; i < fieldAmount; i++)
                     {
-                        var idxdc = Eclr.TypeInfo.GetFieldInfo(arrayType, i);
-                        var rtfth = FieldInfo.GetTypeInfo(idxdc);
+                        var idx = Eclr.TypeInfo.GetFieldInfo(arrayType, i);
+                        var rtfth = FieldInfo.GetTypeInfo(idx);
                         switch (i)
                         {
                             case 0: // nodeId
