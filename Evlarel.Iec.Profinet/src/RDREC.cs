@@ -146,7 +146,7 @@ namespace Evlarel.Iec.Profinet
         /// </summary>
         ~RDREC()
         {
-            Utils.ReleasePdiFbId(ref recordFbId);
+            Utils.ReleaseRecordFbId(ref recordFbId);
         }
 
         private void StateInit()

@@ -127,7 +127,7 @@ namespace Evlarel.Iec.Profinet
 
         ~WRREC()
         {
-            Utils.ReleasePdiFbId(ref recordFbId);
+            Utils.ReleaseRecordFbId(ref recordFbId);
         }
 
         private void StateInit()

@@ -25,7 +25,7 @@ namespace Evlarel.Iec.Profinet.Internal
             return fbId;
         }
 
-        public static void ReleasePdiFbId(ref short fbId)
+        public static void ReleaseRecordFbId(ref short fbId)
         {
             if (fbId > 0)
             {
