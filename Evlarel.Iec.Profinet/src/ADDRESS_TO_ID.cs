@@ -213,13 +213,13 @@ namespace Evlarel.Iec.Profinet
         private bool GetInputs()
         {
             bool valuesValid = true;
-            byte type = 0;
-            byte length = 0;
-            Utils.CopyAnyToProfinetAddress(ADDR, ref transferAddress, ref type, ref length);
+            byte system = 0;
+            byte version = 0;
+            Utils.CopyAnyToProfinetAddress(ADDR, ref transferAddress, ref system, ref version);
 
-            // Only an address reported as type 2 with length 1 is accepted; anything else ends in
+            // Only an address reported as system 2 with version 1 is accepted; anything else ends in
             // InvalidValue without calling the service.
-            if (type != 2 || length != 1)
+            if (system != 2 || version != 1)
             {
                 valuesValid = false;
             }
