@@ -233,7 +233,7 @@ namespace Evlarel.Iec.Profinet
 
         private void InternalFbError(StatusCode status)
         {
-            SetOutputs((uint)(int)status);
+            SetOutputs((uint)status);
         }
 
         private void SetOutputs(UInt32 status = 0u)

@@ -199,7 +199,7 @@ namespace Evlarel.Iec.Profinet
 
         private void InternalFbError(StatusCode status)
         {
-            SetOutputs((uint)(int)status);
+            SetOutputs((uint)status);
         }
 
         private void GetInputs()
