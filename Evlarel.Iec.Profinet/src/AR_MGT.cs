@@ -322,7 +322,7 @@ namespace Evlarel.Iec.Profinet
                 case 1: status = service.GetArState(stationname, out arState); break;
                 case 2: status = service.StartAr(stationname, out arState); break;
                 case 3: status = service.StopAr(stationname, out arState); break;
-                default: status = 0xF019; break;
+                default: status = (UInt32)StatusCode.UnknownCmdCode; break;
             }
 
             return status;

@@ -316,7 +316,7 @@ namespace Evlarel.Iec.Profinet
                 if ((transferAlarmInfo.AlarmInfoItem.Length > MLEN) || (transferAlarmInfo.AlarmInfoItem.Length > alarmInfoLength))
                 {
                     ERROR = true;
-                    STATUS = 0xF00B;    // invalid length
+                    STATUS = (uint)StatusCode.InvalidLength;
                     return;
                 }
             }
