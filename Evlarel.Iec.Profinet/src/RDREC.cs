@@ -371,14 +371,14 @@ namespace Evlarel.Iec.Profinet
                     RecordResult result = new RecordResult();
                     // Placeholder only. RecordRead replaces it through the out parameter with the
                     // received data.
-                    byte[] sendBuffer = new byte[1];
+                    byte[] recvBuffer = new byte[1];
 
-                    result = service.RecordRead(transferRecordParam, out sendBuffer);
+                    result = service.RecordRead(transferRecordParam, out recvBuffer);
 
                     if (fbState == FbState.Waiting)
                     {
                         transferResult = result;
-                        transferRecvBuffer = sendBuffer;
+                        transferRecvBuffer = recvBuffer;
 
                         serviceExecuted = true;
                     }
