@@ -163,11 +163,11 @@ namespace Evlarel.Iec.Profinet
         private bool CheckForDcg()
         {
             bool dcg = false;
-            int tmp = Resource.GetDCGCounter();
-            if(tmp != dcgCounter)
+            int newCounter = Resource.GetDCGCounter();
+            if(newCounter != dcgCounter)
             {
                 dcg = true;
-                dcgCounter = tmp;
+                dcgCounter = newCounter;
             }
             return dcg;
         }
