@@ -194,11 +194,11 @@ namespace Evlarel.Iec.Profinet
         private bool CheckForDcg()
         {
             bool dcg = false;
-            int tmp = Resource.GetDCGCounter();
-            if(tmp != dcgCounter)
+            int newCounter = Resource.GetDCGCounter();
+            if(newCounter != dcgCounter)
             {
                 dcg = true;
-                dcgCounter = tmp;
+                dcgCounter = newCounter;
             }
             return dcg;
         }
@@ -320,13 +320,13 @@ namespace Evlarel.Iec.Profinet
             {
                 try
                 {
-                    ArDifference dcompareResult = service.GetDifference(AR_USER_ID);
+                    ArDifference difference = service.GetDifference(AR_USER_ID);
                     // A result for a different user ID is dropped, and the buffer is left empty, so
                     // no earlier differences are given out as current.
                     moduleDifferenceBuffer = new ArDifference();
-                    if(dcompareResult.ARUserID == AR_USER_ID)
+                    if(difference.ARUserID == AR_USER_ID)
                     {
-                        moduleDifferenceBuffer = dcompareResult;
+                        moduleDifferenceBuffer = difference;
                     }
                     serviceExecuted = true;
                 }
