@@ -163,11 +163,11 @@ namespace Evlarel.Iec.Profinet
         private bool CheckForDcg()
         {
             bool dcg = false;
-            int tmp = Resource.GetDCGCounter();
-            if(tmp != dcgCounter)
+            int newCounter = Resource.GetDCGCounter();
+            if(newCounter != dcgCounter)
             {
                 dcg = true;
-                dcgCounter = tmp;
+                dcgCounter = newCounter;
             }
             return dcg;
         }
@@ -199,7 +199,7 @@ namespace Evlarel.Iec.Profinet
 
         private void InternalFbError(StatusCode status)
         {
-            SetOutputs((uint)(int)status);
+            SetOutputs((uint)status);
         }
 
         private void GetInputs()

@@ -146,7 +146,7 @@ namespace Evlarel.Iec.Profinet
         /// </summary>
         ~RDREC()
         {
-            Utils.ReleasePdiFbId(ref recordFbId);
+            Utils.ReleaseRecordFbId(ref recordFbId);
         }
 
         private void StateInit()
@@ -371,14 +371,14 @@ namespace Evlarel.Iec.Profinet
                     RecordResult result = new RecordResult();
                     // Placeholder only. RecordRead replaces it through the out parameter with the
                     // received data.
-                    byte[] sendBuffer = new byte[1];
+                    byte[] recvBuffer = new byte[1];
 
-                    result = service.RecordRead(transferRecordParam, out sendBuffer);
+                    result = service.RecordRead(transferRecordParam, out recvBuffer);
 
                     if (fbState == FbState.Waiting)
                     {
                         transferResult = result;
-                        transferRecvBuffer = sendBuffer;
+                        transferRecvBuffer = recvBuffer;
 
                         serviceExecuted = true;
                     }
