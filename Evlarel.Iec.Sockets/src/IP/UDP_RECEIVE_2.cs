@@ -113,7 +113,7 @@ namespace Evlarel.Iec.Sockets.IP
           if (EN_R)
           {
             // subtract offset for Udp_Receive-Blocks_2
-            IN.Handle = HANDLE - 536870912;
+            IN.Handle = HANDLE - CacheFB.IsNewUdpHandle;
             Goto(State.Receive);
           }
           break;

@@ -442,7 +442,7 @@ namespace Evlarel.Iec.Sockets.IP
 				{
 					// UDP_SOCKET_2 publishes its handle plus 536870912. This undoes that offset to
 					// get the cache key: for example, HANDLE 536870915 gives key 3.
-					IN.Handle = HANDLE - 536870912;
+					IN.Handle = HANDLE - CacheFB.IsNewUdpHandle;
 					IN.DestinationIp = utl.ToString(ref DEST_IP);
 					IN.DestinationPort = DEST_PORT;
 					IN.SendLength = DATA_CNT;

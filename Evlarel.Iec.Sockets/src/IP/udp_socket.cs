@@ -465,12 +465,12 @@ namespace Evlarel.Iec.Sockets.IP
 				handle = CacheFB.Instance.Add(impl);
 				// Send blocks of type UDP_SEND_2 subtract this same offset. If the two values
 				// differ, the socket can no longer be found.
-				HANDLE = handle + 536870912;
+				HANDLE = handle + CacheFB.IsNewUdpHandle;
 			}
 
 			impl.__Process(this);
 
-			HANDLE = handle + 536870912;
+			HANDLE = handle + CacheFB.IsNewUdpHandle;
 		}
 
 		public System.Object getSocketOption(System.Net.Sockets.SocketOptionLevel optionLevel, System.Net.Sockets.SocketOptionName optionName)
