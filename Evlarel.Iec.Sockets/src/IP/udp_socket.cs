@@ -292,7 +292,7 @@ namespace Evlarel.Iec.Sockets.IP
 
 			if (result == null)
 			{
-				throw new FbException(Diag.Code.code_Map_Begin, null);
+				throw new FbException(Diag.Code.E_CreateSocketError0, null);
 			}
 
 			return result;
@@ -695,7 +695,7 @@ namespace Evlarel.Iec.Sockets.IP
 
 			if (result == null)
 			{
-				throw new FbException(Diag.Code.code_Map_Begin, null);
+				throw new FbException(Diag.Code.E_CreateSocketError0, null);
 			}
 
 			return result;
