@@ -189,7 +189,7 @@ namespace Evlarel.Iec.Sockets.TLS_2
 			if (!receiving)
 			{
 				// Previous request completed?
-				if (this.ERROR == false || this.m_hasPassiveClose || this.STATUS == 49680)
+				if (this.ERROR == false || this.m_hasPassiveClose || this.STATUS == (UInt16)StatusCodes.NotConnected)
 				{
 					// Do Receive.
 					StatusCodes statusCode;
@@ -368,7 +368,7 @@ namespace Evlarel.Iec.Sockets.TLS_2
 
 			// Codes from 0xC001 upward count as errors; everything below, including the continue
 			// codes, leaves ERROR false.
-			if (this.STATUS >= 0xC001 && this.STATUS <= 0xFFFF)
+			if (this.STATUS >= (UInt16)StatusCodes.Errors_Start && this.STATUS <= (UInt16)StatusCodes.Errors_End)
 			{
 				this.ERROR = true;
 			}

@@ -239,7 +239,7 @@ namespace Evlarel.Iec.Sockets.TLS_2
 			this.STATUS = (UInt16)status;
 
 			// Codes from 0xC001 upward set ERROR; lower codes clear it.
-			if (this.STATUS >= 0xC001 && this.STATUS <= 0xFFFF)
+			if (this.STATUS >= (UInt16)StatusCodes.Errors_Start && this.STATUS <= (UInt16)StatusCodes.Errors_End)
 			{
 				this.ERROR = true;
 			}

@@ -513,7 +513,7 @@ namespace Evlarel.Iec.Sockets.TLS_2
 		{
 			this.STATUS = (UInt16)status;
 
-			if (this.STATUS >= 0xC001 && this.STATUS <= 0xFFFF)
+			if (this.STATUS >= (UInt16)StatusCodes.Errors_Start && this.STATUS <= (UInt16)StatusCodes.Errors_End)
 			{
 				this.ERROR = true;
 			}
