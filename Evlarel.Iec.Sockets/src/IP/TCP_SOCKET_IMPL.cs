@@ -488,7 +488,7 @@ namespace Evlarel.Iec.Sockets.IP
         {
           listen_socket = create_socket(ip.AddressFamily);
         }
-        listen_socket.Bind(new IPEndPoint(ip, (int)IN.BindToPort));
+        listen_socket.Bind(new IPEndPoint(ip, IN.BindToPort));
         // Backlog of 5 pending connections; only one of them is accepted, the rest are dropped
         // when the listener closes.
         listen_socket.Listen(5);

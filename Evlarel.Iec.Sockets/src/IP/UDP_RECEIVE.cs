@@ -235,7 +235,7 @@ namespace Evlarel.Iec.Sockets.IP
             utl.GetIP(ep, ref this.SOURCE_IP);
             this.SOURCE_PORT = utl.GetPort(ep);
 
-            utl.Copy((int)(DATA_CNT), dataArray, ref DATA);
+            utl.Copy(DATA_CNT, dataArray, ref DATA);
 
             this.NDR = true;
           }

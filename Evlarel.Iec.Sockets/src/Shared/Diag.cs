@@ -85,7 +85,7 @@ namespace Evlarel.Iec.Sockets.Shared
 
 		internal static void SetResult(out Result result, Code code)
 		{
-			SetResult(out result, (Exception)null, code);
+			SetResult(out result, null, code);
 		}
 
 		private struct CS

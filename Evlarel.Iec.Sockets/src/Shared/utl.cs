@@ -66,10 +66,10 @@ namespace Evlarel.Iec.Sockets.Shared
 			byte* p = outstring.GetIecString();
 			byte* px = p;
 
-			px = Uint0_999ToString(px, (uint)ip1); *px++ = 0x2e;
-			px = Uint0_999ToString(px, (uint)ip2); *px++ = 0x2e;
-			px = Uint0_999ToString(px, (uint)ip3); *px++ = 0x2e;
-			px = Uint0_999ToString(px, (uint)ip4); *px = 0x00;
+			px = Uint0_999ToString(px, ip1); *px++ = 0x2e;
+			px = Uint0_999ToString(px, ip2); *px++ = 0x2e;
+			px = Uint0_999ToString(px, ip3); *px++ = 0x2e;
+			px = Uint0_999ToString(px, ip4); *px = 0x00;
 
 			// The length excludes the terminating zero written last.
 			outstring.currentLength = (short)(px - p);

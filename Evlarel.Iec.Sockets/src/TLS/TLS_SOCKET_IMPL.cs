@@ -400,7 +400,7 @@ namespace Evlarel.Iec.Sockets.TLS
                 // again.
                 fb.USED_PORT = (ushort)Shared.utl.GetPort(socket.LocalEndPoint);
                 IN.ip_Destination = null;
-                ((Shared.ISocket)socket).SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.KeepAlive, true);
+                socket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.KeepAlive, true);
             }
 
             return ret;
@@ -413,7 +413,7 @@ namespace Evlarel.Iec.Sockets.TLS
                 // An empty bind address listens on all interfaces.
                 System.Net.IPAddress ip = (IN.BindToIp.Length == 0) ? System.Net.IPAddress.Any : Shared.utl.GetIpAddress(IN.BindToIp);
                 if (listen_socket == null) { listen_socket = create_socket(ip.AddressFamily); }
-                listen_socket.Bind(new System.Net.IPEndPoint(ip, (int)IN.BindToPort));
+                listen_socket.Bind(new System.Net.IPEndPoint(ip, IN.BindToPort));
                 // The backlog of 3 allows a few pending connections while accept is polled once
                 // per cycle.
                 listen_socket.Listen(3);
@@ -468,12 +468,12 @@ namespace Evlarel.Iec.Sockets.TLS
                     {
                         // A remote end that does not fit DEST_IP/DEST_PORT is rejected and the
                         // block keeps listening.
-                        if (Shared.utl.IsFit(sa.RemoteEndPoint, IN.DestinationIp, (int)IN.DestinationPort))
+                        if (Shared.utl.IsFit(sa.RemoteEndPoint, IN.DestinationIp, IN.DestinationPort))
                         {
                             socket = sa;
                             listen_socket.Close();
                             listen_socket = null;
-                            ((Shared.ISocket)socket).SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.KeepAlive, true);
+                            socket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.KeepAlive, true);
                             ret = true;
                         }
                         else
