@@ -103,25 +103,25 @@ namespace Evlarel.Iec.Sockets.Shared
 		{
 			if (value > 999) return p;
 
-			byte tox = 0x30;
-			byte toz = 0x00;
-			byte toy = 0x00;
+			byte ones = 0x30;
+			byte hundreds = 0x00;
+			byte tens = 0x00;
 
 			if (value > 0) {
-				tox = (byte)(0x30 + (value % 10)); value /= 10;
+				ones = (byte)(0x30 + (value % 10)); value /= 10;
 			}
 			if (value > 0) {
-				toy = (byte)(0x30 + (value % 10)); value /= 10;
+				tens = (byte)(0x30 + (value % 10)); value /= 10;
 			}
 			if (value > 0) {
-				toz = (byte)(0x30 + (value % 10)); value /= 10;
+				hundreds = (byte)(0x30 + (value % 10)); value /= 10;
 			}
 
 			// Once a higher digit was found, every lower digit is stored as at least 0x30, so
 			// inner zeros are still written.
-			if (toz != 0x00) *p++ = toz;
-			if (toy != 0x00) *p++ = toy;
-			*p++ = tox;
+			if (hundreds != 0x00) *p++ = hundreds;
+			if (tens != 0x00) *p++ = tens;
+			*p++ = ones;
 
 			return p;
 		}
