@@ -2076,8 +2076,8 @@ namespace Evlarel.Iec.Sockets.TLS_2
         /// <param name="state">The thread parameter</param>
         private void InitializeTls(object state)
         {
-            Error isOk = Error.None;
-            while ((m_tlsSocket != null) && (isOk == Error.None) && (m_state != State.Closed) && (m_state != State.TlsAsyncEnd))
+            Error initError = Error.None;
+            while ((m_tlsSocket != null) && (initError == Error.None) && (m_state != State.Closed) && (m_state != State.TlsAsyncEnd))
             {
                 try
                 {
@@ -2100,13 +2100,13 @@ namespace Evlarel.Iec.Sockets.TLS_2
                 }
                 catch (Exception e)
                 {
-                    isOk = Error.TlsInitError;
+                    initError = Error.TlsInitError;
                     if (e is SocketException)
                     {
                         int sockError = (int)((SocketException)e).SocketErrorCode;
                         if (sockError == 10035 || sockError == 10037)	// 10035 == WSAEWOULDBLOCK, 10037 == WSAEALREADY
                         {
-                            isOk = Error.None;
+                            initError = Error.None;
                             Thread.Sleep(1);
                         }
                         else
@@ -2123,8 +2123,8 @@ namespace Evlarel.Iec.Sockets.TLS_2
                 }
             }
             // A handshake that failed for good leaves the handle in Error with the failure status.
-            m_error = isOk;
-            if (isOk != Error.None)
+            m_error = initError;
+            if (initError != Error.None)
             {
                 m_state = State.Error;
             }
