@@ -23,7 +23,7 @@ namespace Evlarel.Iec.Sockets.IP
   [FunctionBlock, NotOverridable]
   public class TCP_RECEIVE
   {
-    #region 外部引数
+    #region externe Parameter
     [Input]
     public bool EN_R;
 
