@@ -313,7 +313,7 @@ namespace Evlarel.Iec.Sockets.IP
     [Conditional("PERFORMANCE_ANALYSE")]
     private void BeginNewMeasurement()
     {
-      var tcp = CacheFB.Instance.Tcp(IN.Handle);
+      CacheFB.Instance.Tcp(IN.Handle);
     }
   }
 }
