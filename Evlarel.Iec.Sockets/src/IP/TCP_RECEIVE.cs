@@ -23,7 +23,7 @@ namespace Evlarel.Iec.Sockets.IP
   [FunctionBlock, NotOverridable]
   public class TCP_RECEIVE
   {
-    #region 外部引数
+    #region externe Parameter
     [Input]
     public bool EN_R;
 
@@ -313,7 +313,7 @@ namespace Evlarel.Iec.Sockets.IP
     [Conditional("PERFORMANCE_ANALYSE")]
     private void BeginNewMeasurement()
     {
-      var tcp = CacheFB.Instance.Tcp(IN.Handle);
+      CacheFB.Instance.Tcp(IN.Handle);
     }
   }
 }

@@ -113,7 +113,7 @@ namespace Evlarel.Iec.Sockets.IP
           if (EN_R)
           {
             // subtract offset for Udp_Receive-Blocks_2
-            IN.Handle = HANDLE - 536870912;
+            IN.Handle = HANDLE - CacheFB.IsNewUdpHandle;
             Goto(State.Receive);
           }
           break;
@@ -239,7 +239,7 @@ namespace Evlarel.Iec.Sockets.IP
             utl.GetIP(ep, ref this.SOURCE_IP);
             this.SOURCE_PORT = utl.GetPort(ep);
 
-            utl.Copy((int)(DATA_CNT), dataArray, ref DATA);
+            utl.Copy(DATA_CNT, dataArray, ref DATA);
 
             this.NDR = true;
           }
