@@ -177,8 +177,7 @@ namespace Evlarel.Iec.Hardware
                     }
                     else if (this.resetStatistics)
                     {
-                        NetloadLimiterErrorCode tempErrorCode = service.ResetStatistic(NETWORK_INTERFACE_ID);
-                        SetResultErrorCode(tempErrorCode);
+                        SetResultErrorCode(service.ResetStatistic(NETWORK_INTERFACE_ID));
                     }
                 }
                 catch (Exception ex)
