@@ -181,7 +181,7 @@ namespace Evlarel.Iec.Security
 
             // An error takes priority over completion, since CyclicAction also reports done
             // whenever errorId is nonzero.
-            if ((UInt16)ERROR_ID != 0) {
+            if (ERROR_ID != SEC_IDENTITY_VALIDATION_ERROR.None) {
                 fbState = FBState.Error;
                 doAnotherLoop = true;
             } else if (modeDone) {
@@ -304,7 +304,7 @@ namespace Evlarel.Iec.Security
 		    }
             
             // Following Statement will only be in statement-list: Insert the 'ld' operator !
-		    modeDone = (modeDone | ((UInt16)errorId != 0));
+		    modeDone = (modeDone | (errorId != SEC_IDENTITY_VALIDATION_ERROR.None));
 
 			return modeDone;
 		}
