@@ -227,10 +227,10 @@ namespace Evlarel.Iec.Interbus
             Boolean typeCheckSuccess = true;
             // ADD_ERROR may be a word or byte array, or a plain DWORD. The array check is tried
             // first and the DWORD check is the fallback.
-            Boolean ndrErrorCheckResult = CheckTypeOfAny(this.ADD_ERROR, out this.addErrorTypeCode, out this.addErrorLength);
-            if (!ndrErrorCheckResult)
+            Boolean addErrorCheckResult = CheckTypeOfAny(this.ADD_ERROR, out this.addErrorTypeCode, out this.addErrorLength);
+            if (!addErrorCheckResult)
             {
-                ndrErrorCheckResult = CheckDwordOfAny(this.ADD_ERROR, out this.addErrorTypeCode, out this.addErrorLength);
+                addErrorCheckResult = CheckDwordOfAny(this.ADD_ERROR, out this.addErrorTypeCode, out this.addErrorLength);
             }
 
             Boolean sendDataCheckResult = CheckTypeOfAny(this.SD_1, out this.sd1TypeCode, out this.sd1BufferLength);
@@ -239,7 +239,7 @@ namespace Evlarel.Iec.Interbus
             // If ADD_ERROR is unusable there is nowhere to write the codes, so only ERROR is set
             // and ADD_ERROR is left untouched. The checks are ordered so that the first failing
             // parameter decides which code is reported.
-            if (!(ndrErrorCheckResult && this.addErrorLength >= IBConstants.ADD_ERROR_LENGTH_WORD))
+            if (!(addErrorCheckResult && this.addErrorLength >= IBConstants.ADD_ERROR_LENGTH_WORD))
             {
                 this.NDR = false;
                 this.ERROR = true;

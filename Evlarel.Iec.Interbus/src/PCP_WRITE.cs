@@ -277,7 +277,7 @@ namespace Evlarel.Iec.Interbus
 
       bool addErrorTypeIsOk = false;
       bool var1TypeIsOk = false;
-      bool sb1TypeIsOk = false;
+      bool sd1TypeIsOk = false;
 
       // Checks run in order ADD_ERROR, VAR_1, SD_1; a later array is checked only when the earlier
       // ones pass.
@@ -297,7 +297,7 @@ namespace Evlarel.Iec.Interbus
                 // SD_1 may be a byte array or a word array; the copy routines handle both layouts.
                 if ((this.sd1TypeCode == TypeCode.Byte) || (this.sd1TypeCode == TypeCode.UInt16))
                 {
-                  sb1TypeIsOk = true;
+                  sd1TypeIsOk = true;
                   retVal = true;
                 } 
               }
@@ -317,7 +317,7 @@ namespace Evlarel.Iec.Interbus
       {
         this.InternalFbError(IbStatusCode.FbError, IbStatusCode.WrongTypeVar1);
       }
-      else if (!sb1TypeIsOk)
+      else if (!sd1TypeIsOk)
       {
         this.InternalFbError(IbStatusCode.FbError, IbStatusCode.WrongTypeSd1);
       }
@@ -342,11 +342,11 @@ namespace Evlarel.Iec.Interbus
      if ((this.DATA_CNT > 0) && (this.DATA_CNT <= (this.sd1TypeCode == TypeCode.UInt16 ? 2 : 1) * this.sd1BufferLength))
      {
        // CopyAnyToWordArray replaces this array with a new one of var1Length words.
-       ushort[] transferObjectAddress = new ushort[1];
-       Utils.CopyAnyToWordArray(this.VAR_1, ref transferObjectAddress, this.var1Length, this.var1TypeCode);
-        this.transferObjectAddress.Index = transferObjectAddress[0];
+       ushort[] address = new ushort[1];
+       Utils.CopyAnyToWordArray(this.VAR_1, ref address, this.var1Length, this.var1TypeCode);
+        this.transferObjectAddress.Index = address[0];
         // Word 0 is the object index and the low byte of word 1 is the subindex.
-        this.transferObjectAddress.Subindex = (byte)transferObjectAddress[1];
+        this.transferObjectAddress.Subindex = (byte)address[1];
         this.transferId = this.ID;
         Utils.CopyAnyToByteArray(this.SD_1, ref this.transferInData, this.DATA_CNT, this.sd1TypeCode);
 

@@ -16,16 +16,16 @@ namespace Evlarel.Iec.Interbus
 
       bool correctType = Eclr.Pcos.TypeInfo.IsIecArray(var.pRuntimeTypeHandle) && (anyTypeCode == (ushort)TypeCode.ValueType);
 
-      UIntPtr indexRuntimeTypeHandle = UIntPtr.Zero;
+      UIntPtr elementTypeHandle = UIntPtr.Zero;
 
       if (correctType)
       {
         int elementCount = -1;
         int upperBound = -1;
 
-        Eclr.Pcos.TypeInfo.GetIecArrayProperty(var.pRuntimeTypeHandle, ref indexRuntimeTypeHandle, ref elementCount, ref upperBound);
+        Eclr.Pcos.TypeInfo.GetIecArrayProperty(var.pRuntimeTypeHandle, ref elementTypeHandle, ref elementCount, ref upperBound);
 
-        UInt16 elementTypeCode = Eclr.TypeInfo.GetType(indexRuntimeTypeHandle);
+        UInt16 elementTypeCode = Eclr.TypeInfo.GetType(elementTypeHandle);
         typeCode = (TypeCode)elementTypeCode;
 
         length = elementCount;
