@@ -301,8 +301,8 @@ namespace Evlarel.Iec.Interbus
 
             // Check if data in Any is of type DWORD
             UInt16 type = Eclr.TypeInfo.GetType(any.pRuntimeTypeHandle);
-            // The value 9 is compared against the runtime type id returned by TypeInfo.GetType.
-            bool isDWord = type == 9;
+            // The runtime type id returned by TypeInfo.GetType is compared with DWORD's.
+            bool isDWord = type == (ushort)TypeCode.UInt32;
 
             // Check Any container type
             bool isArrayOfDWord = Utils.CheckTypeOfArray(any, ref typeCode, ref bufferLength);
@@ -367,10 +367,10 @@ namespace Evlarel.Iec.Interbus
                 if(this.transferRxBuffer.Length > this.rd1BufferLength)
                 {
                     // Create new status array that contains the buffer too small error on the first array position.
-                    UInt16[] infoStatus = new UInt16[2]
+                    UInt16[] infoStatus = new UInt16[IBConstants.ADD_ERROR_LENGTH_WORD]
                         {
                             (UInt16)IbStatusCode.Rd1BufferTooSmall,
-                            11
+                            (UInt16)IbStatusCode.Rd1BufferTooSmall
                         };
 
                     if (this.addErrorTypeCode == TypeCode.UInt32)

@@ -368,7 +368,7 @@ namespace Evlarel.Iec.Interbus
             // status words are returned.
             const UInt16 IecPcpErrorService = 18573;
 
-            UInt16[] status = new UInt16[2];
+            UInt16[] status = new UInt16[IBConstants.ADD_ERROR_LENGTH_WORD];
 
             if (initResult.Result == IecPcpErrorService)
             {

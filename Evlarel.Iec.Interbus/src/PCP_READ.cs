@@ -304,7 +304,7 @@ namespace Evlarel.Iec.Interbus
                     UInt16[] infoStatus = new UInt16[IBConstants.ADD_ERROR_LENGTH_WORD]
                         {
                             (UInt16)IbStatusCode.Rd1BufferTooSmall,
-                            11
+                            (UInt16)IbStatusCode.Rd1BufferTooSmall
                         };
 
                     Utils.CopyWordArrayToAny(ADD_ERROR, infoStatus, this.addErrorTypeCode);

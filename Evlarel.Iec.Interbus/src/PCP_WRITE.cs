@@ -284,7 +284,7 @@ namespace Evlarel.Iec.Interbus
       if (Utils.CheckTypeOfArray(this.ADD_ERROR, ref this.addErrorTypeCode, ref this.addErrorLength))
       {
         // ADD_ERROR needs at least 2 words to hold the status code and the additional error info.
-        if ((this.addErrorTypeCode == TypeCode.UInt16) && (this.addErrorLength >= 2))
+        if ((this.addErrorTypeCode == TypeCode.UInt16) && (this.addErrorLength >= IBConstants.ADD_ERROR_LENGTH_WORD))
         {
           addErrorTypeIsOk = true;
           if (Utils.CheckTypeOfArray(this.VAR_1, ref this.var1TypeCode, ref this.var1Length))
@@ -364,7 +364,7 @@ namespace Evlarel.Iec.Interbus
       {
         this.DONE = false;
         this.ERROR = true;
-        ushort[] statusCodes = new ushort[2];
+        ushort[] statusCodes = new ushort[IBConstants.ADD_ERROR_LENGTH_WORD];
         statusCodes[0] = result.Result;
         statusCodes[1] = result.AdditionalErrorInfo;
 
@@ -449,7 +449,7 @@ namespace Evlarel.Iec.Interbus
         try
         {
           // Communications reference is cut to one byte, so ID 256 becomes 0.
-          InterbusResult transferResult = this.service.PcpWrite((byte)this.transferId, 0, this.transferObjectAddress, this.transferInData);
+          InterbusResult transferResult = this.service.PcpWrite((byte)this.transferId, (byte)PriorityFlag.LowPriority, this.transferObjectAddress, this.transferInData);
 
           // A result arriving after the FB has left Waiting, e.g. after a DCG change, is dropped.
           if (this.fbState == FbState.Waiting)

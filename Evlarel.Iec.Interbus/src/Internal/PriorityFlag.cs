@@ -1,7 +1,7 @@
 namespace Evlarel.Iec.Interbus.Internal
 {
    /// <summary>
-   /// Priority of a PCP request, sent as its invoke id; PCP_WRITE sends 0 for the same request.
+   /// Priority of a PCP request, sent as its invoke id by PCP_READ and PCP_WRITE.
    /// </summary>
    public enum PriorityFlag : int
    {
