@@ -460,8 +460,7 @@ namespace Evlarel.Iec.Interbus
                         {
                             try
                             {
-                                InitiateResult initResult = new InitiateResult();
-                                initResult = service.PcpInitiate(this.transferCommunicationReference);
+                                InitiateResult initResult = service.PcpInitiate(this.transferCommunicationReference);
 
                                 // A result is published only while the block is waiting, so a late
                                 // completion cannot overwrite a newer state.
