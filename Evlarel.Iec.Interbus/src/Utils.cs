@@ -117,10 +117,10 @@ namespace Evlarel.Iec.Interbus
       {
         unsafe
         {
-          IecStringEx* cmd = (IecStringEx*)str.pValue;
+          IecStringEx* iecString = (IecStringEx*)str.pValue;
 
           // Reports the declared maximum length, not the current length.
-          strLength = cmd->maximumLength;
+          strLength = iecString->maximumLength;
 
           retVal = true;
         }
@@ -150,8 +150,8 @@ namespace Evlarel.Iec.Interbus
 
       unsafe
       {
-        IecStringEx* cmd = (IecStringEx*)str.pValue;
-        byte* buff = cmd->GetIecString();
+        IecStringEx* iecString = (IecStringEx*)str.pValue;
+        byte* buff = iecString->GetIecString();
 
         communicationsReference = 0;
 
@@ -161,7 +161,7 @@ namespace Evlarel.Iec.Interbus
           {
             // Digits follow the "CR" prefix and the first non-digit ends parsing; the value wraps
             // modulo 256, e.g. "CR300" gives 44.
-            for (int i = 0; i < cmd->currentLength - 2; ++i)
+            for (int i = 0; i < iecString->currentLength - 2; ++i)
             {
               byte digit = 0;
 
