@@ -368,7 +368,7 @@ namespace Evlarel.Iec.Interbus
             // status words are returned.
             const UInt16 IecPcpErrorService = 18573;
 
-            UInt16[] status = new UInt16[2];
+            UInt16[] status = new UInt16[IBConstants.ADD_ERROR_LENGTH_WORD];
 
             if (initResult.Result == IecPcpErrorService)
             {
@@ -460,8 +460,7 @@ namespace Evlarel.Iec.Interbus
                         {
                             try
                             {
-                                InitiateResult initResult = new InitiateResult();
-                                initResult = service.PcpInitiate(this.transferCommunicationReference);
+                                InitiateResult initResult = service.PcpInitiate(this.transferCommunicationReference);
 
                                 // A result is published only while the block is waiting, so a late
                                 // completion cannot overwrite a newer state.
