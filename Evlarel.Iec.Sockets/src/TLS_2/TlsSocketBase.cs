@@ -547,7 +547,7 @@ namespace Evlarel.Iec.Sockets.TLS_2
             }
             catch (SocketException e)
             {
-                if ((int)e.SocketErrorCode == 10048) // WSAEADDRINUSE
+                if (e.SocketErrorCode == SocketError.AddressAlreadyInUse)
                 {
                     m_externalStatusCode = StatusCodes.AddressAlreadyInUse;
                     if (start)
@@ -1776,7 +1776,7 @@ namespace Evlarel.Iec.Sockets.TLS_2
             {
                 if (ex is SocketException)
                 {
-                    if ((int)((SocketException)ex).SocketErrorCode != 10022)
+                    if (((SocketException)ex).SocketErrorCode != SocketError.InvalidArgument)
                     {
                         Log.Debug("StartListen Handle={0} - Failed to set UserTimeout, SocketErrorCode={1}", m_handle, ((SocketException)ex).ErrorCode);
                     }
@@ -1908,7 +1908,7 @@ namespace Evlarel.Iec.Sockets.TLS_2
             {
                 if (ex is SocketException)
                 {
-                    if ((int)((SocketException)ex).SocketErrorCode != 10022)
+                    if (((SocketException)ex).SocketErrorCode != SocketError.InvalidArgument)
                     {
                         Log.Debug("StartConnect Handle={0} - Failed to set UserTimeout, SocketErrorCode={1}", m_handle, ((SocketException)ex).ErrorCode);
                     }
