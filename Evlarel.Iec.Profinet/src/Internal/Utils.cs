@@ -11,7 +11,7 @@ namespace Evlarel.Iec.Profinet.Internal
 {
     internal partial class Utils
     {
-        private static short recordFbCounter = 0000;
+        private static short recordFbCounter = 0;
 
         public static short GetRecordFbId()
         {
